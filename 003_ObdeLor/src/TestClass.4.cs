@@ -631,11 +631,6 @@ namespace ObdeLor
             cmd.Parameters.AddWithValue(name, value ?? "");
         }
 
-        private static string QuoteIdentifier(string name)
-        {
-            return "[" + (name ?? "").Replace("]", "]]") + "]";
-        }
-
         private static string QuoteArgument(string value)
         {
             if (value == null)

@@ -12,10 +12,6 @@ using System.Xml.XPath;
 using System.Xml.Serialization;
 using System.Xml.Schema;
 using System.Drawing.Imaging;
-using ECG_Main;
-using CardiacSuite;
-using CardiacSuite.Properties;
-using DICOMControlLibrary;
 namespace ObdeLor
 {
     public partial class TestClass : ITestClass
