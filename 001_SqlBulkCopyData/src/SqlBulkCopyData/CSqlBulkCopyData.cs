@@ -244,10 +244,8 @@ namespace SqlBulkCopyData
                             dr["ReportPrinted"] = hp.ReportPrinted;
                         }
 
-                        // Both signature columns are always written as DBNull; the bytes parsed in
-                        // SendData are never uploaded.
-                        dr["ReoprtHandSign"] = DBNull.Value;
-                        dr["VerifyHandSign"] = DBNull.Value;
+                        dr["ReoprtHandSign"] = hp.ReoprtHandSign;
+                        dr["VerifyHandSign"] = hp.VerifyHandSign;
                         dr["UniqueHISID"] = hp.UniqueHISID;
                         dr["Directory"] = hp.Directory;
 
