@@ -202,7 +202,7 @@ namespace SFTP_Client
                     while (Len > 0 && !PauseStatus)
                     {
                         fs.Read(bt, (int)leng, size);
-                        rfs = sftpClient.Open(remoteFileName, FileMode.Append, FileAccess.ReadWrite);
+                        rfs = sftpClient.Open(remoteFileName, FileMode.Append, FileAccess.Write);
 
                         rfs.Seek(leng, SeekOrigin.Begin);
                         rfs.Write(bt, (int)leng, size);
@@ -257,6 +257,7 @@ namespace SFTP_Client
             catch (Exception ex)
             {
                 LogClass.WriteLogFile(string.Format("2.Upload File Error：{0}", ex.Message.ToString()));
+                SendMessage(handle, wMsg, wParam, ex.Message.ToString());
                 if (rfs != null)
                 {
                     rfs.Close();
@@ -477,7 +478,7 @@ namespace SFTP_Client
                     }
                     else
                     {
-                        RecvFs = sftpClient.Open(recvFileName, FileMode.Append, FileAccess.ReadWrite);
+                        RecvFs = sftpClient.Open(recvFileName, FileMode.Append, FileAccess.Write);
                     }
                     
                     if (Len < size)
@@ -760,7 +761,7 @@ namespace SFTP_Client
                     {
                         string fileName = file.Name;
                         strList += fileName;
-                        strList += "\r\ns";
+                        strList += "\r\n";
                     }
                 }
             }
