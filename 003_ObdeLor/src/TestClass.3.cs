@@ -820,10 +820,10 @@ namespace ObdeLor
                     // the end of the array and throws.
                     while ((split[j].IndexOf("Releasing Association")) == -1)
                     {
-                        // k counts the "Find Response" lines seen so far. Tag lines before the
+                        // k counts the "Find Response:" lines seen so far. Tag lines before the
                         // first response are ignored, and k == 0 afterwards means the server
                         // returned no matches.
-                        if (split[j].IndexOf("Find Response") > 1)
+                        if (split[j].IndexOf("Find Response:") > 1)
                         {
                             k += 1;
                         }
@@ -854,11 +854,11 @@ namespace ObdeLor
 
                         if (k > 0)
                         {
-                            // A separator line or the next "INCOMING DIMSE MESSAGE" header closes
-                            // the current response. At that point the collected columns and values
-                            // are written out as one INSERT, and both buffers are reset for the
-                            // next record.
-                            if ((split[j].IndexOf("----------------------") > 0) || (split[j].IndexOf("INCOMING DIMSE MESSAGE") > 0))
+                            // A separator line, the next "INCOMING DIMSE MESSAGE" header or the
+                            // final response line closes the current response. At that point the
+                            // collected columns and values are written out as one INSERT, and both
+                            // buffers are reset for the next record.
+                            if ((split[j].IndexOf("----------------------") > 0) || (split[j].IndexOf("INCOMING DIMSE MESSAGE") > 0) || (split[j].IndexOf("Received Final Find Response") > 0))
                             {
                                 // drvID and a shared WorklistValidity timestamp are prepended to
                                 // every row. This means all rows from one search carry the same

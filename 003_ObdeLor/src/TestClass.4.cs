@@ -152,6 +152,7 @@ namespace ObdeLor
                         WorklistPatient = true;
                         UpdateWorklist = false;
                         string2 = "UPDATE WorklistPatientTemp SET Deleted='false', PerformedProcedureStepStatus='IN PROGRESS', PerformedProcedureStepEndDate='', PerformedProcedureStepEndTime='', MPPS_InProgressSent='true', MPPS_CancelCompletedSent='false'  WHERE drvID='" + drvID + "' and UniqueID='" + ChosenUniqueID + "'";
+                        new SqlCommand(string2, conn).ExecuteNonQuery();
                         Logger(AppPath, "The MPPS 'In Progress' message was resent");
 
                     }
@@ -475,6 +476,7 @@ namespace ObdeLor
                         Logger(AppPath, "Patient status is deleted in WorklistPatientTemp table");
                         UpdateWorklist0 = false;
                         string1 = "UPDATE WorklistPatientTemp SET Deleted='false', PerformedProcedureStepStatus='IN PROGRESS', PerformedProcedureStepEndDate='', PerformedProcedureStepEndTime='', MPPS_InProgressSent='true', MPPS_CancelCompletedSent='false'  WHERE drvID='" + drvID + "' and UniqueID='" + ChosenUniqueID + "'";
+                        new SqlCommand(string1, conn0).ExecuteNonQuery();
                         Logger(AppPath, "The MPPS 'In Progress' message was resent");
                     }
                     else //DeletedField is false

@@ -181,6 +181,8 @@ class Session
     {
         var c = new SqliteConnection("Data Source=" + path);
         c.Open();
+        // SQL Server's default collation: case-insensitive, trailing spaces ignored.
+        c.CreateCollation("SQLSERVER", (x, y) => string.Compare(x.TrimEnd(' '), y.TrimEnd(' '), StringComparison.OrdinalIgnoreCase));
         c.CreateFunction("getdate", () => Tds.Text(DateTime.Now));
         c.CreateFunction("newid", () => Guid.NewGuid().ToString().ToUpperInvariant());
         c.CreateFunction("newsequentialid", () => Guid.NewGuid().ToString().ToUpperInvariant());
@@ -523,13 +525,14 @@ static class Sql
         // T-SQL "UPDATE T SET ... FROM T WHERE ...": in SQLite that FROM would join T with itself.
         var upd = Regex.Match(r, @"^\s*UPDATE\s+\[?(\w+)\]?\s+SET\s", RegexOptions.IgnoreCase);
         if (upd.Success) r = Regex.Replace(r, @"\bFROM\s+\[?" + upd.Groups[1].Value + @"\]?(?=\s+WHERE\b|\s*$)", "", RegexOptions.IgnoreCase);
-        if (Regex.IsMatch(r, @"^\s*CREATE\s+TABLE", RegexOptions.IgnoreCase))
+        if (Regex.IsMatch(r, @"^\s*(CREATE|ALTER)\s+TABLE", RegexOptions.IgnoreCase))
         {
             r = Regex.Replace(r, @"\[(int|bigint|smallint|tinyint|bit|varchar|nvarchar|char|nchar|text|ntext|datetime|date|image|varbinary|binary|uniqueidentifier|float|real|decimal|numeric|money)\]", "$1", RegexOptions.IgnoreCase);
             r = Regex.Replace(r, @"\(\s*max\s*\)", "(-1)", RegexOptions.IgnoreCase);
             r = Regex.Replace(r, @"\b(TEXTIMAGE_)?ON\s*\[?PRIMARY\]?", "", RegexOptions.IgnoreCase);
             r = Regex.Replace(r, @"\bWITH\s*\([^)]*\)", "", RegexOptions.IgnoreCase);
             r = Regex.Replace(r, @"\bCOLLATE\s+\w+", "", RegexOptions.IgnoreCase);
+            r = Regex.Replace(r, @"\bn?(var)?char\b(\s*\(\s*-?\d+\s*\))?", "$0 COLLATE SQLSERVER", RegexOptions.IgnoreCase);
             string identity = @"\b(?:big|small)?int\s+identity\b(\s*\(\s*\d+\s*,\s*\d+\s*\))?";
             if (Regex.IsMatch(r, identity, RegexOptions.IgnoreCase))
             {
