@@ -93,7 +93,7 @@ namespace ObdeLor
             QuoteTableName("WorklistDICOMSettings_" + drvID) + " " +
             "WHERE ID='1' ";
 
-            Logger("C:\\CS12Sat\\", strInsert);
+            Logger(AppPath, strInsert);
 
             SqlCommand dCommand = new SqlCommand(strInsert, oConnection);
             // Null strings are stored as empty text, so the columns never receive NULL from this
@@ -311,9 +311,8 @@ namespace ObdeLor
             HIS_XMLPath = "";
 
 
-            // The path is AppPath followed directly by the file name, so AppPath needs its
-            // trailing backslash. A missing file throws.
-            foreach (string line in File.ReadLines(AppPath + "Worklist.ini"))
+            // The same name Initialize and SaveWorklist_ini write to. A missing file throws.
+            foreach (string line in File.ReadLines(AppPath + "\\Worklist.ini"))
             {
                 if (line.IndexOf("HIS_AutoWorklist=") > -1)
                 {
