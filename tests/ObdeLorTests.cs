@@ -49,7 +49,7 @@ namespace Tests
         }
 
         /// <summary>The first column of the query's rows, comma-separated.</summary>
-        internal static string Values(SqlServerInstance server, string query)
+        static string Values(SqlServerInstance server, string query)
         {
             using (var conn = new SqlConnection(server.ConnectionString("CardioScanServer")))
             {

@@ -356,21 +356,21 @@ namespace ObdeLor
                         // value is the JPG.
                         if (HIS_EMailFormat == 0)
                         {
-                            Attachment att = new Attachment(HIS_PDFFileNameFormat);
+                            Attachment att = new Attachment(PDFFilename);
                             msg.Attachments.Add(att);
-                            EFile = HIS_PDFFileNameFormat;
+                            EFile = PDFFilename;
                         }
                         else if (HIS_EMailFormat == 1)
                         {
-                            Attachment att = new Attachment(HIS_PDFFileNameFormat2);
+                            Attachment att = new Attachment(PDFFilenameStr);
                             msg.Attachments.Add(att);
-                            EFile = HIS_PDFFileNameFormat2;
+                            EFile = PDFFilenameStr;
                         }
                         else
                         {
-                            Attachment att = new Attachment(HIS_JPGFileNameFormat);
+                            Attachment att = new Attachment(JPGFilename);
                             msg.Attachments.Add(att);
-                            EFile = HIS_JPGFileNameFormat;
+                            EFile = JPGFilename;
                         }
 
                         Logger(AppPath, EFile);

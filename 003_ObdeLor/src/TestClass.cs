@@ -1752,9 +1752,10 @@ namespace ObdeLor
         {
             if (value == null)
                 value = "";
-            // A non-empty value with no whitespace or quote is passed unchanged. An empty or null
-            // value becomes "" so that it still takes up its position among the arguments.
-            if (value.Length > 0 && value.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0)
+            // A non-empty value with no whitespace, quote or backslash is passed unchanged (Mono
+            // drops unquoted backslashes). An empty or null value becomes "" so that it still takes
+            // up its position among the arguments.
+            if (value.Length > 0 && value.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"', '\\' }) < 0)
                 return value;
             StringBuilder sb = new StringBuilder("\"");
             int backslashes = 0;

@@ -2,10 +2,11 @@
 # Makes a local CA and a server certificate for 127.0.0.1/localhost (certs/, used by
 # mailserver.js) and trusts the CA on this machine: /usr/local/share/ca-certificates,
 # update-ca-certificates, then Mono's cert-sync. Needs root (as .ci/run runs).
+# The CA name is new each time, so Mono's store (keyed by name) takes it beside older ones.
 set -e
 cd "$(dirname "$0")"
 mkdir -p certs && cd certs
-openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=CardiologyLink test CA" \
+openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=CardiologyLink test CA $(date +%s%N)" \
   -keyout ca.key -out ca.crt 2>/dev/null
 openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout server.key -out server.csr 2>/dev/null
 printf 'subjectAltName=IP:127.0.0.1,DNS:127.0.0.1,DNS:localhost\nextendedKeyUsage=serverAuth\n' > server.ext
