@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
 using System.Threading;
 using ObdeLor;
 using Xunit;
@@ -61,11 +60,7 @@ namespace Tests
             public WorklistServer(string folder)
             {
                 process = Process.Start(new ProcessStartInfo("sh", "\"" + Path.Combine(SqlServerInstance.RepoRoot, "stubs", "dcmtk", "start-worklist.sh") + "\" " + WorklistPort + " \"" + folder + "\"") { UseShellExecute = false });
-                for (int i = 0; ; i++)
-                {
-                    try { using (new TcpClient("127.0.0.1", WorklistPort)) return; }
-                    catch (SocketException) when (i < 100 && !process.HasExited) { Thread.Sleep(100); }
-                }
+                SqlServerInstance.WaitForPort(WorklistPort, process);
             }
 
             public void Dispose()

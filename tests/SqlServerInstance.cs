@@ -28,6 +28,12 @@ namespace Tests
             Directory.CreateDirectory(folder);
             string dll = Path.Combine(RepoRoot, "stubs", "SqlServer", "bin", "Debug", "net10.0", "SqlServer.dll");
             process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + port + " \"" + folder + "\"") { UseShellExecute = false });
+            WaitForPort(port, process);
+        }
+
+        /// <summary>Waits until a server started as process accepts connections on the loopback port.</summary>
+        public static void WaitForPort(int port, Process process)
+        {
             for (int i = 0; ; i++)
             {
                 try { using (new TcpClient("127.0.0.1", port)) return; }
