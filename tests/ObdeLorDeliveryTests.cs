@@ -119,11 +119,13 @@ namespace Tests
             Assert.Equal("1,1", Globals.HIS_HL7OutSentFailure + "," + Globals.HIS_STRSentFailure);
             Assert.Equal("False,False", Sent("HL7_Sent") + "," + Sent("STR_Sent"));
             obdeLor.ProgramExit("HOLTER");
+            // A new process, as the host starts it, holds none of the settings of the run before.
+            Globals.AppPath = Globals.HIS_PDFPath = Globals.HIS_PDFFileNameFormat = Globals.HIS_XMLPath = Globals.HIS_XMLFileNameFormat = Globals.HIS_JPGPath = Globals.HIS_JPGFileNameFormat = "";
 
             using (var peers = new Peers(Path.Combine(dir, "peers"), 31116))
             {
                 OnUi(() => Init("HOLTER"));
-                Assert.Single(peers.Received("hl7"));
+                Assert.Contains("\rOBX|1|RP|PDF||C:\\CS12Sat\\PDF\\HOLTER_PID1001_DOE_JOHN_2024-03-05_091500.000.PDF|", File.ReadAllText(Assert.Single(peers.Received("hl7"))));
                 Assert.Single(peers.Received("store"));
             }
             Assert.Equal("True,True", Sent("HL7_Sent") + "," + Sent("STR_Sent"));

@@ -1335,7 +1335,7 @@ namespace ObdeLor
 
                 if ((strPerformedProcedureStepStatus[i3] == "COMPLETED") && (HIS_HL7OutSentFailure == 0) && (!HL7_Sent[i3]))
                 {
-                    string filename_hl7 = StringReplacer(drvID, Globals.HIS_PDFFileNameFormat, SqlUseName, strUniqueID[i3], false);
+                    string filename_hl7 = StringReplacer(drvID, HIS_PDFFileNameFormat, SqlUseName, strUniqueID[i3], false);
                     // Turns the expanded name into a file name. ^ in names becomes _, spaces are
                     // removed, each "__" becomes "_" (in one pass), and colons are removed.
                     // Example: "Doe^ John" becomes "Doe_John".
@@ -1344,26 +1344,26 @@ namespace ObdeLor
                     filename_hl7 = filename_hl7.Replace("__", "_");
                     filename_hl7 = filename_hl7.Replace(":", "");
                     string strDCM_Name = filename_hl7;
-                    filename_hl7 = Globals.HIS_PDFPath + "\\" + filename_hl7 + ".PDF";
+                    filename_hl7 = HIS_PDFPath + "\\" + filename_hl7 + ".PDF";
                     Logger(AppPath, "PDF path and filename " + filename_hl7);
 
-                    string filename_hl7X = StringReplacer(drvID, Globals.HIS_XMLFileNameFormat, SqlUseName, strUniqueID[i3], false);
+                    string filename_hl7X = StringReplacer(drvID, HIS_XMLFileNameFormat, SqlUseName, strUniqueID[i3], false);
                     filename_hl7X = filename_hl7X.Replace("^", "_");
                     filename_hl7X = filename_hl7X.Replace(" ", "");
                     filename_hl7X = filename_hl7X.Replace("__", "_");
                     filename_hl7X = filename_hl7X.Replace(":", "");
-                    filename_hl7X = Globals.HIS_XMLPath + "\\" + filename_hl7X + ".XML";
+                    filename_hl7X = HIS_XMLPath + "\\" + filename_hl7X + ".XML";
                     Logger(AppPath, "FDA XML path and filename " + filename_hl7X);
 
-                    string filename_jpg = StringReplacer(drvID, Globals.HIS_JPGFileNameFormat, SqlUseName, strUniqueID[i3], false);
+                    string filename_jpg = StringReplacer(drvID, HIS_JPGFileNameFormat, SqlUseName, strUniqueID[i3], false);
                     filename_jpg = filename_jpg.Replace("^", "_");
                     filename_jpg = filename_jpg.Replace(" ", "");
                     filename_jpg = filename_jpg.Replace("__", "_");
                     filename_jpg = filename_jpg.Replace(":", "");
-                    filename_jpg = Globals.HIS_JPGPath + "\\" + filename_jpg + ".JPG";
+                    filename_jpg = HIS_JPGPath + "\\" + filename_jpg + ".JPG";
                     Logger(AppPath, "JPG path and filename " + filename_jpg);
 
-                    strDCM_Name = Globals.AppPath + "DCM\\" + strDCM_Name + ".DCM";
+                    strDCM_Name = AppPath + "DCM\\" + strDCM_Name + ".DCM";
 
                     string strHL7IPAddress = HIS_HL7OutIPAddress;
                     int intHL7Port = int.Parse(HIS_HL7OutPort);
