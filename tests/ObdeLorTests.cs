@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
-using System.Threading;
 using ObdeLor;
 using Xunit;
 
@@ -112,16 +111,7 @@ namespace Tests
         public void GetOutputsForWorklistTypeWithoutEntryReturns1()
         {
             Init("RESTING");
-            int result = -1;
-            var sta = new Thread(() =>
-            {
-                using (Host.StartCloser())
-                    result = obdeLor.GetOutputs("RESTING", 5, "none", out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _);
-            });
-            sta.SetApartmentState(ApartmentState.STA);
-            sta.Start();
-            sta.Join();
-            Assert.Equal(1, result);
+            Assert.Equal(1, OnUi(() => obdeLor.GetOutputs("RESTING", 5, "none", out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _)));
         }
 
         [Fact]

@@ -2,8 +2,6 @@ using System;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using SqlBulkCopyData;
 using Xunit;
 
@@ -73,10 +71,7 @@ namespace Tests
         {
             job.initData();
             job.SendData(Record((0, "U1")));
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            free.Stop();
-            job.WriteToSQL_U("127.0.0.1," + ((IPEndPoint)free.LocalEndpoint).Port, "cardio", "sa", "sa", "HolterPatientList");
+            job.WriteToSQL_U("127.0.0.1," + SqlServerInstance.FreePort(), "cardio", "sa", "sa", "HolterPatientList");
             Assert.Contains("往数据库映射数据出现异常", File.ReadAllText(Directory.GetFiles("LOG").Single()));
             Assert.Empty(Rows());
         }

@@ -21,14 +21,21 @@ namespace Tests
 
         public SqlServerInstance()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            port = FreePort();
             Directory.CreateDirectory(folder);
             string dll = Path.Combine(RepoRoot, "stubs", "SqlServer", "bin", "Debug", "net10.0", "SqlServer.dll");
             process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + port + " \"" + folder + "\"") { UseShellExecute = false });
             WaitForPort(port, process);
+        }
+
+        /// <summary>A loopback port that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
 
         /// <summary>Waits until a server started as process accepts connections on the loopback port.</summary>
