@@ -35,10 +35,13 @@ class Column
     public string Name; public Kind Kind; public int Len = 4000; public bool Max, Identity;
     public Column(string name, Kind kind) { Name = name; Kind = kind; }
 
-    // Maps a declared SQL type ("varchar (50)", "bit", "image", "INTEGER") to the type sent back.
+    // A declared SQL type ("varchar (50)", "bit", "image", "INTEGER"): its name and its length, if any.
+    public static readonly Regex Declared = new(@"^\s*\[?(\w+)\]?\s*(?:\(\s*(-?\d+))?");
+
+    // Maps a declared SQL type to the type sent back.
     public static Column FromDeclared(string name, string decl)
     {
-        var m = Regex.Match(decl ?? "", @"^\s*\[?(\w+)\]?\s*(?:\(\s*(-?\d+))?");
+        var m = Declared.Match(decl ?? "");
         string t = m.Groups[1].Value.ToLowerInvariant();
         int len = m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 0;
         switch (t)
@@ -69,7 +72,6 @@ class Session
     bool fmtOnly;
     string bulkTable;
     int packetSize = 4096;
-    static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
     public Session(TcpClient c, string folder) { net = c?.GetStream(); this.folder = folder; }
 
@@ -168,7 +170,7 @@ class Session
         if (database == "") database = "master";
         db = Open(Path.Combine(folder, database + ".db"));
         w.EnvChange(1, database, "master");
-        w.B(0xE3); w.U16(8); w.B(7); w.B(5); w.Bytes(Collation); w.B(0);
+        w.B(0xE3); w.U16(8); w.B(7); w.B(5); w.Bytes(Tds.Collation); w.B(0);
         w.EnvChange(4, packetSize.ToString(), packetSize.ToString());
         var ack = new Tds();
         ack.B(1); ack.Bytes(new byte[] { 0x74, 0, 0, 4 }); ack.BVarChar("Microsoft SQL Server"); ack.Bytes(new byte[] { 14, 0, 0x0F, 0xA0 });
@@ -189,10 +191,10 @@ class Session
         c.CreateFunction("isnull", (object a, object b) => a ?? b);
         c.CreateFunction("len", (string s) => s?.TrimEnd().Length);
         c.CreateFunction("object_id", (string n) => Sql.Unquote(n).ToLowerInvariant());
-        c.CreateFunction("sqltype", (string t) => { string b = Regex.Match(t ?? "", @"^\s*\[?(\w+)").Groups[1].Value.ToLowerInvariant(); return b == "integer" ? "int" : b; });
+        c.CreateFunction("sqltype", (string t) => { string b = Column.Declared.Match(t ?? "").Groups[1].Value.ToLowerInvariant(); return b == "integer" ? "int" : b; });
         c.CreateFunction("sqllen", (string t) =>
         {
-            var m = Regex.Match(t ?? "", @"^\s*\[?(\w+)\]?\s*(?:\(\s*(-?\d+))?");
+            var m = Column.Declared.Match(t ?? "");
             string b = m.Groups[1].Value.ToLowerInvariant();
             if (b == "image" || b == "text") return (long?)2147483647;
             if (b == "ntext") return 1073741823;
@@ -643,6 +645,8 @@ class Reader
 // Builds what the server sends: tokens of a tabular result.
 class Tds
 {
+    // The server's collation (SQL_Latin1_General_CP1_CI_AS), sent at login and with each text column.
+    public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
     readonly MemoryStream ms = new();
     public int Length => (int)ms.Length;
     public byte[] ToArray() => ms.ToArray();
@@ -685,7 +689,7 @@ class Tds
                 case Kind.Bit: B(0x68); B(1); break;
                 case Kind.Float: B(0x6D); B(8); break;
                 case Kind.DateTime: B(0x6F); B(8); break;
-                case Kind.NVarChar: B(0xE7); U16(c.Max ? 0xFFFF : c.Len * 2); Bytes(new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }); break;
+                case Kind.NVarChar: B(0xE7); U16(c.Max ? 0xFFFF : c.Len * 2); Bytes(Collation); break;
                 case Kind.VarBinary: B(0xA5); U16(c.Max ? 0xFFFF : c.Len); break;
             }
             BVarChar(c.Name);
