@@ -77,7 +77,6 @@ namespace ObdeLor
                 aes.Key = key.GetBytes(32);
                 macKey = key.GetBytes(32);
             }
-            aes.GenerateIV();
             return aes;
         }
     }
