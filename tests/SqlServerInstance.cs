@@ -68,6 +68,8 @@ namespace Tests
         public void Dispose()
         {
             try { process.Kill(); process.WaitForExit(); } catch (InvalidOperationException) { }
+            // A later instance may get this port: it must not be handed this one's pooled connections.
+            SqlConnection.ClearAllPools();
             try { Directory.Delete(folder, true); } catch (IOException) { }
         }
 
