@@ -49,7 +49,7 @@ namespace Tests
             job.initData();
             Assert.True(job.SendData(Record((0, "U1"), (3, "Wang Li"), (18, "1"), (19, "1970-04-12"), (29, "2024-03-01 09:30:00"), (45, "1"), (47, "sig"), (58, "City Hospital"))));
             Assert.True(job.SendData(Record((0, "U2"), (3, "Chen Mei"), (18, "0"), (19, "not a date"), (45, ""))));
-            job.WriteToSQL_U(server.DataSource, "cardio", "sa", "sa", "HolterPatientList");
+            Assert.True(job.WriteToSQL_U(server.DataSource, "cardio", "sa", "sa", "HolterPatientList"));
 
             var rows = Rows();
             Assert.Equal(2, rows.Length);
@@ -58,21 +58,24 @@ namespace Tests
         }
 
         [Fact]
-        public void RecordWithoutSeparatorUploadsNothing()
+        public void RecordWithoutSeparatorOrWithoutSignatureFieldsUploadsNothing()
         {
             job.initData();
             Assert.False(job.SendData("no separator here"));
+            Assert.False(job.SendData("U3@HIS3@C3@Short Record@"));
             job.WriteToSQL_U(server.DataSource, "cardio", "sa", "sa", "HolterPatientList");
             Assert.Empty(Rows());
         }
 
         [Fact]
-        public void UnreachableServerIsLogged()
+        public void UnreachableServerIsLoggedAndReturnsFalse()
         {
             job.initData();
             job.SendData(Record((0, "U1")));
-            job.WriteToSQL_U("127.0.0.1," + SqlServerInstance.FreePort(), "cardio", "sa", "sa", "HolterPatientList");
-            Assert.Contains("往数据库映射数据出现异常", File.ReadAllText(Directory.GetFiles("LOG").Single()));
+            Assert.False(job.WriteToSQL_U("127.0.0.1," + SqlServerInstance.FreePort(), "cardio", "sa", "sa", "HolterPatientList"));
+            string log = File.ReadAllText(Directory.GetFiles("LOG").Single());
+            Assert.Contains("往数据库映射数据出现异常", log);
+            Assert.DoesNotContain("往数据库映射数据完成", log);
             Assert.Empty(Rows());
         }
     }

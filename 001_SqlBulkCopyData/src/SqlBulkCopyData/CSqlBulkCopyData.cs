@@ -298,8 +298,8 @@ namespace SqlBulkCopyData
         /// <summary>
         /// Splits one '@'-terminated record into fields in the order of the HolterPatientList
         /// properties. Text after the last '@' is ignored, so "a@b@c" gives two fields, "a" and
-        /// "b". Returns false only when no field is found; any later exception is logged and true
-        /// is still returned without the record being added.
+        /// "b". Returns false when no field is found, or when a later exception is logged and the
+        /// record is not added.
         /// </summary>
         public bool SendData(string strInfo)
         {
@@ -443,7 +443,7 @@ namespace SqlBulkCopyData
                 }
 
                 // Encoding.Default is the machine's ANSI code page, so the bytes depend on the
-                // host. A null field throws here and the whole record is dropped.
+                // host. A null field throws here, the whole record is dropped and false is returned.
                 byte[] buffer1 = Encoding.Default.GetBytes(strIn[++nIndex]);
                 hPatientInfo.ReoprtHandSign = buffer1;
                 byte[] buffer2 = Encoding.Default.GetBytes(strIn[++nIndex]);
@@ -491,13 +491,13 @@ namespace SqlBulkCopyData
             catch (Exception e)
             {
                 WebService_Log.LogClass.WriteLogFile("往结构体插入数据异常：" + e.Message);
+                return false;
             }
             return true;
         }
         /// <summary>
         /// Uploads every stored record in one bulk copy. Null arguments become empty
-        /// connection-string parts. Every failure is only logged and the method always returns
-        /// true, so callers cannot learn the outcome from the return value.
+        /// connection-string parts. A failure is logged and false is returned.
         /// </summary>
         public bool WriteToSQL_U(string DataSource, string DataBase, string DBUser, string DBPswd, string TabelName)
         {
@@ -616,9 +616,8 @@ namespace SqlBulkCopyData
             catch (System.Exception e)
             {
                 WebService_Log.LogClass.WriteLogFile("往数据库映射数据出现异常，消息：" + e.Message);
-
+                return false;
             }
-            // Logged even when the copy failed above.
             WebService_Log.LogClass.WriteLogFile("往数据库映射数据完成！");
             return true;
         }

@@ -18,10 +18,9 @@ namespace WebService_Log
             DateTime nowTime = DateTime.Now;
             String LogFileName = "";
 
-            // The parts are not zero-padded, so 1 November and 11 January both give "2024111".
             LogFileName = nowTime.Year.ToString();
-            LogFileName = LogFileName + nowTime.Month.ToString();
-            LogFileName = LogFileName + nowTime.Day.ToString();
+            LogFileName = LogFileName + nowTime.Month.ToString("00");
+            LogFileName = LogFileName + nowTime.Day.ToString("00");
 
             if (!Directory.Exists(strCurrPath)) //目录不存在创建 
             {
