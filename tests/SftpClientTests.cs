@@ -68,7 +68,7 @@ namespace Tests
         }
 
         [Fact]
-        public void UploadsIntoNewFolderInChunksPausesAndReportsMissingFile()
+        public void UploadsIntoNewFolderInChunksOverwritesPausesAndReportsMissingFile()
         {
             byte[] small = Bytes(100000), big = Bytes(5000000);
             File.WriteAllBytes(Local + "small.bin", small);
@@ -77,10 +77,14 @@ namespace Tests
             {
                 Assert.True(sftp.UpLoadFile(IntPtr.Zero, WM_USER, IntPtr.Zero, Local + "small.bin", "data/small.bin"));
                 Assert.True(sftp.UpLoadFile(IntPtr.Zero, WM_USER, IntPtr.Zero, Local + "big.bin", "data/new/big.bin"));
+                Assert.Equal(big, File.ReadAllBytes(Data + "new/big.bin"));
+                Assert.True(sftp.UpLoadFile(IntPtr.Zero, WM_USER, IntPtr.Zero, Local + "small.bin", "/data/abs/small.bin"));
+                Assert.True(sftp.UpLoadFile(IntPtr.Zero, WM_USER, IntPtr.Zero, Local + "small.bin", "data/new/big.bin"));
                 Assert.False(sftp.UpLoadFile(IntPtr.Zero, WM_USER, IntPtr.Zero, Local + "none.bin", "data/none.bin"));
             });
             Assert.Equal(small, File.ReadAllBytes(Data + "small.bin"));
-            Assert.Equal(big, File.ReadAllBytes(Data + "new/big.bin"));
+            Assert.Equal(small, File.ReadAllBytes(Data + "new/big.bin"));
+            Assert.Equal(small, File.ReadAllBytes(Data + "abs/small.bin"));
             Assert.Contains("SendMessage 1024 0 1048576\n", sent);
             Assert.Contains("SendMessage 1024 0 Could not find file", sent);
 
@@ -89,7 +93,7 @@ namespace Tests
         }
 
         [Fact]
-        public void DownloadsIntoNewFolderInChunksAndPauses()
+        public void DownloadsIntoNewFolderInChunksOverwritesAndPauses()
         {
             byte[] small = Bytes(100000), big = Bytes(5000000);
             File.WriteAllBytes(Data + "small.bin", small);
@@ -98,6 +102,8 @@ namespace Tests
             Assert.True(sftp.DownLoadFile(IntPtr.Zero, WM_USER, IntPtr.Zero, Local + "new/big.bin", "data/big.bin"));
             Assert.Equal(small, File.ReadAllBytes(Local + "small.bin"));
             Assert.Equal(big, File.ReadAllBytes(Local + "new/big.bin"));
+            Assert.True(sftp.DownLoadFile(IntPtr.Zero, WM_USER, IntPtr.Zero, Local + "new/big.bin", "data/small.bin"));
+            Assert.Equal(small, File.ReadAllBytes(Local + "new/big.bin"));
 
             Assert.False(Paused(() => sftp.DownLoadFile(IntPtr.Zero, WM_USER, IntPtr.Zero, Local + "big2.bin", "data/big.bin"), () => sftp.SetPauseFlag_D(true), Local + "big2.bin"));
             Assert.True(new FileInfo(Local + "big2.bin").Length < big.Length);

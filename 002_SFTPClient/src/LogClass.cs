@@ -11,8 +11,8 @@ namespace SFTP_Client
             DateTime d = DateTime.Now;
 
             String dateString = d.Year.ToString();
-            dateString += d.Month.ToString();
-            dateString += d.Day.ToString();
+            dateString += d.Month.ToString("00");
+            dateString += d.Day.ToString("00");
 
             string fileDir = "./Log/";
             if (Directory.Exists(fileDir) == false)

@@ -90,14 +90,22 @@ namespace SFTP_Client
                 }
             }
             byte[] StrByteType = Encoding.UTF8.GetBytes(login_msg);
-            sftpClient = new SftpClient(sftpServIP, Int32.Parse(sftpServPort), Encoding.Default.GetString(StrByteType), loginpassword);
+            if (sftpClient != null)
+            {
+                sftpClient.Dispose();
+            }
             try
             {
+                sftpClient = new SftpClient(sftpServIP, Int32.Parse(sftpServPort), Encoding.Default.GetString(StrByteType), loginpassword);
                 sftpClient.Connect();
             }
             catch (Exception ex)
             {
                 LogClass.WriteLogFile("Connect SFTP Error：" + ex.Message.ToString());
+                if (sftpClient != null)
+                {
+                    sftpClient.Dispose();
+                }
                 sftpClient = null;
                 return false;
             }
@@ -134,14 +142,14 @@ namespace SFTP_Client
             try
             {
                 /*Create Folder(Server)*/
-                if (remoteFileName.IndexOf("/") > 0 || remoteFileName.IndexOf("\\") > 0)
+                if (remoteFileName.LastIndexOf("/") > 0 || remoteFileName.LastIndexOf("\\") > 0)
                 {
                     string tmp_r = "";
-                    if (remoteFileName.IndexOf("/") > 0)
+                    if (remoteFileName.LastIndexOf("/") > 0)
                     {
                         tmp_r = "/";
                     }
-                    else if (remoteFileName.IndexOf("\\") > 0)
+                    else if (remoteFileName.LastIndexOf("\\") > 0)
                     {
                         tmp_r = "\\";
                     }
@@ -191,7 +199,7 @@ namespace SFTP_Client
                 byte[] bt = new byte[oLen];
                 long tmpLen = oLen;
 
-                rfs = sftpClient.Open(remoteFileName, FileMode.OpenOrCreate);
+                rfs = sftpClient.Open(remoteFileName, FileMode.Create);
                 rfs.Close();
 
                 if (oLen > 2 * 1024 * 1024)
@@ -253,6 +261,19 @@ namespace SFTP_Client
             catch (InvalidOperationException e)
             {
                 LogClass.WriteLogFile(string.Format("1.Upload File Error：{0}", e.Message.ToString()));
+                if (rfs != null)
+                {
+                    rfs.Close();
+                }
+                if (afs != null)
+                {
+                    afs.Close();
+                }
+                if (fs != null)
+                {
+                    fs.Close();
+                }
+                return false;
             }
             catch (Exception ex)
             {
@@ -362,7 +383,7 @@ namespace SFTP_Client
             FileStream afs = null;
             try
             {
-                lfs = System.IO.File.Open(localFileName, FileMode.OpenOrCreate);
+                lfs = System.IO.File.Open(localFileName, FileMode.Create);
                 lfs.Close();
                 rfs = sftpClient.OpenRead(remoteFileName);
 
@@ -459,7 +480,7 @@ namespace SFTP_Client
             {
                 transferFs = System.IO.File.OpenRead(transferFileName);
                 long transfeLen = transferFs.Length;
-                byte[] bt = new byte[transfeLen];
+                byte[] bt = new byte[Math.Max(transfeLen, 3)];
                 long recvLen = 0;
                 recvLen = IsFileExist_SFTP(recvFileName);
                 if (recvLen != 0)
@@ -650,6 +671,7 @@ namespace SFTP_Client
 
                     System.Threading.Thread.Sleep(1000);
                 }
+                remoteFileStream.Close();
             }
             catch (Exception ex)
             {
