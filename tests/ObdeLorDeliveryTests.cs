@@ -42,9 +42,10 @@ namespace Tests
 
         /// <summary>
         /// Stores the settings, records DOE^JOHN's HOLTER recording H1 through the jobs, puts the host's
-        /// outputs (PDF report, study XML) where ObdeLor reads them and finishes it as the host does.
+        /// outputs (PDF report, study XML) where ObdeLor reads them, runs prepare and finishes it as the
+        /// host does.
         /// </summary>
-        int Deliver(string settings)
+        int Deliver(string settings, Action prepare = null)
         {
             InitWorklist("HOLTER");
             Host.Settings("HOLTER", Globals.AppPath, Globals.SqlUseName, settings);
@@ -57,6 +58,7 @@ namespace Tests
             obdeLor.GetOutputs("HOLTER", 6, "H1", out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _);
             File.Copy(Path.Combine(SqlServerInstance.RepoRoot, "tests", "data", "study.xml"), Globals.AppPath + "dcm\\" + Doe + ".xml");
             File.WriteAllText(Globals.AppPath + "PDF\\HOLTER_PID1001.PDF", "%PDF-1.4 report");
+            prepare?.Invoke();
             return OnUi(() => obdeLor.FinishEndAcquisition("HOLTER", 6, "H1"));
         }
 
@@ -76,17 +78,29 @@ namespace Tests
         }
 
         [Fact]
-        public void DeliveryFinishEndAcquisitionMailsThePdf()
+        public void DeliveryHl7FillsTheFieldsAfterATextEndingInATime()
+        {
+            using (var peers = new Peers(Path.Combine(dir, "peers"), 31112))
+            {
+                Assert.Equal(0, Deliver(Hl7 + "31114", () => Values("UPDATE WorklistPatientTemp SET PatientAddress='Ward 4 since 08:30:00' WHERE UniqueID='H1'")));
+                Assert.Contains("\rOBR|1|ACC1001|H1|ECG||||2024-03-05_09:15:00.000\r", File.ReadAllText(Assert.Single(peers.Received("hl7"))));
+            }
+        }
+
+        [Theory]
+        [InlineData(0, "PDF\\HOLTER_PID1001.PDF")]
+        [InlineData(1, "DCM\\HOLTER_PID1001.DCM")]
+        public void DeliveryFinishEndAcquisitionMailsThePdfOrTheDcm(int format, string attachment)
         {
             using (var peers = new Peers(Path.Combine(dir, "peers"), 31112))
             {
                 Assert.Equal(0, Deliver("HIS_EMailOut=1;HIS_EMailLast=ward@hospital.test;HIS_PDFFileNameFormat=HOLTER_[PatientID];HIS_EMail=ecg@hospital.test;" +
-                    "HIS_EMailPassword=mail-secret;HIS_InitialEMailSentSuccessful=1;HIS_EMailSMTPClient=127.0.0.1;HIS_EMailSMTPPort=31115;HIS_EMailFormat=0;" +
-                    "HIS_EMailSubject=ECG of [PatientName];HIS_EMailMessage=The report of [PatientID] is attached."));
+                    "HIS_EMailPassword=mail-secret;HIS_InitialEMailSentSuccessful=1;HIS_EMailSMTPClient=127.0.0.1;HIS_EMailSMTPPort=31115;HIS_EMailFormat=" + format +
+                    ";HIS_EMailSubject=ECG of [PatientName];HIS_EMailMessage=The report of [PatientID] is attached.", () => File.WriteAllText(Globals.AppPath + attachment, "%PDF-1.4 report")));
                 string mail = File.ReadAllText(Assert.Single(peers.Received("mail")));
                 Assert.Contains("From: ecg@hospital.test\r\nTo: ward@hospital.test\r\nSubject: ECG of DOE, JOHN\r\n", mail);
                 Assert.Contains("The report of PID1001 is attached.", mail);
-                Assert.Contains("HOLTER_PID1001.PDF\"\r\n\r\n" + Convert.ToBase64String(Encoding.ASCII.GetBytes("%PDF-1.4 report")), mail);
+                Assert.Contains(attachment.Substring(4) + "\"\r\n\r\n" + Convert.ToBase64String(Encoding.ASCII.GetBytes("%PDF-1.4 report")), mail);
             }
             Assert.Equal("True", Sent("EMail_Sent"));
         }
@@ -100,6 +114,26 @@ namespace Tests
                 Assert.Equal("PDF." + Doe + ".1.1", Path.GetFileName(Assert.Single(peers.Received("store"))));
             }
             Assert.Equal("CommitFiles HOLTER1 STORESCP 127.0.0.1 31113 C:\\CS12Sat\\dcm\\" + Doe + ".dcm", File.ReadAllText("rzdcxLib.log").Trim());
+            Assert.Equal("True", Sent("STR_Sent"));
+        }
+
+        [Fact]
+        public void DeliveryStoresTheStudyWhenTheConverterWritesMoreThanAPipeHolds()
+        {
+            using (var peers = new Peers(Path.Combine(dir, "peers"), 31112))
+            {
+                Assert.Equal(0, Deliver(Store + "31113", () =>
+                {
+                    // Unread, the converter blocks on its output until the timeout ends it before it converts.
+                    foreach (string tool in new[] { "C:\\CS12Sat\\xml2dcm.exe", "C:/CS12Sat/xml2dcm.exe" })
+                    {
+                        File.Delete(tool);
+                        File.WriteAllText(tool, "#!/bin/sh\ntimeout 20 head -c 200000 /dev/zero && exec xml2dcm \"$@\"\n");
+                        Process.Start("chmod", "+x \"" + tool + "\"").WaitForExit();
+                    }
+                }));
+                Assert.Single(peers.Received("store"));
+            }
             Assert.Equal("True", Sent("STR_Sent"));
         }
 

@@ -161,7 +161,7 @@ namespace ObdeLor
 
             // The DCM file sits under AppPath\DCM with the same stem as the PDF.
             PDFFilenameStr = AppPath + "DCM\\" + PDFFilenameStr + ".DCM";
-            Logger(AppPath, "DCM path and filename " + HIS_PDFFileNameFormat2);
+            Logger(AppPath, "DCM path and filename " + PDFFilenameStr);
             Logger(AppPath, " ");
 
             Logger(AppPath, "HL7Out=" + Convert.ToInt32(HIS_HL7Out));
@@ -470,6 +470,9 @@ namespace ObdeLor
                         p.StartInfo.CreateNoWindow = true;
                         p.StartInfo.RedirectStandardOutput = true;
                         p.Start();
+                        // The output is drained first, so a converter that writes more than the
+                        // pipe holds cannot block.
+                        p.StandardOutput.ReadToEnd();
                         p.WaitForExit();
                     }
 

@@ -142,7 +142,7 @@ namespace ObdeLor {
                             var command4 = new SqlCommand(Patient_List_Query2, Patient_List);
                             command4.Parameters.AddWithValue("@drvID", drvID ?? "");
                             command4.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
-                            SqlDataReader reader1 = command4.ExecuteReader();
+                            using SqlDataReader reader1 = command4.ExecuteReader();
                             if (reader1.Read())
                                 d2 = DateTime.Parse(reader1[fieldName].ToString());
 
