@@ -64,7 +64,7 @@ namespace ObdeLor {
                 string strCreation = "";
 
                 TableGetCreationString(sourceSql, DatabaseTable, out strCreation);
-                strCreation = strCreation.Replace("(2147483647)", "");
+                strCreation = strCreation.Replace("(2147483647)", "").Replace("(1073741823)", "").Replace("(-1)", "(max)");
 
                 Logger(AppPath, strCreation);
 
