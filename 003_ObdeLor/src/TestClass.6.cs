@@ -75,7 +75,7 @@ namespace ObdeLor
             
             int geen = 0;
 
-            SqlConnection conn1 = new SqlConnection(SqlUseName);
+            using SqlConnection conn1 = new SqlConnection(SqlUseName);
             conn1.Open();
 
             string ChosenStudyInstanceUID = "";
@@ -93,9 +93,9 @@ namespace ObdeLor
             Logger(AppPath, " ");
 
 
-            SqlConnection conn2 = new SqlConnection(SqlMainName);
-            SqlConnection conn3 = new SqlConnection(SqlBackupName);
-            SqlConnection conn4 = new SqlConnection(SqlLocalName);
+            using SqlConnection conn2 = new SqlConnection(SqlMainName);
+            using SqlConnection conn3 = new SqlConnection(SqlBackupName);
+            using SqlConnection conn4 = new SqlConnection(SqlLocalName);
             
             // DATEFORMAT is a per-session setting, so each connection that is opened gets its own
             // "set dateformat ymd". Date strings sent on it are then read as year-month-day.
@@ -223,7 +223,7 @@ namespace ObdeLor
                     if (hl7Message.IndexOf("[DCM_FILENAME]") != -1) { hl7Message = hl7Message.Replace("[DCM_FILENAME]", PDFFilenameStr); }
 
                     String s = chr0.ToString() + hl7Message + chr1.ToString() + chr2.ToString();
-                    TcpClient client = new TcpClient();
+                    using TcpClient client = new TcpClient();
                     client.Connect(server, port);
                     NetworkStream nwStream = client.GetStream();
 
@@ -336,8 +336,8 @@ namespace ObdeLor
                         dr2cmd2.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
                         dr2cmd2.ExecuteNonQuery();
 
-                        MailMessage msg = new MailMessage();
-                        SmtpClient sc = new SmtpClient(HIS_EMailSMTPClient);
+                        using MailMessage msg = new MailMessage();
+                        using SmtpClient sc = new SmtpClient(HIS_EMailSMTPClient);
                         msg.From = new MailAddress(HIS_EMail);
 
                         string ToAddr = "";

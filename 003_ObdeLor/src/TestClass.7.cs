@@ -60,7 +60,7 @@ namespace ObdeLor
             if (HIS_STRSentFailure == 1) { HIS_STRSentFailureB = true; }
 
 
-            SqlConnection oConnection = new SqlConnection(SqlUseName);
+            using SqlConnection oConnection = new SqlConnection(SqlUseName);
             oConnection.Open();
 
             string strInsert =
@@ -238,6 +238,7 @@ namespace ObdeLor
 
 
             reader.Close();
+            oConnection.Close();
 
             // The bit values are mapped back to 0 and 1 so they match what SaveGlobal accepts.
             if (HIS_EMailSentFailureB == false) { HIS_EMailSentFailure = 0; } else { HIS_EMailSentFailure = 1; }
@@ -949,6 +950,7 @@ namespace ObdeLor
                 else
                 {
                     Logger(AppPath, "TableCreation function TABLE=" + DatabaseTable + " exists");
+                    oConnection.Close();
                 }
             }
 

@@ -57,8 +57,8 @@ namespace ObdeLor {
                 Logger(AppPath, "TableCopy function started - Source=" + sourceInfo.ConnectionString);
                 Logger(AppPath, "TableCopy function started - Destination=" + destinationInfo.ConnectionString);
                 Logger(AppPath, "TableCopy function started - Database=" + DatabaseTable);
-                var sourceConnection = new SqlConnection(sourceSql);
-                var destinationConnection = new SqlConnection(destinationSql);
+                using var sourceConnection = new SqlConnection(sourceSql);
+                using var destinationConnection = new SqlConnection(destinationSql);
                 sourceConnection.Open();
                 destinationConnection.Open();
                 string strCreation = "";
@@ -73,7 +73,7 @@ namespace ObdeLor {
                 var command = new SqlCommand("SELECT * FROM " + DatabaseTable, sourceConnection);
                 var myReader = command.ExecuteReader();
                 // Prepare destination
-                var bulkCopy = new SqlBulkCopy(destinationConnection)
+                using var bulkCopy = new SqlBulkCopy(destinationConnection)
                 {
                     DestinationTableName = DatabaseTable
                 };
@@ -91,7 +91,7 @@ namespace ObdeLor {
 
         private static string StringReplacer(string drvID, string HL7Message, string SqlUseName, string ChosenUniqueID, bool remove)
         {
-            SqlConnection Patient_List = new SqlConnection(SqlUseName);
+            using SqlConnection Patient_List = new SqlConnection(SqlUseName);
             Patient_List.Open();
             var command = new SqlCommand("set dateformat ymd", Patient_List);
             command.CommandText = "set dateformat ymd";
@@ -106,7 +106,9 @@ namespace ObdeLor {
             while (HL7Message.IndexOf("[") != -1)
             {
                 openBracketPosition = HL7Message.IndexOf("[");
-                closeBracketPosition = HL7Message.IndexOf("]");
+                closeBracketPosition = HL7Message.IndexOf("]", openBracketPosition);
+                if (closeBracketPosition == -1)
+                    break;
 
                 if (openBracketPosition != -1)
                 {
@@ -264,7 +266,7 @@ namespace ObdeLor {
             // Connect to Source
             Logger(AppPath, "Patient list copy - " + DatabaseTable + " function started");
 
-            var sourceConnection = new SqlConnection(sourceSql);
+            using var sourceConnection = new SqlConnection(sourceSql);
             sourceConnection.Open();
 
             var command = new SqlCommand("SELECT COUNT(*) FROM " + Table, sourceConnection);
