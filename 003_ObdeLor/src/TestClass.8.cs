@@ -362,7 +362,7 @@ namespace ObdeLor {
                         if (PName.IndexOf(",") > -1)
                         {
                             lName = PName.Substring(0, PName.IndexOf(","));
-                            PName = PName.Substring(PName.IndexOf(",") + 2);
+                            PName = PName.Substring(PName.IndexOf(",") + 1).TrimStart(' ');
                         }
                         else
                         {
@@ -382,7 +382,7 @@ namespace ObdeLor {
                             mName = "";
                         }
 
-                        if (mName.Length > 21)
+                        if ((mName.Length > 21) && (mName.IndexOf(" ") > -1))
                         {
                             fName = fName + " " + mName.Substring(0, mName.IndexOf(" "));
                             mName = mName.Substring(mName.IndexOf(" ") + 1);
