@@ -158,5 +158,20 @@ namespace Tests
             Assert.Equal(3, obdeLor.NewPatient("RESTING", 0, 2, 1, out int autoWorklist));
             Assert.Equal(0, autoWorklist);
         }
+
+        [Fact]
+        public void StartAcquisitionWithoutWorklistCopiesThePatientAndRestoresACancelledOne()
+        {
+            Init("HOLTER");
+            Values("INSERT INTO HolterPatientList (UniqueID, FullName, LastName, FirstName, Sex, DOBEnable, ScanDateTime) VALUES ('H1', 'Chen Mei', 'Chen', 'Mei', '1', 0, '2024-03-01 11:05:00')");
+            Func<string> row = () => string.Join(",", new[] { "PerformedProcedureStepStatus", "Deleted", "PatientBirthDate", "Sex" }.Select(c => Values("SELECT " + c + " FROM WorklistPatientTemp WHERE UniqueID='H1'")));
+            // Chen Mei has no date of birth.
+            Assert.Equal(0, obdeLor.StartAcquisition("HOLTER", 1, "H1"));
+            Assert.Equal("IN PROGRESS,False,,F", row());
+            // Cancelled, she is started again.
+            Values("UPDATE WorklistPatientTemp SET Deleted=1, PerformedProcedureStepStatus='DISCONTINUED' WHERE UniqueID='H1'");
+            Assert.Equal(0, obdeLor.StartAcquisition("HOLTER", 1, "H1"));
+            Assert.Equal("IN PROGRESS,False,,F", row());
+        }
     }
 }

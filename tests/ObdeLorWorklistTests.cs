@@ -123,9 +123,12 @@ namespace Tests
             using (new WorklistServer(Path.Combine(dir, "wl")))
                 Assert.Equal(0, Search("HOLTER", 6, "ROE", out _));
             obdeLor.PatientSelected("HOLTER", 6, 1, Roe);
+            // An entry without a birth date starts all the same, with no DOB.
+            Values("UPDATE Worklist SET DOBs='' WHERE StudyInstanceUID='" + Roe + "'");
 
             Assert.Equal(0, OnUi(() => obdeLor.StartAcquisition("HOLTER", 6, "H1")));
-            Assert.Equal("IN PROGRESS,True", Values("SELECT PerformedProcedureStepStatus FROM WorklistPatientTemp WHERE UniqueID='H1'") + "," + Values("SELECT MPPS_InProgressSent FROM WorklistPatientTemp WHERE UniqueID='H1'"));
+            Assert.Equal("IN PROGRESS,True,", Values("SELECT PerformedProcedureStepStatus FROM WorklistPatientTemp WHERE UniqueID='H1'") + "," + Values("SELECT MPPS_InProgressSent FROM WorklistPatientTemp WHERE UniqueID='H1'") + "," +
+                Values("SELECT DOB FROM WorklistPatientTemp WHERE UniqueID='H1'"));
 
             Assert.Equal(0, OnUi(() => obdeLor.CancelAcquisition("HOLTER", 6, "H1")));
             Assert.Equal("DISCONTINUED,True,True", Values("SELECT PerformedProcedureStepStatus FROM WorklistPatientTemp WHERE UniqueID='H1'") + "," + Values("SELECT Deleted FROM WorklistPatientTemp WHERE UniqueID='H1'") + "," +

@@ -251,7 +251,10 @@ namespace ObdeLor
                         string1 = string.Format("{0}", rdrDOBs["DOBs"]);
                     }
                     rdrDOBs.Close();
-                    string1 = string1.Substring(0, 4) + "-" + string1.Substring(4, 2) + "-" + string1.Substring(6, 2);
+                    if (string1.Length >= 8)
+                    {
+                        string1 = string1.Substring(0, 4) + "-" + string1.Substring(4, 2) + "-" + string1.Substring(6, 2);
+                    }
 
                     ////-----------Update new record's fields-----------
                     string2 = ""; string3 = "";
@@ -297,7 +300,7 @@ namespace ObdeLor
                     Logger(AppPath, "ScanDateTime=" + time1);
                     string string2a = DICOM_OID + string2 + "." + Convert.ToString(HIS_StationNumber) + "." + strTime2 + ".1"; //HIS_StationNumber is the peripheral proxy
                     string string2b = DICOM_OID + string2 + "." + Convert.ToString(HIS_StationNumber) + "." + strTime2 + ".2";
-                    string2 = "UPDATE WorklistPatientTemp SET WorklistValidity=@WorklistValidity, DOB=@DOB, UniqueID=@UniqueID, Deleted='false', MPPS_InProgressSent='false', MPPS_CancelCompletedSent='false', STR_Sent='false', HL7_Sent='false', EMail_Sent='false', PerformedProcedureStepStartDate=@StartDate, PerformedProcedureStepStartTime=@StartTime, PerformedProcedureStepStatus='IN PROGRESS' , PerformedStationAET=@StationAET, SOPInstanceUID=@SOPInstanceUID, SeriesInstanceUID=@SeriesInstanceUID, ScanDateTime=@ScanDateTime WHERE drvID=@drvID and StudyInstanceUID=@StudyInstanceUID AND UniqueID IS NULL";
+                    string2 = "UPDATE WorklistPatientTemp SET WorklistValidity=@WorklistValidity, DOB=NULLIF(@DOB, ''), UniqueID=@UniqueID, Deleted='false', MPPS_InProgressSent='false', MPPS_CancelCompletedSent='false', STR_Sent='false', HL7_Sent='false', EMail_Sent='false', PerformedProcedureStepStartDate=@StartDate, PerformedProcedureStepStartTime=@StartTime, PerformedProcedureStepStatus='IN PROGRESS' , PerformedStationAET=@StationAET, SOPInstanceUID=@SOPInstanceUID, SeriesInstanceUID=@SeriesInstanceUID, ScanDateTime=@ScanDateTime WHERE drvID=@drvID and StudyInstanceUID=@StudyInstanceUID AND UniqueID IS NULL";
                     Logger(AppPath, string2);
                     WorklistPatient = true;
                     SqlCommand cmdUpdateWorklist = new SqlCommand(string2, conn);
@@ -537,7 +540,7 @@ namespace ObdeLor
                     Logger(AppPath, "Patient successfuly transferred to WorklistPatientTemp table");
 
                     string string3c = "";
-                    DateTime string3b = DateTime.Now;
+                    DateTime? string3b = null;
                     string3 = "";
                     string2 = "";
 
@@ -552,7 +555,10 @@ namespace ObdeLor
                         string2 = string.Format("{0}", rdrWorklistPatient["FirstName"]);
                         string3c = string.Format("{0}", rdrWorklistPatient["MidName"]);
                         string3a = string.Format("{0}", rdrWorklistPatient["Sex"]);
-                        string3b = DateTime.Parse(rdrWorklistPatient["DOB"].ToString());
+                        if (rdrWorklistPatient["DOB"] != DBNull.Value)
+                        {
+                            string3b = DateTime.Parse(rdrWorklistPatient["DOB"].ToString());
+                        }
                     }
                     rdrWorklistPatient.Close();
                     DateTime ScanDateTime1 = DateTime.Now;
@@ -594,7 +600,7 @@ namespace ObdeLor
                     AddParameter(cmd7, "@FullName", string3 + "^" + string2 + "^" + string3c);
                     AddParameter(cmd7, "@Sex", string3a);
                     AddParameter(cmd7, "@WorklistValidity", strTime1);
-                    AddParameter(cmd7, "@PatientBirthDate", string3b.ToString("yyyyMMdd"));
+                    AddParameter(cmd7, "@PatientBirthDate", string3b?.ToString("yyyyMMdd"));
                     AddParameter(cmd7, "@StartDate", strTime4);
                     AddParameter(cmd7, "@StartTime", strTime3);
                     AddParameter(cmd7, "@StationAET", string2e);
