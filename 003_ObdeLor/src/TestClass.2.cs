@@ -53,10 +53,10 @@ namespace ObdeLor
             Globals.HIS_ScheduledStationNumber = HIS_ScheduledStationNumber;
 
             // SQL connections
-            SqlConnection cSQLConnection = new SqlConnection(strSqlUserName);
-            SqlConnection cSQLConnectionMain = new SqlConnection(strSqlMainName);
-            SqlConnection cSQLConnectionBackup = new SqlConnection(strSqlBackupName);
-            SqlConnection cSQLConnectionLocal = new SqlConnection(strSqlLocalName);
+            using SqlConnection cSQLConnection = new SqlConnection(strSqlUserName);
+            using SqlConnection cSQLConnectionMain = new SqlConnection(strSqlMainName);
+            using SqlConnection cSQLConnectionBackup = new SqlConnection(strSqlBackupName);
+            using SqlConnection cSQLConnectionLocal = new SqlConnection(strSqlLocalName);
 
             cSQLConnection.Open();
             // Each connection gets "set dateformat ymd" right after opening. This makes the
@@ -66,7 +66,7 @@ namespace ObdeLor
             cSQCommand.CommandText = "set dateformat ymd";
             cSQCommand.ExecuteNonQuery();
 
-            if (strSqlMainName != "")
+            if (strSqlMainName != "" && strSqlMainName != strSqlUserName)
             {
                 cSQLConnectionMain.Open();
                 SqlCommand cSQLCommandMain = new SqlCommand("set dateformat ymd", cSQLConnectionMain);
@@ -74,7 +74,7 @@ namespace ObdeLor
                 cSQLCommandMain.ExecuteNonQuery();
             }
 
-            if (strSqlBackupName != "")
+            if (strSqlBackupName != "" && strSqlBackupName != strSqlUserName)
             {
                 cSQLConnectionBackup.Open();
                 SqlCommand cSQLCommandBackup = new SqlCommand("set dateformat ymd", cSQLConnectionBackup);
@@ -82,7 +82,7 @@ namespace ObdeLor
                 cSQLCommandBackup.ExecuteNonQuery();
             }
 
-            if (strSqlLocalName != "")
+            if (strSqlLocalName != "" && strSqlLocalName != strSqlUserName)
             {
                 cSQLConnectionLocal.Open();
                 SqlCommand cSQLCommandLocal = new SqlCommand("set dateformat ymd", cSQLConnectionLocal);

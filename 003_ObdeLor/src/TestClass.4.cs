@@ -47,10 +47,10 @@ namespace ObdeLor
 
             if (AutoFillType == 5 || AutoFillType == 6)
             {
-                SqlConnection conn = new SqlConnection(SqlUseName);
-                SqlConnection Mainconn = new SqlConnection(SqlMainName);
-                SqlConnection Backupconn = new SqlConnection(SqlBackupName);
-                SqlConnection Localconn = new SqlConnection(SqlLocalName);
+                using SqlConnection conn = new SqlConnection(SqlUseName);
+                using SqlConnection Mainconn = new SqlConnection(SqlMainName);
+                using SqlConnection Backupconn = new SqlConnection(SqlBackupName);
+                using SqlConnection Localconn = new SqlConnection(SqlLocalName);
 
                 //Conection to the active SQLserver
                 conn.Open();
@@ -394,10 +394,10 @@ namespace ObdeLor
                 Logger(AppPath, "ChosenUniqueID=" + ChosenUniqueID);
                 Logger(AppPath, " ");
                 //  ------------Local variables---------------------------------------
-                SqlConnection conn0 = new SqlConnection(SqlUseName);
-                SqlConnection Mainconn0 = new SqlConnection(SqlMainName);
-                SqlConnection Backupconn0 = new SqlConnection(SqlBackupName);
-                SqlConnection Localconn0 = new SqlConnection(SqlLocalName);
+                using SqlConnection conn0 = new SqlConnection(SqlUseName);
+                using SqlConnection Mainconn0 = new SqlConnection(SqlMainName);
+                using SqlConnection Backupconn0 = new SqlConnection(SqlBackupName);
+                using SqlConnection Localconn0 = new SqlConnection(SqlLocalName);
 
                 //Conection to the active SQLserver
                 conn0.Open();
