@@ -300,12 +300,12 @@ namespace ObdeLor
                     Logger(AppPath, "ScanDateTime=" + time1);
                     string string2a = DICOM_OID + string2 + "." + Convert.ToString(HIS_StationNumber) + "." + strTime2 + ".1"; //HIS_StationNumber is the peripheral proxy
                     string string2b = DICOM_OID + string2 + "." + Convert.ToString(HIS_StationNumber) + "." + strTime2 + ".2";
-                    string2 = "UPDATE WorklistPatientTemp SET WorklistValidity=@WorklistValidity, DOB=NULLIF(@DOB, ''), UniqueID=@UniqueID, Deleted='false', MPPS_InProgressSent='false', MPPS_CancelCompletedSent='false', STR_Sent='false', HL7_Sent='false', EMail_Sent='false', PerformedProcedureStepStartDate=@StartDate, PerformedProcedureStepStartTime=@StartTime, PerformedProcedureStepStatus='IN PROGRESS' , PerformedStationAET=@StationAET, SOPInstanceUID=@SOPInstanceUID, SeriesInstanceUID=@SeriesInstanceUID, ScanDateTime=@ScanDateTime WHERE drvID=@drvID and StudyInstanceUID=@StudyInstanceUID AND UniqueID IS NULL";
+                    string2 = "UPDATE WorklistPatientTemp SET WorklistValidity=@WorklistValidity, DOB=@DOB, UniqueID=@UniqueID, Deleted='false', MPPS_InProgressSent='false', MPPS_CancelCompletedSent='false', STR_Sent='false', HL7_Sent='false', EMail_Sent='false', PerformedProcedureStepStartDate=@StartDate, PerformedProcedureStepStartTime=@StartTime, PerformedProcedureStepStatus='IN PROGRESS' , PerformedStationAET=@StationAET, SOPInstanceUID=@SOPInstanceUID, SeriesInstanceUID=@SeriesInstanceUID, ScanDateTime=@ScanDateTime WHERE drvID=@drvID and StudyInstanceUID=@StudyInstanceUID AND UniqueID IS NULL";
                     Logger(AppPath, string2);
                     WorklistPatient = true;
                     SqlCommand cmdUpdateWorklist = new SqlCommand(string2, conn);
                     AddParameter(cmdUpdateWorklist, "@WorklistValidity", strTime1);
-                    AddParameter(cmdUpdateWorklist, "@DOB", string1);
+                    cmdUpdateWorklist.Parameters.AddWithValue("@DOB", string1 == "" ? (object)DBNull.Value : string1);
                     AddParameter(cmdUpdateWorklist, "@UniqueID", ChosenUniqueID);
                     AddParameter(cmdUpdateWorklist, "@StartDate", strTime4);
                     AddParameter(cmdUpdateWorklist, "@StartTime", strTime3);
