@@ -45,10 +45,10 @@ namespace ObdeLor
             Logger(AppPath, "MWL_UseTime=" + MWL_UseTime);
             Logger(AppPath, "HIS_ScheduledStationNumber=" + ScheduledStationNumber);
 
-            SqlConnection con = new SqlConnection(SQLString);
-            SqlConnection conMain = new SqlConnection(SQLStringMain);
-            SqlConnection conBackup = new SqlConnection(SQLStringBackup);
-            SqlConnection conLocal = new SqlConnection(SQLStringLocal);
+            using SqlConnection con = new SqlConnection(SQLString);
+            using SqlConnection conMain = new SqlConnection(SQLStringMain);
+            using SqlConnection conBackup = new SqlConnection(SQLStringBackup);
+            using SqlConnection conLocal = new SqlConnection(SQLStringLocal);
 
             con.Open();
 
@@ -651,7 +651,7 @@ namespace ObdeLor
                 }
 
 
-                Process Tprocess = new Process();
+                using Process Tprocess = new Process();
 
                 Tprocess.StartInfo = new ProcessStartInfo()
                 {
@@ -668,10 +668,10 @@ namespace ObdeLor
 
 
                 Tprocess.Start();
+                Tprocess.BeginErrorReadLine();
 
-                // Standard output is read to the end before WaitForExit, so a full pipe cannot
-                // block the child. Standard error is redirected but never read, so heavy error
-                // output could stall the process.
+                // Standard output is read to the end before WaitForExit, and standard error is
+                // drained in the background, so a full pipe cannot block the child.
                 string cResult = Tprocess.StandardOutput.ReadToEnd();
 
                 Tprocess.WaitForExit();
@@ -704,10 +704,10 @@ namespace ObdeLor
                 string st = "";
                 string last = "";
 
-                // split[1] is the second output line. Association failures show up there, and in
-                // that case no database is changed and 1 is returned. Output with fewer than two
-                // lines throws here.
-                if ((split[1].IndexOf("Association Request Failed") > 0) || (split[1].IndexOf("Association Rejected") > 0))
+                // split[1] is the second output line. Association failures show up there; any other
+                // failure leaves out the closing "Releasing Association" line. In both cases no
+                // database is changed and 1 is returned.
+                if ((cResult.IndexOf("Releasing Association") == -1) || (split[1].IndexOf("Association Request Failed") > 0) || (split[1].IndexOf("Association Rejected") > 0))
                 {
                     MessageBox.Show(Globals.Text5,
                         "Error",
@@ -815,9 +815,8 @@ namespace ObdeLor
                     System.DateTime dtUtc = System.DateTime.Now;
                     string validity = dtUtc.ToString("yyyy-MM-dd HH:mm:ss");
 
-                    // Walks the Findscu output from the third line until a line containing
-                    // "Releasing Association". If that marker never appears, the index runs past
-                    // the end of the array and throws.
+                    // Walks the Findscu output from the third line until the line containing
+                    // "Releasing Association", which the check above made sure is there.
                     while ((split[j].IndexOf("Releasing Association")) == -1)
                     {
                         // k counts the "Find Response:" lines seen so far. Tag lines before the
@@ -857,16 +856,15 @@ namespace ObdeLor
                             // A separator line, the next "INCOMING DIMSE MESSAGE" header or the
                             // final response line closes the current response. At that point the
                             // collected columns and values are written out as one INSERT, and both
-                            // buffers are reset for the next record.
-                            if ((split[j].IndexOf("----------------------") > 0) || (split[j].IndexOf("INCOMING DIMSE MESSAGE") > 0) || (split[j].IndexOf("Received Final Find Response") > 0))
+                            // buffers are reset for the next record. A response that yielded no
+                            // matching tags has nothing to write and is skipped.
+                            if (((split[j].IndexOf("----------------------") > 0) || (split[j].IndexOf("INCOMING DIMSE MESSAGE") > 0) || (split[j].IndexOf("Received Final Find Response") > 0)) && last != "")
                             {
                                 // drvID and a shared WorklistValidity timestamp are prepended to
                                 // every row. This means all rows from one search carry the same
                                 // validity time.
                                 st = ("INSERT [dbo].[Worklist] ([drvID], [WorklistValidity], " + st);
-                                // Remove(Length - 2) drops the trailing ", " from both lists. If a
-                                // response yielded no matching tags, st holds only the fixed
-                                // prefix and last is empty, so Remove throws on last.
+                                // Remove(Length - 2) drops the trailing ", " from both lists.
                                 st = st.Remove(st.Length - 2) + ") VALUES ('" + SqlText(drvID) + "', '" + validity + "', " + last.Remove(last.Length - 2) + ") ";
 
                                 Logger(AppPath, st);
