@@ -211,8 +211,10 @@ namespace ObdeLor
                             process_mpps.StartInfo.CreateNoWindow = true;
                             process_mpps.StartInfo.RedirectStandardOutput = true;
                             process_mpps.Start();
-                            // Blocks the caller until the helper exits; exit code 0 is the only
+                            // The helper's output is read to the end, so a full pipe cannot block
+                            // it; the caller waits until it exits, and exit code 0 is the only
                             // success signal read.
+                            process_mpps.StandardOutput.ReadToEnd();
                             process_mpps.WaitForExit();
                             if (process_mpps.ExitCode == 0)
                             {
@@ -359,7 +361,7 @@ namespace ObdeLor
 
             if (AutoFillType == 5 || AutoFillType == 6)
             {
-                SqlConnection myConnection = new SqlConnection(SqlUseName);
+                using SqlConnection myConnection = new SqlConnection(SqlUseName);
                 myConnection.Open();
 
                 string SQLCommand1 = "SELECT COUNT(*) FROM WorklistPatientTemp WHERE UniqueID=@UniqueID AND drvID=@drvID";
@@ -529,7 +531,9 @@ namespace ObdeLor
                     process_mpps.StartInfo.CreateNoWindow = true;
                     process_mpps.StartInfo.RedirectStandardOutput = true;
                     process_mpps.Start();
-                    // Blocks until the helper exits; only exit code 0 flags the entry as sent.
+                    // Reads the helper's output to the end, so a full pipe cannot block it, and
+                    // waits until it exits; only exit code 0 flags the entry as sent.
+                    process_mpps.StandardOutput.ReadToEnd();
                     process_mpps.WaitForExit();
                     if (process_mpps.ExitCode == 0)
                     {

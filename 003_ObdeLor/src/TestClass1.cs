@@ -39,10 +39,10 @@ namespace ObdeLor
 
             if (AutoFillType == 5 || AutoFillType == 6)
             {
-                SqlConnection myConnection = new SqlConnection(SqlUseName);
-                SqlConnection myConnectionMain = new SqlConnection(SqlMainName);
-                SqlConnection myConnectionBackup = new SqlConnection(SqlBackupName);
-                SqlConnection myConnectionLocal = new SqlConnection(SqlLocalName);
+                using SqlConnection myConnection = new SqlConnection(SqlUseName);
+                using SqlConnection myConnectionMain = new SqlConnection(SqlMainName);
+                using SqlConnection myConnectionBackup = new SqlConnection(SqlBackupName);
+                using SqlConnection myConnectionLocal = new SqlConnection(SqlLocalName);
 
                 myConnection.Open();
                 // The ymd date format is a per-session setting, so each opened connection gets it
@@ -204,16 +204,19 @@ namespace ObdeLor
                         UpdateValues.Add(UpdateString2);
                     }
 
-                    // Substring removes the final ", ". With Counter1 equal to 0 the length is
-                    // negative and this throws before any UPDATE runs.
-                    Logger(AppPath, "Worklist table UpdateString=UPDATE Worklist SET " + UpdateString.Substring(0, UpdateString.Length - 2) + " WHERE StudyInstanceUID='" + ChosenStudyInstanceUID + "' and drvID='" + drvID + "'");
-                    myCommand2 = new SqlCommand("UPDATE Worklist SET " + UpdateString.Substring(0, UpdateString.Length - 2) + " WHERE StudyInstanceUID=@StudyInstanceUID and drvID=@drvID", myConnection);
-                    // The value parameters are added before the key parameters. The names are
-                    // distinct, so the order does not change the binding.
-                    for (int j = 0; j < UpdateValues.Count; j++)
-                        myCommand2.Parameters.AddWithValue("@Value" + j, UpdateValues[j]);
-                    AddWorklistKeyParameters(myCommand2, ChosenStudyInstanceUID, drvID);
-                    myCommand2.ExecuteNonQuery();
+                    // Substring removes the final ", ". With Counter1 equal to 0 there is no
+                    // column to set, and the UPDATE is skipped.
+                    if (Counter1 > 0)
+                    {
+                        Logger(AppPath, "Worklist table UpdateString=UPDATE Worklist SET " + UpdateString.Substring(0, UpdateString.Length - 2) + " WHERE StudyInstanceUID='" + ChosenStudyInstanceUID + "' and drvID='" + drvID + "'");
+                        myCommand2 = new SqlCommand("UPDATE Worklist SET " + UpdateString.Substring(0, UpdateString.Length - 2) + " WHERE StudyInstanceUID=@StudyInstanceUID and drvID=@drvID", myConnection);
+                        // The value parameters are added before the key parameters. The names are
+                        // distinct, so the order does not change the binding.
+                        for (int j = 0; j < UpdateValues.Count; j++)
+                            myCommand2.Parameters.AddWithValue("@Value" + j, UpdateValues[j]);
+                        AddWorklistKeyParameters(myCommand2, ChosenStudyInstanceUID, drvID);
+                        myCommand2.ExecuteNonQuery();
+                    }
 
                 }
                 else if (AutoFillType == 6)
@@ -224,7 +227,8 @@ namespace ObdeLor
                 }
 
                 // The extra connections are closed only under the same conditions that opened
-                // them. An exception earlier in this block skips every Close here.
+                // them. An exception earlier in this block skips these Close calls, and the
+                // using declarations above release the connections instead.
                 myConnection.Close();
                 if (SqlMainName != "" && SqlMainName != SqlUseName)
                 {
