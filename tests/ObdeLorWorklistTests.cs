@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using ObdeLor;
 using Xunit;
 
@@ -152,6 +153,63 @@ namespace Tests
             Assert.Equal(1, OnUi(() => obdeLor.CancelAcquisition("RESTING", 5, "R2")));
             Assert.Equal(1, OnUi(() => obdeLor.FinishAcquisition("RESTING", 5, "R2")));
             Assert.False(File.Exists("MPPS_SCU.log"));
+        }
+
+        [Fact]
+        public void WorklistSearchAtANodeWithoutWorklistReturns1AndKeepsTheRows()
+        {
+            InitWorklist("RESTING");
+            using (new WorklistServer(Path.Combine(dir, "wl")))
+                Assert.Equal(0, Search("RESTING", 5, "", out _));
+            // A storage SCP on the worklist port accepts the association but no worklist query.
+            using (var store = Process.Start(new ProcessStartInfo("storescp", WorklistPort.ToString()) { UseShellExecute = false }))
+                try
+                {
+                    SqlServerInstance.WaitForPort(WorklistPort, store);
+                    Assert.Equal(1, Search("RESTING", 5, "", out _));
+                }
+                finally { store.Kill(); store.WaitForExit(); }
+            Assert.Equal("3", Values("SELECT COUNT(*) FROM Worklist"));
+            // Without a settings row there is no column to copy, and the selection leaves the row as it is.
+            Values("DELETE FROM WorklistVisualSettings_RESTING");
+            obdeLor.PatientSelected("RESTING", 5, 1, Doe);
+            Assert.Equal("", Values("SELECT FullName FROM Worklist WHERE StudyInstanceUID='" + Doe + "'"));
+        }
+
+        [Fact]
+        public void WorklistSearchGivesItsConnectionBack()
+        {
+            InitWorklist("RESTING");
+            // With one pooled connection, a search that keeps its connection makes the next one time out.
+            Globals.SqlUseName += ";Max Pool Size=1;Connect Timeout=3";
+            for (int i = 0; i < 2; i++)
+                Assert.Equal(0, Search("RESTING", 6, "DOE", out _));
+        }
+
+        [Fact]
+        public void WorklistCancelAndFinishReadAllOfTheMppsHelpersOutput()
+        {
+            InitWorklist("RESTING");
+            Globals.HIS_MPPSOut = 1;
+            Values("INSERT INTO Resting12LeadECG (UniqueID, FullName, ScanDateTime) VALUES ('R1', 'DOE^JOHN', '2024-03-05 08:35:00'), ('R2', 'ROE^JANE', '2024-03-05 10:05:00')");
+            Values("INSERT INTO HolterPatientList (UniqueID, FullName) VALUES ('R1', 'DOE^JOHN'), ('R2', 'ROE^JANE')");
+            using (new WorklistServer(Path.Combine(dir, "wl")))
+                Assert.Equal(0, Search("RESTING", 5, "", out _));
+            obdeLor.PatientSelected("RESTING", 5, 1, Doe);
+            Assert.Equal(0, OnUi(() => obdeLor.StartAcquisition("RESTING", 5, "R1")));
+            obdeLor.PatientSelected("RESTING", 5, 1, Roe);
+            Assert.Equal(0, OnUi(() => obdeLor.StartAcquisition("RESTING", 5, "R2")));
+            // From here the helper writes 1 MB to its standard output before it sends.
+            foreach (string helper in new[] { "C:\\Resting12LeadSat\\MPPS_SCU.exe", "C:/Resting12LeadSat/MPPS_SCU.exe" })
+            {
+                File.Delete(helper);
+                File.WriteAllText(helper, "#!/bin/sh\nhead -c 1000000 /dev/zero\nexec sh \"" + Path.Combine(SqlServerInstance.RepoRoot, "stubs", "MPPS_SCU", "MPPS_SCU.exe") + "\" \"$@\"\n");
+                Process.Start("chmod", "+x \"" + helper + "\"").WaitForExit();
+            }
+            Assert.True(Task.Run(() => Assert.Equal(0, OnUi(() => obdeLor.CancelAcquisition("RESTING", 5, "R1")))).Wait(30000), "CancelAcquisition hangs");
+            Assert.True(Task.Run(() => Assert.Equal(0, OnUi(() => obdeLor.FinishAcquisition("RESTING", 5, "R2")))).Wait(30000), "FinishAcquisition hangs");
+            Assert.Equal("True,True", Values("SELECT MPPS_CancelCompletedSent FROM WorklistPatientTemp ORDER BY UniqueID"));
+            Assert.Equal(4, File.ReadAllLines("MPPS_SCU.log").Length);
         }
     }
 }
