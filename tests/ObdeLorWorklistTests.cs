@@ -177,13 +177,16 @@ namespace Tests
         }
 
         [Fact]
-        public void WorklistSearchGivesItsConnectionBack()
+        public void WorklistSearchAndGetOutputsGiveTheirConnectionBack()
         {
             InitWorklist("RESTING");
-            // With one pooled connection, a search that keeps its connection makes the next one time out.
+            // With one pooled connection, a call that keeps its connection makes the next one time out.
             Globals.SqlUseName += ";Max Pool Size=1;Connect Timeout=3";
             for (int i = 0; i < 2; i++)
+            {
                 Assert.Equal(0, Search("RESTING", 6, "DOE", out _));
+                Assert.Equal(1, OnUi(() => obdeLor.GetOutputs("RESTING", 6, "none", out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _)));
+            }
         }
 
         [Fact]
