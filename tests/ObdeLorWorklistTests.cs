@@ -190,7 +190,7 @@ namespace Tests
         }
 
         [Fact]
-        public void WorklistCancelAndFinishReadAllOfTheMppsHelpersOutput()
+        public void WorklistStartCancelAndFinishReadAllOfTheMppsHelpersOutput()
         {
             InitWorklist("RESTING");
             Globals.HIS_MPPSOut = 1;
@@ -200,8 +200,6 @@ namespace Tests
                 Assert.Equal(0, Search("RESTING", 5, "", out _));
             obdeLor.PatientSelected("RESTING", 5, 1, Doe);
             Assert.Equal(0, OnUi(() => obdeLor.StartAcquisition("RESTING", 5, "R1")));
-            obdeLor.PatientSelected("RESTING", 5, 1, Roe);
-            Assert.Equal(0, OnUi(() => obdeLor.StartAcquisition("RESTING", 5, "R2")));
             // From here the helper writes 1 MB to its standard output before it sends.
             foreach (string helper in new[] { "C:\\Resting12LeadSat\\MPPS_SCU.exe", "C:/Resting12LeadSat/MPPS_SCU.exe" })
             {
@@ -209,6 +207,8 @@ namespace Tests
                 File.WriteAllText(helper, "#!/bin/sh\nhead -c 1000000 /dev/zero\nexec sh \"" + Path.Combine(SqlServerInstance.RepoRoot, "stubs", "MPPS_SCU", "MPPS_SCU.exe") + "\" \"$@\"\n");
                 Process.Start("chmod", "+x \"" + helper + "\"").WaitForExit();
             }
+            obdeLor.PatientSelected("RESTING", 5, 1, Roe);
+            Assert.True(Task.Run(() => Assert.Equal(0, OnUi(() => obdeLor.StartAcquisition("RESTING", 5, "R2")))).Wait(30000), "StartAcquisition hangs");
             Assert.True(Task.Run(() => Assert.Equal(0, OnUi(() => obdeLor.CancelAcquisition("RESTING", 5, "R1")))).Wait(30000), "CancelAcquisition hangs");
             Assert.True(Task.Run(() => Assert.Equal(0, OnUi(() => obdeLor.FinishAcquisition("RESTING", 5, "R2")))).Wait(30000), "FinishAcquisition hangs");
             Assert.Equal("True,True", Values("SELECT MPPS_CancelCompletedSent FROM WorklistPatientTemp ORDER BY UniqueID"));

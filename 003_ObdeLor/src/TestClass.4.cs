@@ -339,6 +339,7 @@ namespace ObdeLor
                             }
                         };
                         OutPatient.Start();
+                        OutPatient.StandardOutput.ReadToEnd();
                         OutPatient.WaitForExit();
                         if (OutPatient.ExitCode == 0)
                         {
