@@ -96,6 +96,31 @@ namespace Tests
         }
 
         [Fact]
+        public void InitializeRegistersAnUnknownMachineAsTheNextStation()
+        {
+            Init("RESTING");
+            Values("UPDATE WorklistDICOMSettings_RESTING SET MACAddress_1='00-11-22-33-44-55*'");
+            Assert.Equal(2, Init("RESTING"));
+            Assert.Equal("2", Values("SELECT NumberOfStations FROM WorklistDICOMSettings_RESTING"));
+            Assert.Equal("00-11-22-33-44-55*", Values("SELECT MACAddress_1 FROM WorklistDICOMSettings_RESTING"));
+            Assert.StartsWith(Mac, Values("SELECT MACAddress_2 FROM WorklistDICOMSettings_RESTING"));
+        }
+
+        [Fact]
+        public void InitializeWithBackupServerRebuildsOutdatedTablesOnTheMainServer()
+        {
+            using (var backup = new SqlServerInstance())
+            {
+                Init("RESTING", backup.DataSource);
+                // Two tables of an older layout on the main server: the first one is dropped there and then on the backup server.
+                foreach (string table in new[] { "Worklist", "WorklistPatientTemp" })
+                    Values("DROP TABLE " + table + "; CREATE TABLE " + table + " (ID int)");
+                Init("RESTING", backup.DataSource);
+                Assert.Equal("EMailBody", Values("SELECT Name FROM sys.columns WHERE Name='EMailBody' AND Object_ID=Object_ID('WorklistPatientTemp')"));
+            }
+        }
+
+        [Fact]
         public void GetOutputsReturnsTheWorklistIniSettings()
         {
             Init("RESTING");

@@ -303,6 +303,7 @@ namespace ObdeLor
             else
                 Logger(AppPath, DatabaseTable + " table doesn't exist");
 
+            DatabaseServer = SqlMainName;
             DatabaseTable = "Worklist";
             string strColumn = "PlacerAppointmentID";
             cmdAlterations = new SqlCommand("if exists (SELECT * FROM dbo.sysobjects WHERE id = object_id(N'[dbo].[" + DatabaseTable + "]'))" + " SELECT COUNT(*) FROM " + DatabaseTable, alteration);
@@ -340,6 +341,7 @@ namespace ObdeLor
             else
                 Logger(AppPath, DatabaseTable + " table doesn't exist");
 
+            DatabaseServer = SqlMainName;
             DatabaseTable = "WorklistPatientTemp";
             strColumn = "EMailBody";
             cmdAlterations = new SqlCommand("if exists (SELECT * FROM dbo.sysobjects WHERE id = object_id(N'[dbo].[" + DatabaseTable + "]'))" + " SELECT COUNT(*) FROM " + DatabaseTable, alteration);
@@ -376,6 +378,7 @@ namespace ObdeLor
             else
                 Logger(AppPath, DatabaseTable + " table doesn't exist");
 
+            DatabaseServer = SqlMainName;
             DatabaseTable = "WorklistVisualSettings_" + drvID;
             strColumn = "StudyInstanceUIDs";
             cmdAlterations = new SqlCommand("if exists (SELECT * FROM dbo.sysobjects WHERE id = object_id(N'[dbo].[" + DatabaseTable + "]'))" + " SELECT COUNT(*) FROM " + DatabaseTable, alteration);
@@ -414,6 +417,7 @@ namespace ObdeLor
                 Logger(AppPath, DatabaseTable + " table doesn't exist");
             Logger(AppPath, " ");
 
+            DatabaseServer = SqlMainName;
             DatabaseTable = "WorklistDICOMSettings_" + drvID;
             strColumn = "HIS_HL7OutSendingApplication";
             cmdAlterations = new SqlCommand("if exists (SELECT * FROM dbo.sysobjects WHERE id = object_id(N'[dbo].[" + DatabaseTable + "]'))" + " SELECT COUNT(*) FROM " + DatabaseTable, alteration);
@@ -1124,7 +1128,7 @@ namespace ObdeLor
                     // set of columns and the MAC stored in them.
                     NumberOfStations2 = NumberOfStations2 + 1;
                     string strNumberOfStations2 = System.Convert.ToString(NumberOfStations2);
-                    HIS_StationNumber = i - 1;
+                    HIS_StationNumber = NumberOfStations2;
                     string HIS_MACAddress = "MACAddress_" + strNumberOfStations2;
 
                     DatabaseTable = "WorklistDICOMSettings_" + drvID;
