@@ -62,7 +62,15 @@ namespace Tests
             return OnUi(() => obdeLor.FinishEndAcquisition("HOLTER", 6, "H1"));
         }
 
-        string Sent(string channels) => Values("SELECT " + channels + " FROM WorklistPatientTemp WHERE UniqueID='H1'");
+        string Sent(string channels, string uniqueID = "H1") => Values("SELECT " + channels + " FROM WorklistPatientTemp WHERE UniqueID='" + uniqueID + "'");
+
+        /// <summary>A HOLTER recording that an earlier run left with the given status and the channel columns unsent (',' between).</summary>
+        void Pending(string uniqueID, string status, string unsent)
+        {
+            Values("INSERT INTO WorklistPatientTemp (drvID, UniqueID, StudyInstanceUID, PerformedProcedureStepStatus, MPPS_InProgressSent, MPPS_CancelCompletedSent, STR_Sent, HL7_Sent, EMail_Sent, EMailAddress, EMailSubject, EMailBody) " +
+                "VALUES ('HOLTER', '" + uniqueID + "', '" + Doe + "." + uniqueID + "', '" + status + "', 'true', 'true', 'true', 'true', 'true', 'ward@hospital.test', 'ECG " + uniqueID + "', 'Report of " + uniqueID + "')");
+            Values("UPDATE WorklistPatientTemp SET " + unsent.Replace(",", "='false',") + "='false' WHERE UniqueID='" + uniqueID + "'");
+        }
 
         [Fact]
         public void DeliveryFinishEndAcquisitionSendsHl7()
@@ -164,5 +172,27 @@ namespace Tests
             }
             Assert.Equal("True,True", Sent("HL7_Sent") + "," + Sent("STR_Sent"));
         }
+
+        [Fact]
+        public void ResendOnInitializeSendsTheFinalMppsOnlyWhenFinishedAndStoresOnlyWhatStorescuStored()
+        {
+            InitWorklist("HOLTER");
+            Host.Settings("HOLTER", Globals.AppPath, Globals.SqlUseName, Store + "31117");
+            Pending("H1", "IN PROGRESS", "MPPS_CancelCompletedSent");
+            // No DICOM file in the dcm folder: storescu fails without an association.
+            Pending("H2", "COMPLETED", "MPPS_CancelCompletedSent,STR_Sent");
+            // An MPPS_SCU that writes more than a pipe holds before it exits.
+            foreach (string tool in new[] { "C:\\CS12Sat\\MPPS_SCU.exe", "C:/CS12Sat/MPPS_SCU.exe" })
+            {
+                File.Delete(tool);
+                File.WriteAllText(tool, "#!/bin/sh\n\"" + Path.Combine(SqlServerInstance.RepoRoot, "stubs", "MPPS_SCU", "MPPS_SCU.exe") + "\" \"$@\" && head -c 200000 /dev/zero | tr '\\0' x\n");
+                Process.Start("chmod", "+x \"" + tool + "\"").WaitForExit();
+            }
+            Init("HOLTER");
+            Assert.Equal(new[] { "HOLTER\t" + Globals.SqlUseName + "\tH2" }, File.ReadAllLines("MPPS_SCU.log"));
+            Assert.Equal("False,True", Sent("MPPS_CancelCompletedSent", "H1") + "," + Sent("MPPS_CancelCompletedSent", "H2"));
+            Assert.Equal("False", Sent("STR_Sent", "H2"));
+        }
+
     }
 }

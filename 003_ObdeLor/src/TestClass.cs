@@ -1257,6 +1257,7 @@ namespace ObdeLor
                     strArgument = " " + QuoteProcessArgument(drvID) + " " + QuoteProcessArgument(SqlUseName) + " " + QuoteProcessArgument(strUniqueID[i3]);
                     Process process3 = new Process() { StartInfo = { FileName = AppPath + "MPPS_SCU.exe", Arguments = strArgument, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true } };
                     process3.Start();
+                    process3.StandardOutput.ReadToEnd();
                     process3.WaitForExit();
                     if (process3.ExitCode != 0)
                     {
@@ -1285,11 +1286,12 @@ namespace ObdeLor
 
                 if ((HIS_MPPSSentFailure == 0) && (!MPPS_CancelCompletedSent[i3]))
                 {
-                    if ((strPerformedProcedureStepStatus[i2] != "DISCONTINUED")|| (strPerformedProcedureStepStatus[i2] !="COMPLETED"))
+                    if ((strPerformedProcedureStepStatus[i3] == "DISCONTINUED") || (strPerformedProcedureStepStatus[i3] == "COMPLETED"))
                     {
                         strArgument = " " + QuoteProcessArgument(drvID) + " " + QuoteProcessArgument(SqlUseName) + " " + QuoteProcessArgument(strUniqueID[i3]);
                         Process process3 = new Process() { StartInfo = { FileName = AppPath + "MPPS_SCU.exe", Arguments = strArgument, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true } };
                         process3.Start();
+                        process3.StandardOutput.ReadToEnd();
                         process3.WaitForExit();
                         if (process3.ExitCode != 0)
                         {
@@ -1320,10 +1322,10 @@ namespace ObdeLor
                     process4.WaitForExit();
 
                     Console.WriteLine(processOutput);
-                    // Success is judged by the absence of this failure text in the output. The
-                    // DICOM file is deleted only on success, so a failed file is still there for
-                    // the next start.
-                    if ((processOutput.IndexOf("F: Association Request Failed:") == -1))
+                    // Success is judged by a zero exit code and the absence of this failure text in
+                    // the output. The DICOM file is deleted only on success, so a failed file is
+                    // still there for the next start.
+                    if ((process4.ExitCode == 0) && (processOutput.IndexOf("F: Association Request Failed:") == -1))
                     {
                         SqlCommand CreationComm4 = new SqlCommand("UPDATE WorklistPatientTemp SET STR_Sent='true' WHERE drvID=@drvID and UniqueID=@UniqueID", j);
                         CreationComm4.Parameters.AddWithValue("@drvID", drvID);
@@ -1396,6 +1398,7 @@ namespace ObdeLor
                     }
 
 
+                    TcpClient tClient = new TcpClient();
                     try
                     {
                         strHL7Out = StringReplacer(drvID, strHL7Out, SqlUseName, strUniqueID[i3], false);
@@ -1425,7 +1428,6 @@ namespace ObdeLor
                         // MLLP framing: the message starts with 0x0B and ends with 0x1C 0x0D.
                         string dataToSend = (System.Convert.ToChar(11)).ToString() + strHL7Out + (System.Convert.ToChar(28)).ToString() + (System.Convert.ToChar(13)).ToString();
 
-                        TcpClient tClient = new TcpClient();
                         tClient.Connect(strHL7IPAddress, intHL7Port);
                         NetworkStream nStream = tClient.GetStream();
 
@@ -1454,6 +1456,7 @@ namespace ObdeLor
                     }
                     catch (Exception)
                     {
+                        tClient.Close();
                         HIS_HL7OutSentFailure = 1;
                     }
                 }
