@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using ObdeLor;
 using Xunit;
@@ -194,5 +195,30 @@ namespace Tests
             Assert.Equal("False", Sent("STR_Sent", "H2"));
         }
 
+        [Fact]
+        public void ResendOnInitializeMailsEachPendingRecordingWithItsReport()
+        {
+            Init("HOLTER");
+            Host.Settings("HOLTER", Globals.AppPath, Globals.SqlUseName, "HIS_PDFFileNameFormat=HOLTER_[UniqueID];HIS_EMail=ecg@hospital.test;HIS_InitialEMailSentSuccessful=1;" +
+                "HIS_EMailSMTPClient=127.0.0.1;HIS_EMailSMTPPort=31119;HIS_EMailSSL=1;HIS_EMailFormat=0");
+            // Stored encrypted under the passphrase Initialize's resend decrypts it with.
+            string password = StringCipher.Encrypt("mail-secret", "HIS_EMailPassword<EMAIL_PASSPHRASE>");
+            Values("UPDATE WorklistDICOMSettings_HOLTER SET HIS_EMailPassword='" + password + "'");
+            foreach (string id in new[] { "H1", "H2" })
+            {
+                Pending(id, "COMPLETED", "EMail_Sent");
+                File.WriteAllText(Globals.AppPath + "PDF\\HOLTER_" + id + ".PDF", "%PDF-1.4 report " + id);
+            }
+            using (var peers = new Peers(Path.Combine(dir, "peers"), 31116))
+            {
+                OnUi(() => Init("HOLTER"));
+                string[] mails = peers.Received("mail").OrderBy(f => f).Select(File.ReadAllText).ToArray();
+                Assert.Equal(2, mails.Length);
+                for (int i = 0; i < 2; i++)
+                    Assert.Contains("HOLTER_H" + (i + 1) + ".PDF\"\r\n\r\n" + Convert.ToBase64String(Encoding.ASCII.GetBytes("%PDF-1.4 report H" + (i + 1))), mails[i]);
+            }
+            Assert.Equal("True,True", Sent("EMail_Sent", "H1") + "," + Sent("EMail_Sent", "H2"));
+            Assert.Equal(password, Globals.HIS_EMailPassword);
+        }
     }
 }

@@ -65,7 +65,7 @@ namespace ObdeLor
         public static int HIS_EMailFormat = 0;
         public static String HIS_EMailMessage = "";
         /// <summary>
-        /// Held in memory as plain text for the lifetime of the process.
+        /// Held in memory encrypted, as stored in the settings; decrypted only where an e-mail is sent.
         /// </summary>
         public static String HIS_EMailPassword = "";
         public static int HIS_EMailSentFailure = 0;

@@ -1484,37 +1484,40 @@ namespace ObdeLor
                         mail1.Subject = EMailSubject[i3];
                         mail1.Body = EMailBody[i3];
 
+                        // The attachment is the file that FinishEndAcquisition attaches: the name
+                        // template expanded for this recording and cleaned as the HL7 names above.
+                        // 0 is the PDF, 1 the DCM file (named like the PDF), any other value the JPG.
                         String strAttached;
                         if (HIS_EMailFormat == 0)
                         {
                             System.Net.Mail.Attachment attachment;
-                            attachment = new System.Net.Mail.Attachment(HIS_PDFFileNameFormat);
+                            strAttached = HIS_PDFPath + "\\" + StringReplacer(drvID, HIS_PDFFileNameFormat, SqlUseName, strUniqueID[i3], false).Replace("^", "_").Replace(" ", "").Replace("__", "_").Replace(":", "") + ".PDF";
+                            attachment = new System.Net.Mail.Attachment(strAttached);
                             mail1.Attachments.Add(attachment);
-                            strAttached = HIS_PDFFileNameFormat;
                         }
                         else if (HIS_EMailFormat == 1)
                         {
                             System.Net.Mail.Attachment attachment;
-                            attachment = new System.Net.Mail.Attachment(HIS_XMLFileName);
+                            strAttached = AppPath + "DCM\\" + StringReplacer(drvID, HIS_XMLFileName, SqlUseName, strUniqueID[i3], false).Replace("^", "_").Replace(" ", "").Replace("__", "_").Replace(":", "") + ".DCM";
+                            attachment = new System.Net.Mail.Attachment(strAttached);
                             mail1.Attachments.Add(attachment);
-                            strAttached = HIS_XMLFileName;
                         }
                         else
                         {
                             System.Net.Mail.Attachment attachment;
-                            attachment = new System.Net.Mail.Attachment(HIS_JPGFileNameFormat);
+                            strAttached = HIS_JPGPath + "\\" + StringReplacer(drvID, HIS_JPGFileNameFormat, SqlUseName, strUniqueID[i3], false).Replace("^", "_").Replace(" ", "").Replace("__", "_").Replace(":", "") + ".JPG";
+                            attachment = new System.Net.Mail.Attachment(strAttached);
                             mail1.Attachments.Add(attachment);
-                            strAttached = HIS_JPGFileNameFormat;
                         }
                         Logger(AppPath, strAttached);
 
                         SmtpServer.Port = int.Parse(HIS_EMailSMTPPort);
                         // The SMTP password is stored encrypted and is decrypted just before use.
-                        HIS_EMailPassword = StringCipher.Decrypt(HIS_EMailPassword, "HIS_EMailPassword<EMAIL_PASSPHRASE>");
-                        SmtpServer.Credentials = new NetworkCredential(HIS_EMail, HIS_EMailPassword);
-                        SmtpServer.EnableSsl = true;
+                        SmtpServer.Credentials = new NetworkCredential(HIS_EMail, StringCipher.Decrypt(HIS_EMailPassword, "HIS_EMailPassword<EMAIL_PASSPHRASE>"));
+                        SmtpServer.EnableSsl = HIS_EMailSSL == 1;
 
                         SmtpServer.Send(mail1);
+                        mail1.Dispose();
 
                         MessageBox.Show(Globals.Text1);
                         Logger(AppPath, "E-Mail successfully sent to " + strTo);
