@@ -104,7 +104,7 @@ namespace Tests
             using (var peers = new Peers(Path.Combine(dir, "peers"), 31112))
             {
                 Assert.Equal(0, Deliver("HIS_EMailOut=1;HIS_EMailLast=ward@hospital.test;HIS_PDFFileNameFormat=HOLTER_[PatientID];HIS_EMail=ecg@hospital.test;" +
-                    "HIS_EMailPassword=mail-secret;HIS_InitialEMailSentSuccessful=1;HIS_EMailSMTPClient=127.0.0.1;HIS_EMailSMTPPort=31115;HIS_EMailFormat=" + format +
+                    "HIS_EMailPassword=mail-secret;HIS_InitialEMailSentSuccessful=1;HIS_EMailSMTPClient=127.0.0.1;HIS_EMailSMTPPort=31115;HIS_EMailSSL=1;HIS_EMailFormat=" + format +
                     ";HIS_EMailSubject=ECG of [PatientName];HIS_EMailMessage=The report of [PatientID] is attached.", () => File.WriteAllText(Globals.AppPath + attachment, "%PDF-1.4 report")));
                 string mail = File.ReadAllText(Assert.Single(peers.Received("mail")));
                 Assert.Contains("From: ecg@hospital.test\r\nTo: ward@hospital.test\r\nSubject: ECG of DOE, JOHN\r\n", mail);

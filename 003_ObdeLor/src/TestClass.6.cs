@@ -380,7 +380,7 @@ namespace ObdeLor
                         // just before the credentials are built.
                         HIS_EMailPassword = StringCipher.Decrypt(HIS_EMailPassword, "EMAIL_PASSWORD_KEY_PLACEHOLDER");
                         sc.Credentials = new NetworkCredential(HIS_EMail, HIS_EMailPassword);
-                        sc.EnableSsl = true;
+                        sc.EnableSsl = Globals.HIS_EMailSSL == 1;
 
                         sc.Send(msg);
 
