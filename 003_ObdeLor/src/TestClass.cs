@@ -198,10 +198,10 @@ namespace ObdeLor
             Globals.Text25 = strTextInfo[25];
             Globals.Text26 = strTextInfo[26];
 
-            SqlConnection j = new SqlConnection(SqlUseName);
-            SqlConnection k = new SqlConnection(SqlMainName);
-            SqlConnection l = new SqlConnection(SqlBackupName);
-            SqlConnection m = new SqlConnection(SqlLocalName);
+            using SqlConnection j = new SqlConnection(SqlUseName);
+            using SqlConnection k = new SqlConnection(SqlMainName);
+            using SqlConnection l = new SqlConnection(SqlBackupName);
+            using SqlConnection m = new SqlConnection(SqlLocalName);
 
             j.Open();
             // Each connection gets dateformat ymd so that date strings passed as text are read as
