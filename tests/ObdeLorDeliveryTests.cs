@@ -134,12 +134,7 @@ namespace Tests
                 Assert.Equal(0, Deliver(Store + "31113", () =>
                 {
                     // Unread, the converter blocks on its output until the timeout ends it before it converts.
-                    foreach (string tool in new[] { "C:\\CS12Sat\\xml2dcm.exe", "C:/CS12Sat/xml2dcm.exe" })
-                    {
-                        File.Delete(tool);
-                        File.WriteAllText(tool, "#!/bin/sh\ntimeout 20 head -c 200000 /dev/zero && exec xml2dcm \"$@\"\n");
-                        Process.Start("chmod", "+x \"" + tool + "\"").WaitForExit();
-                    }
+                    ReplaceTool("C:\\CS12Sat\\", "xml2dcm.exe", "timeout 20 head -c 200000 /dev/zero && exec xml2dcm \"$@\"\n");
                 }));
                 Assert.Single(peers.Received("store"));
             }
@@ -183,12 +178,7 @@ namespace Tests
             // No DICOM file in the dcm folder: storescu fails without an association.
             Pending("H2", "COMPLETED", "MPPS_CancelCompletedSent,STR_Sent");
             // An MPPS_SCU that writes more than a pipe holds before it exits.
-            foreach (string tool in new[] { "C:\\CS12Sat\\MPPS_SCU.exe", "C:/CS12Sat/MPPS_SCU.exe" })
-            {
-                File.Delete(tool);
-                File.WriteAllText(tool, "#!/bin/sh\n\"" + Path.Combine(SqlServerInstance.RepoRoot, "stubs", "MPPS_SCU", "MPPS_SCU.exe") + "\" \"$@\" && head -c 200000 /dev/zero | tr '\\0' x\n");
-                Process.Start("chmod", "+x \"" + tool + "\"").WaitForExit();
-            }
+            ReplaceTool("C:\\CS12Sat\\", "MPPS_SCU.exe", "\"" + Path.Combine(SqlServerInstance.RepoRoot, "stubs", "MPPS_SCU", "MPPS_SCU.exe") + "\" \"$@\" && head -c 200000 /dev/zero | tr '\\0' x\n");
             Init("HOLTER");
             Assert.Equal(new[] { "HOLTER\t" + Globals.SqlUseName + "\tH2" }, File.ReadAllLines("MPPS_SCU.log"));
             Assert.Equal("False,True", Sent("MPPS_CancelCompletedSent", "H1") + "," + Sent("MPPS_CancelCompletedSent", "H2"));

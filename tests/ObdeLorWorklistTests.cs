@@ -31,6 +31,20 @@ namespace Tests
                 (mppsSettings ? ";MPPS_CallingAET=ECG1;MPPS_CalledAET=MPPS;MPPS_IPAddress=127.0.0.1;MPPS_Port=21114" : ""));
         }
 
+        /// <summary>
+        /// Replaces the tool in the working folder, under both names Mono's Process.Start needs
+        /// (see stubs/install-tools.sh), with a shell script.
+        /// </summary>
+        static void ReplaceTool(string appPath, string tool, string script)
+        {
+            foreach (string path in new[] { appPath + tool, appPath.Replace('\\', '/') + tool })
+            {
+                File.Delete(path);
+                File.WriteAllText(path, "#!/bin/sh\n" + script);
+                Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
+            }
+        }
+
         /// <summary>Runs a call on an STA thread whose timer presses OK on ObdeLor's message boxes.</summary>
         static T OnUi<T>(Func<T> call)
         {
@@ -201,12 +215,7 @@ namespace Tests
             obdeLor.PatientSelected("RESTING", 5, 1, Doe);
             Assert.Equal(0, OnUi(() => obdeLor.StartAcquisition("RESTING", 5, "R1")));
             // From here the helper writes 1 MB to its standard output before it sends.
-            foreach (string helper in new[] { "C:\\Resting12LeadSat\\MPPS_SCU.exe", "C:/Resting12LeadSat/MPPS_SCU.exe" })
-            {
-                File.Delete(helper);
-                File.WriteAllText(helper, "#!/bin/sh\nhead -c 1000000 /dev/zero\nexec sh \"" + Path.Combine(SqlServerInstance.RepoRoot, "stubs", "MPPS_SCU", "MPPS_SCU.exe") + "\" \"$@\"\n");
-                Process.Start("chmod", "+x \"" + helper + "\"").WaitForExit();
-            }
+            ReplaceTool("C:\\Resting12LeadSat\\", "MPPS_SCU.exe", "head -c 1000000 /dev/zero\nexec sh \"" + Path.Combine(SqlServerInstance.RepoRoot, "stubs", "MPPS_SCU", "MPPS_SCU.exe") + "\" \"$@\"\n");
             obdeLor.PatientSelected("RESTING", 5, 1, Roe);
             Assert.True(Task.Run(() => Assert.Equal(0, OnUi(() => obdeLor.StartAcquisition("RESTING", 5, "R2")))).Wait(30000), "StartAcquisition hangs");
             Assert.True(Task.Run(() => Assert.Equal(0, OnUi(() => obdeLor.CancelAcquisition("RESTING", 5, "R1")))).Wait(30000), "CancelAcquisition hangs");
