@@ -32,6 +32,20 @@ namespace Tests
         }
 
         /// <summary>
+        /// RESTING with MPPS on, the host's recordings R1 (DOE^JOHN) and R2 (ROE^JANE), and the
+        /// worklist loaded by a type-5 Search.
+        /// </summary>
+        void LoadRestingWorklistWithMpps()
+        {
+            InitWorklist("RESTING");
+            Globals.HIS_MPPSOut = 1;
+            Values("INSERT INTO Resting12LeadECG (UniqueID, FullName, ScanDateTime) VALUES ('R1', 'DOE^JOHN', '2024-03-05 08:35:00'), ('R2', 'ROE^JANE', '2024-03-05 10:05:00')");
+            Values("INSERT INTO HolterPatientList (UniqueID, FullName) VALUES ('R1', 'DOE^JOHN'), ('R2', 'ROE^JANE')");
+            using (new WorklistServer(Path.Combine(dir, "wl")))
+                Assert.Equal(0, Search("RESTING", 5, "", out _));
+        }
+
+        /// <summary>
         /// Replaces the tool in the working folder, under both names Mono's Process.Start needs
         /// (see stubs/install-tools.sh), with a shell script.
         /// </summary>
@@ -108,12 +122,7 @@ namespace Tests
         [Fact]
         public void WorklistEntrySelectedStartedAndFinishedWithMpps()
         {
-            InitWorklist("RESTING");
-            Globals.HIS_MPPSOut = 1;
-            Values("INSERT INTO Resting12LeadECG (UniqueID, FullName, ScanDateTime) VALUES ('R1', 'DOE^JOHN', '2024-03-05 08:35:00')");
-            Values("INSERT INTO HolterPatientList (UniqueID, FullName) VALUES ('R1', 'DOE^JOHN')");
-            using (new WorklistServer(Path.Combine(dir, "wl")))
-                Assert.Equal(0, Search("RESTING", 5, "", out _));
+            LoadRestingWorklistWithMpps();
 
             obdeLor.PatientSelected("RESTING", 5, 1, Doe);
             Assert.Equal("DOE^JOHN PID1001", Values("SELECT FullName FROM Worklist WHERE StudyInstanceUID='" + Doe + "'") + " " + Values("SELECT MainID FROM Worklist WHERE StudyInstanceUID='" + Doe + "'"));
@@ -206,12 +215,7 @@ namespace Tests
         [Fact]
         public void WorklistStartCancelAndFinishReadAllOfTheMppsHelpersOutput()
         {
-            InitWorklist("RESTING");
-            Globals.HIS_MPPSOut = 1;
-            Values("INSERT INTO Resting12LeadECG (UniqueID, FullName, ScanDateTime) VALUES ('R1', 'DOE^JOHN', '2024-03-05 08:35:00'), ('R2', 'ROE^JANE', '2024-03-05 10:05:00')");
-            Values("INSERT INTO HolterPatientList (UniqueID, FullName) VALUES ('R1', 'DOE^JOHN'), ('R2', 'ROE^JANE')");
-            using (new WorklistServer(Path.Combine(dir, "wl")))
-                Assert.Equal(0, Search("RESTING", 5, "", out _));
+            LoadRestingWorklistWithMpps();
             obdeLor.PatientSelected("RESTING", 5, 1, Doe);
             Assert.Equal(0, OnUi(() => obdeLor.StartAcquisition("RESTING", 5, "R1")));
             // From here the helper writes 1 MB to its standard output before it sends.
