@@ -444,10 +444,8 @@ namespace SqlBulkCopyData
 
                 // Encoding.Default is the machine's ANSI code page, so the bytes depend on the
                 // host. A null field throws here, the whole record is dropped and false is returned.
-                byte[] buffer1 = Encoding.Default.GetBytes(strIn[++nIndex]);
-                hPatientInfo.ReoprtHandSign = buffer1;
-                byte[] buffer2 = Encoding.Default.GetBytes(strIn[++nIndex]);
-                hPatientInfo.VerifyHandSign = buffer2;
+                hPatientInfo.ReoprtHandSign = Encoding.Default.GetBytes(strIn[++nIndex]);
+                hPatientInfo.VerifyHandSign = Encoding.Default.GetBytes(strIn[++nIndex]);
                 hPatientInfo.UniqueHISID = strIn[++nIndex];
                 hPatientInfo.Directory = strIn[++nIndex];
 
@@ -499,7 +497,7 @@ namespace SqlBulkCopyData
         /// Uploads every stored record in one bulk copy. Null arguments become empty
         /// connection-string parts. A failure is logged and false is returned.
         /// </summary>
-        public bool WriteToSQL_U(string DataSource, string DataBase, string DBUser, string DBPswd, string TabelName)
+        public bool WriteToSQL_U(string DataSource, string DataBase, string DBUser, string DBPswd, string TableName)
         {
             WebService_Log.LogClass.WriteLogFile("---------WriteToSQL_U-------------");
             SqlConnectionStringBuilder connBuilder = new SqlConnectionStringBuilder();
@@ -508,8 +506,7 @@ namespace SqlBulkCopyData
             connBuilder.UserID = DBUser ?? "";
             connBuilder.Password = DBPswd ?? "";
             string strConnect = connBuilder.ConnectionString;
-            string strTableName = TabelName;
-            DataTable dt = GetDataTableData(strTableName);
+            DataTable dt = GetDataTableData(TableName);
             try
             {
                 using (SqlConnection t_conn = new SqlConnection(strConnect))
@@ -523,7 +520,7 @@ namespace SqlBulkCopyData
                         // One batch holds all rows. With zero rows BatchSize is 0, which
                         // SqlBulkCopy treats as a single batch.
                         bulkCopy.BatchSize = dt.Rows.Count;  //每一批次中的行数
-                        bulkCopy.DestinationTableName = strTableName;
+                        bulkCopy.DestinationTableName = TableName;
 
                         // Columns are mapped by name, so the destination table needs columns that
                         // match the property names, including the misspelled ReoprtHandSign.

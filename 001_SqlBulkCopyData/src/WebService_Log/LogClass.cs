@@ -33,8 +33,7 @@ namespace WebService_Log
             {
                 // Create returns an open stream; it is closed so OpenWrite below can open the
                 // file.
-                FileStream FS2 = File.Create(LogFile);
-                FS2.Close();
+                File.Create(LogFile).Close();
                 ExistFile = new FileInfo(LogFile);
             }
 
