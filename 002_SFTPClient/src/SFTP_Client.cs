@@ -67,14 +67,13 @@ namespace SFTP_Client
             {
                 tmp = login.Substring(j, 1);
                 ASCIIEncoding ascii = new ASCIIEncoding();
-                if(ascii.GetBytes(tmp)[0]==(int)'?')
+                if(ascii.GetBytes(tmp)[0]=='?')
                 {
                     login_msg += tmp;
                     if (j + 1 < login.Length)
                     {
                         tmp = login.Substring(j + 1, 1);
-                        ascii = new ASCIIEncoding();
-                        if (ascii.GetBytes(tmp)[0] != (int)'?')
+                        if (ascii.GetBytes(tmp)[0] != '?')
                         {
                             login_msg += "[*]";
                         }
@@ -86,22 +85,22 @@ namespace SFTP_Client
                 }
                 else
                 {
-                    login_msg += login.Substring(j, 1); ;
+                    login_msg += login.Substring(j, 1);
                 }
             }
-            byte[] StrByteType = Encoding.UTF8.GetBytes(login_msg);
+            byte[] loginBytes = Encoding.UTF8.GetBytes(login_msg);
             if (sftpClient != null)
             {
                 sftpClient.Dispose();
             }
             try
             {
-                sftpClient = new SftpClient(sftpServIP, Int32.Parse(sftpServPort), Encoding.Default.GetString(StrByteType), loginpassword);
+                sftpClient = new SftpClient(sftpServIP, Int32.Parse(sftpServPort), Encoding.Default.GetString(loginBytes), loginpassword);
                 sftpClient.Connect();
             }
             catch (Exception ex)
             {
-                LogClass.WriteLogFile("Connect SFTP Error：" + ex.Message.ToString());
+                LogClass.WriteLogFile("Connect SFTP Error：" + ex.Message);
                 if (sftpClient != null)
                 {
                     sftpClient.Dispose();
@@ -122,7 +121,7 @@ namespace SFTP_Client
             }
             catch (Exception ex)
             {
-                LogClass.WriteLogFile("Disconnect SFTP Error：" + ex.Message.ToString());
+                LogClass.WriteLogFile("Disconnect SFTP Error：" + ex.Message);
                 sftpClient = null;
                 return false;
             }
@@ -144,16 +143,16 @@ namespace SFTP_Client
                 /*Create Folder(Server)*/
                 if (remoteFileName.LastIndexOf("/") > 0 || remoteFileName.LastIndexOf("\\") > 0)
                 {
-                    string tmp_r = "";
+                    string separator = "";
                     if (remoteFileName.LastIndexOf("/") > 0)
                     {
-                        tmp_r = "/";
+                        separator = "/";
                     }
                     else if (remoteFileName.LastIndexOf("\\") > 0)
                     {
-                        tmp_r = "\\";
+                        separator = "\\";
                     }
-                    dir = remoteFileName.Substring(0, remoteFileName.LastIndexOf(tmp_r));
+                    dir = remoteFileName.Substring(0, remoteFileName.LastIndexOf(separator));
                     if (!sftpClient.Exists(dir))
                     {
                         sftpClient.CreateDirectory(dir);
@@ -167,9 +166,8 @@ namespace SFTP_Client
             }
             catch (Exception ex)
             {
-                LogClass.WriteLogFile("Upload File Error：" + ex.Message.ToString());
-                string iMessage = ex.Message.ToString();
-                SendMessage(handle, wMsg, wParam, ex.Message.ToString());
+                LogClass.WriteLogFile("Upload File Error：" + ex.Message);
+                SendMessage(handle, wMsg, wParam, ex.Message);
 
                 return false;
             }
@@ -177,15 +175,11 @@ namespace SFTP_Client
             #endregion
         }
 
-        private bool FileTransfer_Up(IntPtr handle, int wMsg, IntPtr wParam, string transferFileName, string recvFileName)
+        private bool FileTransfer_Up(IntPtr handle, int wMsg, IntPtr wParam, string localFileName, string remoteFileName)
         {
             #region
-            string localFileName = transferFileName;
-            string remoteFileName = recvFileName;
-
-            long oLen = 0;//transferFileName Length
-            long nLen = 0;//recvFileName Length
-            long tLength = 0;//transferFileName Length
+            long oLen = 0;//localFileName Length
+            long nLen = 0;//remoteFileName Length
 
             IsFileExist_Local(localFileName);
             SftpFileStream rfs = null;
@@ -195,9 +189,7 @@ namespace SFTP_Client
             {
                 fs = System.IO.File.OpenRead(localFileName);
                 oLen = fs.Length;
-                tLength = oLen;
                 byte[] bt = new byte[oLen];
-                long tmpLen = oLen;
 
                 rfs = sftpClient.Open(remoteFileName, FileMode.Create);
                 rfs.Close();
@@ -205,7 +197,7 @@ namespace SFTP_Client
                 if (oLen > 2 * 1024 * 1024)
                 {
                     int size = 1024 * 1024;
-                    Int64 Len = (Int64)oLen;
+                    Int64 Len = oLen;
                     Int64 leng = 0;
                     while (Len > 0 && !PauseStatus)
                     {
@@ -218,13 +210,11 @@ namespace SFTP_Client
                         rfs.Close();
 
                         leng += size;
-                        Len = (Int64)oLen - leng;
+                        Len = oLen - leng;
                         if (Len < size)
                         {
                             size = (int)Len;
                         }
-                        double c = leng * 0.1 / tLength * 100;
-                        string d = String.Format("{0:F0}", c);
                         if (leng != 0)
                         {
                             SendMessage(handle, wMsg, wParam, leng.ToString());
@@ -252,15 +242,15 @@ namespace SFTP_Client
                 nLen = afs.Length;
                 LogClass.WriteLogFile("Upload File Sizes：" + nLen.ToString());
                 afs.Close();
-                if (nLen != tmpLen)
+                if (nLen != oLen)
                 {
-                    LogClass.WriteLogFile(string.Format("Upload file does Not match ！"));
+                    LogClass.WriteLogFile("Upload file does Not match ！");
                     return false;
                 }
             }
             catch (InvalidOperationException e)
             {
-                LogClass.WriteLogFile(string.Format("1.Upload File Error：{0}", e.Message.ToString()));
+                LogClass.WriteLogFile(string.Format("1.Upload File Error：{0}", e.Message));
                 if (rfs != null)
                 {
                     rfs.Close();
@@ -277,8 +267,8 @@ namespace SFTP_Client
             }
             catch (Exception ex)
             {
-                LogClass.WriteLogFile(string.Format("2.Upload File Error：{0}", ex.Message.ToString()));
-                SendMessage(handle, wMsg, wParam, ex.Message.ToString());
+                LogClass.WriteLogFile(string.Format("2.Upload File Error：{0}", ex.Message));
+                SendMessage(handle, wMsg, wParam, ex.Message);
                 if (rfs != null)
                 {
                     rfs.Close();
@@ -303,32 +293,32 @@ namespace SFTP_Client
         public bool DownLoadFile(IntPtr handle, int wMsg, IntPtr wParam, string localFileName, string downLoadFileName)
         {
             #region
-            string remoteFileName = "";
+            string localDir = "";
             PauseStatus_D = false;
             try
             {
                 if (localFileName.IndexOf("/") > 0 || localFileName.IndexOf("\\") > 0)
                 {
-                    string tmp = "";
+                    string separator = "";
                     if (localFileName.IndexOf("/") > 0)
                     {
-                        tmp = "/";
+                        separator = "/";
                     }
                     else if (localFileName.IndexOf("\\") > 0)
                     {
-                        tmp = "\\";
+                        separator = "\\";
                     }
 
-                    remoteFileName = localFileName.Substring(0, localFileName.LastIndexOf(tmp));
-                    if (!Directory.Exists(remoteFileName))
+                    localDir = localFileName.Substring(0, localFileName.LastIndexOf(separator));
+                    if (!Directory.Exists(localDir))
                     {
-                        Directory.CreateDirectory(remoteFileName);
+                        Directory.CreateDirectory(localDir);
                     }
 
-                    string sss = localFileName.Substring(localFileName.LastIndexOf(tmp), 1);
-                    if (sss != tmp)
+                    string lastChar = localFileName.Substring(localFileName.LastIndexOf(separator), 1);
+                    if (lastChar != separator)
                     {
-                        localFileName = localFileName + tmp;
+                        localFileName = localFileName + separator;
                     }
                 }
 
@@ -361,21 +351,17 @@ namespace SFTP_Client
             }
             catch (Exception ex)
             {
-                LogClass.WriteLogFile("Download File Error：：" + ex.Message.ToString());
-                string iMessage = ex.Message.ToString();
-                SendMessage(handle, wMsg, wParam, ex.Message.ToString());
+                LogClass.WriteLogFile("Download File Error：：" + ex.Message);
+                SendMessage(handle, wMsg, wParam, ex.Message);
                 return false;
             }
             return true;
             #endregion
         }
 
-        private bool FileTransfer_Down(IntPtr handle, int wMsg, IntPtr wParam, string transferFileName, string recvFileName, AutoResetEvent wait)
+        private bool FileTransfer_Down(IntPtr handle, int wMsg, IntPtr wParam, string remoteFileName, string localFileName, AutoResetEvent wait)
         {
             #region
-            string remoteFileName = transferFileName;
-            string localFileName = recvFileName;
-
             long rLen = 0;//remoteFileName Length
             long lLen = 0;//localFileName Length
             FileStream lfs = null;
@@ -392,7 +378,7 @@ namespace SFTP_Client
                 if (rLen > 2 * 1024 * 1024)
                 {
                     int size = 1024 * 1024;
-                    Int64 Len = (Int64)rLen;
+                    Int64 Len = rLen;
                     Int64 leng = 0;
                     while (Len > 0 && !PauseStatus_D)
                     {
@@ -403,7 +389,7 @@ namespace SFTP_Client
                         lfs.Close();
 
                         leng += size;
-                        Len = (Int64)rLen - leng;
+                        Len = rLen - leng;
                         if (Len < size)
                         {
                             size = (int)Len;
@@ -436,7 +422,7 @@ namespace SFTP_Client
                 afs.Close();
                 if (lLen != rLen)
                 {
-                    LogClass.WriteLogFile(string.Format("DownLoad File does not match ！"));
+                    LogClass.WriteLogFile("DownLoad File does not match ！");
                     return false;
                 }
             }
@@ -457,8 +443,8 @@ namespace SFTP_Client
                     rfs.Close();
                     rfs = null;
                 }
-                LogClass.WriteLogFile("1.Download File Error:" + ex.Message.ToString());
-                SendMessage(handle, wMsg, wParam, ex.Message.ToString());
+                LogClass.WriteLogFile("1.Download File Error:" + ex.Message);
+                SendMessage(handle, wMsg, wParam, ex.Message);
                 return false;
             }
             return true;
@@ -474,13 +460,12 @@ namespace SFTP_Client
             PauseStatus = false;
             PauseStatus_D = false;
             FileStream transferFs = null;
-            SftpFileStream UploadFs = null;
             SftpFileStream RecvFs = null;
             try
             {
                 transferFs = System.IO.File.OpenRead(transferFileName);
-                long transfeLen = transferFs.Length;
-                byte[] bt = new byte[Math.Max(transfeLen, 3)];
+                long transferLen = transferFs.Length;
+                byte[] bt = new byte[Math.Max(transferLen, 3)];
                 long recvLen = 0;
                 recvLen = IsFileExist_SFTP(recvFileName);
                 if (recvLen != 0)
@@ -488,11 +473,11 @@ namespace SFTP_Client
                     SendMessage(handle, wMsg, wParam, recvLen.ToString());
                 }
                 
-                while (recvLen < transfeLen)
+                while (recvLen < transferLen)
                 {
                     int size = 1024;
-                    Int64 pos = (Int64)recvLen;
-                    Int64 Len = transfeLen - recvLen;
+                    Int64 pos = recvLen;
+                    Int64 Len = transferLen - recvLen;
                     if (pos == 0)
                     {
                         RecvFs = sftpClient.Open(recvFileName, FileMode.OpenOrCreate);
@@ -512,7 +497,7 @@ namespace SFTP_Client
                         transferFs.Read(bt, 0, size);
                         RecvFs.Write(bt, 0, size);
                         pos += size;
-                        Len = transfeLen - pos;
+                        Len = transferLen - pos;
                         if (Len < size)
                         {
                             size = (int)Len;
@@ -529,9 +514,9 @@ namespace SFTP_Client
                         throw new Exception("Stop");
                     }
                     recvLen = IsFileExist_SFTP(recvFileName);
-                    if (transfeLen != recvLen)
+                    if (transferLen != recvLen)
                     {
-                        LogClass.WriteLogFile(string.Format("Upload File Does Not match ！"));
+                        LogClass.WriteLogFile("Upload File Does Not match ！");
                         return false;
                     }
                     RecvFs = sftpClient.Open(recvFileName, FileMode.Append, FileAccess.Write);
@@ -546,11 +531,6 @@ namespace SFTP_Client
             }
             catch (Exception ex)
             {
-                if (UploadFs != null)
-                {
-                    UploadFs.Close();
-                    UploadFs = null;
-                }
                 if (RecvFs != null)
                 {
                     RecvFs.Close();
@@ -562,7 +542,7 @@ namespace SFTP_Client
                     transferFs = null;
                 }
                 
-                LogClass.WriteLogFile(string.Format("Upload file Error：{0}", ex.Message.ToString()));
+                LogClass.WriteLogFile(string.Format("Upload file Error：{0}", ex.Message));
                 return false;
             }
             return true;
@@ -583,9 +563,8 @@ namespace SFTP_Client
             }
             catch (Exception ex)
             {
-                LogClass.WriteLogFile("Download File Error(DDXC)：" + ex.Message.ToString());
-                string iMessage = ex.Message.ToString();
-                SendMessage(handle, wMsg, wParam, ex.Message.ToString());
+                LogClass.WriteLogFile("Download File Error(DDXC)：" + ex.Message);
+                SendMessage(handle, wMsg, wParam, ex.Message);
                 return false;
             }
             return true;
@@ -599,7 +578,6 @@ namespace SFTP_Client
             PauseStatus_D = false;
             SftpFileStream remoteFileStream = null;
             FileStream localFileStream = null;
-            FileStream localFileStream2 = null;
             try
             {
                 long transferFileLen = 0;
@@ -623,7 +601,7 @@ namespace SFTP_Client
                 if (recvFileLen < transferFileLen)
                 {
                     int size = 1024;
-                    Int64 pos = (Int64)recvFileLen;
+                    Int64 pos = recvFileLen;
                     Int64 Len = transferFileLen - recvFileLen;
                     if (Len < size)
                     {
@@ -657,7 +635,7 @@ namespace SFTP_Client
                     localFileStream.Close();
                     if (recvFileLen != transferFileLen)
                     {
-                        LogClass.WriteLogFile(string.Format("Download File does not match ！"));
+                        LogClass.WriteLogFile("Download File does not match ！");
                         return false;
                     }
                     
@@ -685,15 +663,9 @@ namespace SFTP_Client
                     localFileStream.Close();
                     localFileStream = null;
                 }
-                if (localFileStream2 != null)
-                {
-                    localFileStream2.Close();
-                    localFileStream2 = null;
-                }
 
-                LogClass.WriteLogFile(string.Format("2.Download File Error：{0}", ex.Message.ToString()));
-                string iMessage = ex.Message.ToString();
-                SendMessage(handle, wMsg, wParam, ex.Message.ToString());
+                LogClass.WriteLogFile(string.Format("2.Download File Error：{0}", ex.Message));
+                SendMessage(handle, wMsg, wParam, ex.Message);
                 return false;
             }
             return true;
@@ -701,41 +673,41 @@ namespace SFTP_Client
 
         public Int64 IsFileExist_SFTP(string fleName)
         {
-            Int64 connCode = 0;
+            Int64 fileLength = 0;
             try
             {
                 if (sftpClient.Exists(fleName))
                 {
                     Stream fs = sftpClient.OpenRead(fleName);
-                    connCode = (Int64)fs.Length;
+                    fileLength = fs.Length;
                     fs.Close();
                 }
             }
             catch (Exception ex)
             {
-                LogClass.WriteLogFile("IsFileExist_SFTP Error：" + ex.Message.ToString());
+                LogClass.WriteLogFile("IsFileExist_SFTP Error：" + ex.Message);
                 return 0;
             }
-            return connCode;
+            return fileLength;
         }
         public Int64 IsFileExist_Local(string fleName)
         {
-            Int64 connCode = 0;
+            Int64 fileLength = 0;
             try
             {
                 if (System.IO.File.Exists(fleName))
                 {
                     FileStream fs = System.IO.File.OpenRead(fleName);
-                    connCode = (Int64)fs.Length;
+                    fileLength = fs.Length;
                     fs.Close();
                 }
             }
             catch (Exception ex)
             {
-                LogClass.WriteLogFile("IsFileExist_Local Error：" + ex.Message.ToString());
+                LogClass.WriteLogFile("IsFileExist_Local Error：" + ex.Message);
                 return 0;
             }
-            return connCode;
+            return fileLength;
         }
         public bool deleteFile(string deleteFileName)
         {
@@ -748,7 +720,7 @@ namespace SFTP_Client
             }
             catch (Exception ex)
             {
-                LogClass.WriteLogFile("Delete File Error：" + ex.Message.ToString());
+                LogClass.WriteLogFile("Delete File Error：" + ex.Message);
                 return false;
             }
             return true;
@@ -764,7 +736,7 @@ namespace SFTP_Client
             }
             catch (Exception ex)
             {
-                LogClass.WriteLogFile("Rename File Error：" + ex.Message.ToString());
+                LogClass.WriteLogFile("Rename File Error：" + ex.Message);
                 return false;
             }
             return true;
@@ -781,15 +753,14 @@ namespace SFTP_Client
                     var files = sftpClient.ListDirectory("/");
                     foreach (var file in files)
                     {
-                        string fileName = file.Name;
-                        strList += fileName;
+                        strList += file.Name;
                         strList += "\r\n";
                     }
                 }
             }
             catch (Exception ex)
             {
-                LogClass.WriteLogFile("List Content Error：" + ex.Message.ToString());
+                LogClass.WriteLogFile("List Content Error：" + ex.Message);
                 return "";
             }
             return strList;
@@ -806,7 +777,7 @@ namespace SFTP_Client
             }
             catch (Exception ex)
             {
-                LogClass.WriteLogFile("IsStillConnect_SFTP Error：" + ex.Message.ToString());
+                LogClass.WriteLogFile("IsStillConnect_SFTP Error：" + ex.Message);
                 return false;
             }
             return false;
