@@ -206,34 +206,34 @@ namespace ObdeLor
             j.Open();
             // Each connection gets dateformat ymd so that date strings passed as text are read as
             // year-month-day.
-            SqlCommand comm0 = new SqlCommand("set dateformat ymd", j);
-            comm0.CommandText = "set dateformat ymd";
-            comm0.ExecuteNonQuery();
+            SqlCommand dateFormatCommand = new SqlCommand("set dateformat ymd", j);
+            dateFormatCommand.CommandText = "set dateformat ymd";
+            dateFormatCommand.ExecuteNonQuery();
 
             // An empty connection string means that server is not configured. It is neither opened
             // nor used below.
             if (SqlMainName != "")
             {
                 k.Open();
-                comm0 = new SqlCommand("set dateformat ymd",k);
-                comm0.CommandText = "set dateformat ymd";
-                comm0.ExecuteNonQuery();
+                dateFormatCommand = new SqlCommand("set dateformat ymd",k);
+                dateFormatCommand.CommandText = "set dateformat ymd";
+                dateFormatCommand.ExecuteNonQuery();
             }
 
             if (SqlBackupName != "")
             {
                 l.Open();
-                comm0 = new SqlCommand("set dateformat ymd", l);
-                comm0.CommandText = "set dateformat ymd";
-                comm0.ExecuteNonQuery();
+                dateFormatCommand = new SqlCommand("set dateformat ymd", l);
+                dateFormatCommand.CommandText = "set dateformat ymd";
+                dateFormatCommand.ExecuteNonQuery();
             }
 
             if (SqlLocalName != "")
             {
                 m.Open();
-                comm0 = new SqlCommand("set dateformat ymd", m);
-                comm0.CommandText = "set dateformat ymd";
-                comm0.ExecuteNonQuery();
+                dateFormatCommand = new SqlCommand("set dateformat ymd", m);
+                dateFormatCommand.CommandText = "set dateformat ymd";
+                dateFormatCommand.ExecuteNonQuery();
             }
 
             Logger(AppPath, "Database table handling started");
@@ -319,8 +319,8 @@ namespace ObdeLor
                 Logger(AppPath, DatabaseTable + " table exists");
                 // A null result from sys.columns means the column is missing, so the old Worklist
                 // table is dropped and later rebuilt with it.
-                string myHR = ((string)(new SqlCommand("select Name from sys.columns where Name = '" + strColumn + "' and Object_ID = Object_ID('" + DatabaseTable + "')", alteration).ExecuteScalar()));
-                if (myHR == null)
+                string existingColumn = ((string)(new SqlCommand("select Name from sys.columns where Name = '" + strColumn + "' and Object_ID = Object_ID('" + DatabaseTable + "')", alteration).ExecuteScalar()));
+                if (existingColumn == null)
                 {
                     Logger(AppPath, strColumn + " column doesn't exist in " + DatabaseTable + " table - table must be dropped");
                     TableDrop(AppPath, DatabaseServer, DatabaseTable);
@@ -356,8 +356,8 @@ namespace ObdeLor
             {
                 Logger(AppPath, DatabaseTable + " table exists");
                 // Same layout check for WorklistPatientTemp, using EMailBody as the marker column.
-                string myVR = ((string)(new SqlCommand("select Name from sys.columns where Name = '" + strColumn + "' and Object_ID = Object_ID('" + DatabaseTable + "')", alteration).ExecuteScalar()));
-                if (myVR == null)
+                string existingColumn = ((string)(new SqlCommand("select Name from sys.columns where Name = '" + strColumn + "' and Object_ID = Object_ID('" + DatabaseTable + "')", alteration).ExecuteScalar()));
+                if (existingColumn == null)
                 {
                     Logger(AppPath, strColumn + " column doesn't exist in " + DatabaseTable + " table - table must be dropped");
                     TableDrop(AppPath, DatabaseServer, DatabaseTable);
@@ -394,8 +394,8 @@ namespace ObdeLor
                 Logger(AppPath, DatabaseTable + " table exists");
                 // Same layout check for the visual settings table, using StudyInstanceUIDs as the
                 // marker column.
-                string myVR = ((string)(new SqlCommand("select Name from sys.columns where Name = '" + strColumn + "' and Object_ID = Object_ID('" + DatabaseTable + "')", alteration).ExecuteScalar()));
-                if (myVR == null)
+                string existingColumn = ((string)(new SqlCommand("select Name from sys.columns where Name = '" + strColumn + "' and Object_ID = Object_ID('" + DatabaseTable + "')", alteration).ExecuteScalar()));
+                if (existingColumn == null)
                 {
                     Logger(AppPath, strColumn + " column doesn't exist in " + DatabaseTable + " table - table must be dropped");
                     TableDrop(AppPath, DatabaseServer, DatabaseTable);
@@ -433,8 +433,8 @@ namespace ObdeLor
                 Logger(AppPath, DatabaseTable + " table exists");
                 // Same layout check for the DICOM settings table, using
                 // HIS_HL7OutSendingApplication as the marker column.
-                string HL7SendingApplication = ((string)(new SqlCommand("select Name from sys.columns where Name = '" + strColumn + "' and Object_ID = Object_ID('" + DatabaseTable + "')", alteration).ExecuteScalar()));
-                if (HL7SendingApplication == null)
+                string existingColumn = ((string)(new SqlCommand("select Name from sys.columns where Name = '" + strColumn + "' and Object_ID = Object_ID('" + DatabaseTable + "')", alteration).ExecuteScalar()));
+                if (existingColumn == null)
                 {
                     Logger(AppPath, strColumn + " column doesn't exist in " + DatabaseTable + " table - table must be dropped");
                     TableDrop(AppPath, DatabaseServer, DatabaseTable);
@@ -606,8 +606,8 @@ namespace ObdeLor
                     DatabasePermissions = "UPDATE [dbo].[" + DatabaseTable + "] SET [FullName]='PatientName', [DOBs]='PatientBirthDate', [Sex]='PatientSex', [Height]='PatientSize', [Weight]='PatientWeight', [Address]='PatientAddress', [MainID]='PatientID', " +
                             " [ScheduledExamDate]='ScheduledProcedureStepStartDate', [ScheduledExamTime]='ScheduledProcedureStepStartTime', [ScheduledExamStation]='ScheduledStationAETitle', " +
                             " [StudyInstanceUIDs]='StudyInstanceUID', [HL7FullName] = 'PID_5', [HL7Sex]='PID_8', [HL7DOBs]='PID_7', [HL7Address]='PID_11', [HL7MainID]='PID_3', [HL7MessageNumber]='MSH_10' WHERE [ID]='1'";
-                    SqlCommand comm1 = new SqlCommand(DatabasePermissions, k);
-                    comm1.ExecuteScalar();
+                    SqlCommand mappingCommand = new SqlCommand(DatabasePermissions, k);
+                    mappingCommand.ExecuteScalar();
                 }
 
                 TableCopy(AppPath, SqlMainName, SqlBackupName, DatabaseTable);
@@ -1042,8 +1042,6 @@ namespace ObdeLor
             string HIS_EMail, HIS_EMailMessage, HIS_EMailPassword, HIS_EMailSMTPClient, HIS_EMailSMTPPort, HIS_EMailSubject, HIS_EMailUserName, HIS_HL7OutIPAddress, HIS_HL7OutMessageType, HIS_HL7OutPort, HIS_HL7OutSendingApplication, HIS_HL7OutSendingFacility, HIS_HL7OutReceivingApplication, HIS_HL7OutReceivingFacility;
             ReadGlobal(drvID, AppPath, SqlUseName, out HIS_EMail, out HIS_EMailFormat, out HIS_EMailMessage, out HIS_EMailPassword, out HIS_EMailSentFailure, out HIS_InitialEMailSentSuccessful, out HIS_EMailSMTPClient, out HIS_EMailSMTPPort, out HIS_EMailSSL, out HIS_EMailSubject, out HIS_EMailUserName, out HIS_HL7OutIPAddress, out HIS_HL7OutMessageType, out HIS_HL7OutPort, out HIS_HL7OutSendingApplication, out HIS_HL7OutSendingFacility, out HIS_HL7OutReceivingApplication, out HIS_HL7OutReceivingFacility, out HIS_HL7OutSentFailure, out HIS_LicenseTimedOut, out HIS_MPPSSentFailure, out HIS_STRSentFailure);
 
-            string HIS_XMLFileName = HIS_PDFFileNameFormat;
-
             // First station: adds the station-1 columns and stores this MAC under MACAddress_1.
             if (NumberOfStations2 == 0)
             {
@@ -1118,7 +1116,6 @@ namespace ObdeLor
                 {
                     // i has already been incremented past the match, so the matching station
                     // number is i - 1.
-                    string strI = System.Convert.ToString(i - 1);
                     HIS_StationNumber = i - 1;
 
                 }
@@ -1177,8 +1174,8 @@ namespace ObdeLor
             string HIS_STR_Storage_Port = "";
 
             string strQuery = "select [STR_CallingAET], [STR_CalledAET], [STR_IPAddress], [STR_Port] from WorklistDICOMSettings_" + drvID + " WHERE ID='1' ";
-            SqlCommand comm501 = new SqlCommand(strQuery, j);
-            myReader = comm501.ExecuteReader();
+            SqlCommand storageSettingsCommand = new SqlCommand(strQuery, j);
+            myReader = storageSettingsCommand.ExecuteReader();
             if (myReader.Read())
             {
                 HIS_STR_Storage_CallingAET = string.Format("{0}", myReader["STR_CallingAET"]);
@@ -1206,10 +1203,10 @@ namespace ObdeLor
             // Rows with no status are not resent.
             string strQuery2 = "SELECT [StudyInstanceUID], [UniqueID], [PerformedProcedureStepStatus], [MPPS_InProgressSent], [MPPS_CancelCompletedSent], [STR_Sent], [HL7_Sent], [EMail_Sent], [EMailAddress], [EMailBody], [EMailSubject] FROM WorklistPatientTemp WHERE " +
                                                "(MPPS_InProgressSent='false'OR MPPS_CancelCompletedSent='false' OR STR_Sent='false' OR HL7_Sent='false' OR EMail_Sent='false') AND PerformedProcedureStepStatus IS NOT NULL AND drvID=@drvID";
-            SqlCommand CreationComm2 = new SqlCommand(strQuery2, j);
-            CreationComm2.Parameters.AddWithValue("@drvID", drvID);
+            SqlCommand pendingCommand = new SqlCommand(strQuery2, j);
+            pendingCommand.Parameters.AddWithValue("@drvID", drvID);
             Logger(AppPath, strQuery2);
-            myReader = CreationComm2.ExecuteReader();
+            myReader = pendingCommand.ExecuteReader();
             int i2 = 0;
             while (myReader.Read())
             {
@@ -1247,40 +1244,40 @@ namespace ObdeLor
                         // status is therefore set to IN PROGRESS in the row first, and the real
                         // status is written back after the call on both the failure and the
                         // success path.
-                        SqlCommand CreationComm3 = new SqlCommand("UPDATE WorklistPatientTemp SET [PerformedProcedureStepStatus]='IN PROGRESS' WHERE drvID=@drvID AND UniqueID=@UniqueID", j);
-                        CreationComm3.Parameters.AddWithValue("@drvID", drvID);
-                        CreationComm3.Parameters.AddWithValue("@UniqueID", strUniqueID[i3]);
+                        SqlCommand mppsCommand = new SqlCommand("UPDATE WorklistPatientTemp SET [PerformedProcedureStepStatus]='IN PROGRESS' WHERE drvID=@drvID AND UniqueID=@UniqueID", j);
+                        mppsCommand.Parameters.AddWithValue("@drvID", drvID);
+                        mppsCommand.Parameters.AddWithValue("@UniqueID", strUniqueID[i3]);
                         Logger(AppPath, "UPDATE WorklistPatientTemp SET [PerformedProcedureStepStatus]='IN PROGRESS' WHERE drvID='" + drvID + "' AND UniqueID='" + strUniqueID[i3] + "'");
-                        CreationComm3.ExecuteNonQuery();
+                        mppsCommand.ExecuteNonQuery();
                     }
 
                     strArgument = " " + QuoteProcessArgument(drvID) + " " + QuoteProcessArgument(SqlUseName) + " " + QuoteProcessArgument(strUniqueID[i3]);
-                    Process process3 = new Process() { StartInfo = { FileName = AppPath + "MPPS_SCU.exe", Arguments = strArgument, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true } };
-                    process3.Start();
-                    process3.StandardOutput.ReadToEnd();
-                    process3.WaitForExit();
-                    if (process3.ExitCode != 0)
+                    Process mppsProcess = new Process() { StartInfo = { FileName = AppPath + "MPPS_SCU.exe", Arguments = strArgument, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true } };
+                    mppsProcess.Start();
+                    mppsProcess.StandardOutput.ReadToEnd();
+                    mppsProcess.WaitForExit();
+                    if (mppsProcess.ExitCode != 0)
                     {
                         HIS_MPPSSentFailure = 1;
 
                         if (strPerformedProcedureStepStatus[i3] != "IN PROGRESS")
                         {
-                            SqlCommand CreationComm3 = new SqlCommand("UPDATE WorklistPatientTemp SET PerformedProcedureStepStatus=@Status WHERE drvID=@drvID and UniqueID=@UniqueID", j);
-                            CreationComm3.Parameters.AddWithValue("@Status", strPerformedProcedureStepStatus[i3]);
-                            CreationComm3.Parameters.AddWithValue("@drvID", drvID);
-                            CreationComm3.Parameters.AddWithValue("@UniqueID", strUniqueID[i3]);
-                            CreationComm3.ExecuteNonQuery();
+                            SqlCommand mppsCommand = new SqlCommand("UPDATE WorklistPatientTemp SET PerformedProcedureStepStatus=@Status WHERE drvID=@drvID and UniqueID=@UniqueID", j);
+                            mppsCommand.Parameters.AddWithValue("@Status", strPerformedProcedureStepStatus[i3]);
+                            mppsCommand.Parameters.AddWithValue("@drvID", drvID);
+                            mppsCommand.Parameters.AddWithValue("@UniqueID", strUniqueID[i3]);
+                            mppsCommand.ExecuteNonQuery();
                         }
                     }
                     else
                     {
                         // Success: the in-progress message is marked sent and the status read at
                         // the start is restored.
-                        SqlCommand CreationComm3 = new SqlCommand("UPDATE WorklistPatientTemp SET MPPS_InProgressSent='true', PerformedProcedureStepStatus=@Status WHERE drvID=@drvID and UniqueID=@UniqueID", j);
-                        CreationComm3.Parameters.AddWithValue("@Status", strPerformedProcedureStepStatus[i3]);
-                        CreationComm3.Parameters.AddWithValue("@drvID", drvID);
-                        CreationComm3.Parameters.AddWithValue("@UniqueID", strUniqueID[i3]);
-                        CreationComm3.ExecuteNonQuery();
+                        SqlCommand mppsCommand = new SqlCommand("UPDATE WorklistPatientTemp SET MPPS_InProgressSent='true', PerformedProcedureStepStatus=@Status WHERE drvID=@drvID and UniqueID=@UniqueID", j);
+                        mppsCommand.Parameters.AddWithValue("@Status", strPerformedProcedureStepStatus[i3]);
+                        mppsCommand.Parameters.AddWithValue("@drvID", drvID);
+                        mppsCommand.Parameters.AddWithValue("@UniqueID", strUniqueID[i3]);
+                        mppsCommand.ExecuteNonQuery();
                     }
                 }
 
@@ -1289,20 +1286,20 @@ namespace ObdeLor
                     if ((strPerformedProcedureStepStatus[i3] == "DISCONTINUED") || (strPerformedProcedureStepStatus[i3] == "COMPLETED"))
                     {
                         strArgument = " " + QuoteProcessArgument(drvID) + " " + QuoteProcessArgument(SqlUseName) + " " + QuoteProcessArgument(strUniqueID[i3]);
-                        Process process3 = new Process() { StartInfo = { FileName = AppPath + "MPPS_SCU.exe", Arguments = strArgument, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true } };
-                        process3.Start();
-                        process3.StandardOutput.ReadToEnd();
-                        process3.WaitForExit();
-                        if (process3.ExitCode != 0)
+                        Process mppsProcess = new Process() { StartInfo = { FileName = AppPath + "MPPS_SCU.exe", Arguments = strArgument, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true } };
+                        mppsProcess.Start();
+                        mppsProcess.StandardOutput.ReadToEnd();
+                        mppsProcess.WaitForExit();
+                        if (mppsProcess.ExitCode != 0)
                         {
                             HIS_MPPSSentFailure = 1;
                         }
                         else
                         {
-                            SqlCommand CreationComm3 = new SqlCommand("UPDATE WorklistPatientTemp SET MPPS_CancelCompletedSent='true' WHERE drvID=@drvID and UniqueID=@UniqueID", j);
-                            CreationComm3.Parameters.AddWithValue("@drvID", drvID);
-                            CreationComm3.Parameters.AddWithValue("@UniqueID", strUniqueID[i3]);
-                            CreationComm3.ExecuteNonQuery();
+                            SqlCommand mppsCommand = new SqlCommand("UPDATE WorklistPatientTemp SET MPPS_CancelCompletedSent='true' WHERE drvID=@drvID and UniqueID=@UniqueID", j);
+                            mppsCommand.Parameters.AddWithValue("@drvID", drvID);
+                            mppsCommand.Parameters.AddWithValue("@UniqueID", strUniqueID[i3]);
+                            mppsCommand.ExecuteNonQuery();
                         }
                     }
                 }
@@ -1314,23 +1311,23 @@ namespace ObdeLor
                     // folder.
                     strArgument = " " + QuoteProcessArgument(HIS_STR_Storage_IP) + " " + QuoteProcessArgument(HIS_STR_Storage_Port) + " -aet " + QuoteProcessArgument(HIS_STR_Storage_CallingAET) + " -aec " + QuoteProcessArgument(HIS_STR_Storage_CalledAET) + " " + QuoteProcessArgument(AppPath + "dcm\\" + strStudyInstUID[i3] + ".dcm");
                     Console.WriteLine(strArgument);
-                    Process process4 = new Process() { StartInfo = { FileName = AppPath + "storescu.exe", Arguments = strArgument, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true } };
-                    process4.Start();
+                    Process storeProcess = new Process() { StartInfo = { FileName = AppPath + "storescu.exe", Arguments = strArgument, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true } };
+                    storeProcess.Start();
                     // Standard output is read to the end before WaitForExit, so a full output pipe
                     // cannot block the child process.
-                    string processOutput = process4.StandardOutput.ReadToEnd();
-                    process4.WaitForExit();
+                    string processOutput = storeProcess.StandardOutput.ReadToEnd();
+                    storeProcess.WaitForExit();
 
                     Console.WriteLine(processOutput);
                     // Success is judged by a zero exit code and the absence of this failure text in
                     // the output. The DICOM file is deleted only on success, so a failed file is
                     // still there for the next start.
-                    if ((process4.ExitCode == 0) && (processOutput.IndexOf("F: Association Request Failed:") == -1))
+                    if ((storeProcess.ExitCode == 0) && (processOutput.IndexOf("F: Association Request Failed:") == -1))
                     {
-                        SqlCommand CreationComm4 = new SqlCommand("UPDATE WorklistPatientTemp SET STR_Sent='true' WHERE drvID=@drvID and UniqueID=@UniqueID", j);
-                        CreationComm4.Parameters.AddWithValue("@drvID", drvID);
-                        CreationComm4.Parameters.AddWithValue("@UniqueID", strUniqueID[i3]);
-                        CreationComm4.ExecuteNonQuery();
+                        SqlCommand strSentCommand = new SqlCommand("UPDATE WorklistPatientTemp SET STR_Sent='true' WHERE drvID=@drvID and UniqueID=@UniqueID", j);
+                        strSentCommand.Parameters.AddWithValue("@drvID", drvID);
+                        strSentCommand.Parameters.AddWithValue("@UniqueID", strUniqueID[i3]);
+                        strSentCommand.ExecuteNonQuery();
                         File.Delete(AppPath + "dcm\\" + strStudyInstUID[i3] + ".dcm");
                     }
                     else
@@ -1341,25 +1338,25 @@ namespace ObdeLor
 
                 if ((strPerformedProcedureStepStatus[i3] == "COMPLETED") && (HIS_HL7OutSentFailure == 0) && (!HL7_Sent[i3]))
                 {
-                    string filename_hl7 = StringReplacer(drvID, HIS_PDFFileNameFormat, SqlUseName, strUniqueID[i3], false);
+                    string filename_pdf = StringReplacer(drvID, HIS_PDFFileNameFormat, SqlUseName, strUniqueID[i3], false);
                     // Turns the expanded name into a file name. ^ in names becomes _, spaces are
                     // removed, each "__" becomes "_" (in one pass), and colons are removed.
                     // Example: "Doe^ John" becomes "Doe_John".
-                    filename_hl7 = filename_hl7.Replace("^", "_");
-                    filename_hl7 = filename_hl7.Replace(" ", "");
-                    filename_hl7 = filename_hl7.Replace("__", "_");
-                    filename_hl7 = filename_hl7.Replace(":", "");
-                    string strDCM_Name = filename_hl7;
-                    filename_hl7 = HIS_PDFPath + "\\" + filename_hl7 + ".PDF";
-                    Logger(AppPath, "PDF path and filename " + filename_hl7);
+                    filename_pdf = filename_pdf.Replace("^", "_");
+                    filename_pdf = filename_pdf.Replace(" ", "");
+                    filename_pdf = filename_pdf.Replace("__", "_");
+                    filename_pdf = filename_pdf.Replace(":", "");
+                    string strDCM_Name = filename_pdf;
+                    filename_pdf = HIS_PDFPath + "\\" + filename_pdf + ".PDF";
+                    Logger(AppPath, "PDF path and filename " + filename_pdf);
 
-                    string filename_hl7X = StringReplacer(drvID, HIS_XMLFileNameFormat, SqlUseName, strUniqueID[i3], false);
-                    filename_hl7X = filename_hl7X.Replace("^", "_");
-                    filename_hl7X = filename_hl7X.Replace(" ", "");
-                    filename_hl7X = filename_hl7X.Replace("__", "_");
-                    filename_hl7X = filename_hl7X.Replace(":", "");
-                    filename_hl7X = HIS_XMLPath + "\\" + filename_hl7X + ".XML";
-                    Logger(AppPath, "FDA XML path and filename " + filename_hl7X);
+                    string filename_xml = StringReplacer(drvID, HIS_XMLFileNameFormat, SqlUseName, strUniqueID[i3], false);
+                    filename_xml = filename_xml.Replace("^", "_");
+                    filename_xml = filename_xml.Replace(" ", "");
+                    filename_xml = filename_xml.Replace("__", "_");
+                    filename_xml = filename_xml.Replace(":", "");
+                    filename_xml = HIS_XMLPath + "\\" + filename_xml + ".XML";
+                    Logger(AppPath, "FDA XML path and filename " + filename_xml);
 
                     string filename_jpg = StringReplacer(drvID, HIS_JPGFileNameFormat, SqlUseName, strUniqueID[i3], false);
                     filename_jpg = filename_jpg.Replace("^", "_");
@@ -1371,7 +1368,6 @@ namespace ObdeLor
 
                     strDCM_Name = AppPath + "DCM\\" + strDCM_Name + ".DCM";
 
-                    string strHL7IPAddress = HIS_HL7OutIPAddress;
                     int intHL7Port = int.Parse(HIS_HL7OutPort);
 
                     string[] readText = File.ReadLines(AppPath + "HL7OutputFormat.txt").ToArray();
@@ -1391,10 +1387,10 @@ namespace ObdeLor
                     string strHL7Out = "";
                     // HL7 segments are separated by carriage returns.
                     strHL7Out = readText[0] + "\r";
-                    int strRaw;
-                    for (strRaw = 1; strRaw < readText.Length; strRaw++)
+                    int lineIndex;
+                    for (lineIndex = 1; lineIndex < readText.Length; lineIndex++)
                     {
-                        strHL7Out = strHL7Out + readText[strRaw] + "\r";
+                        strHL7Out = strHL7Out + readText[lineIndex] + "\r";
                     }
 
 
@@ -1404,14 +1400,14 @@ namespace ObdeLor
                         strHL7Out = StringReplacer(drvID, strHL7Out, SqlUseName, strUniqueID[i3], false);
                         if (strHL7Out.IndexOf("[PDF_FILENAME]") != -1)
                         {
-                            strHL7Out = strHL7Out.Replace("[PDF_FILENAME]", filename_hl7);
+                            strHL7Out = strHL7Out.Replace("[PDF_FILENAME]", filename_pdf);
                         }
 
                         Logger(AppPath, "PDF path and filename " + HIS_PDFFileNameFormat);
                         if (strHL7Out.IndexOf("[XML_FILENAME]") != -1)
                         {
-                            strHL7Out = strHL7Out.Replace("[XML_FILENAME]", filename_hl7X);
-                            Logger(AppPath, "FDA XML path and filename " + filename_hl7X);
+                            strHL7Out = strHL7Out.Replace("[XML_FILENAME]", filename_xml);
+                            Logger(AppPath, "FDA XML path and filename " + filename_xml);
                         }
 
                         if (strHL7Out.IndexOf("[JPG_FILENAME]") != -1)
@@ -1428,7 +1424,7 @@ namespace ObdeLor
                         // MLLP framing: the message starts with 0x0B and ends with 0x1C 0x0D.
                         string dataToSend = (System.Convert.ToChar(11)).ToString() + strHL7Out + (System.Convert.ToChar(28)).ToString() + (System.Convert.ToChar(13)).ToString();
 
-                        tClient.Connect(strHL7IPAddress, intHL7Port);
+                        tClient.Connect(HIS_HL7OutIPAddress, intHL7Port);
                         NetworkStream nStream = tClient.GetStream();
 
                         // The message goes out in ISO-8859-1, the same encoding named in the
@@ -1440,19 +1436,19 @@ namespace ObdeLor
                         byte[] bytesToRead = new byte[10000];
                         int bytesRead = nStream.Read(bytesToRead, 0, 10000);
                         String strACK = "";
-                        for (int j22 = 0; j22 < bytesRead; j22++)
+                        for (int byteIndex = 0; byteIndex < bytesRead; byteIndex++)
                         {
-                            strACK = strACK + (System.Convert.ToChar(bytesToRead[j22])).ToString();
+                            strACK = strACK + (System.Convert.ToChar(bytesToRead[byteIndex])).ToString();
                         }
 
                         tClient.Close();
 
                         // HL7_Sent is set only when connecting, writing and one read all complete
                         // without an exception.
-                        SqlCommand CreationComm1 = new SqlCommand("UPDATE WorklistPatientTemp SET HL7_Sent='true' WHERE drvID=@drvID and UniqueID=@UniqueID", j);
-                        CreationComm1.Parameters.AddWithValue("@drvID", drvID);
-                        CreationComm1.Parameters.AddWithValue("@UniqueID", strUniqueID[i3]);
-                        CreationComm1.ExecuteNonQuery();
+                        SqlCommand hl7SentCommand = new SqlCommand("UPDATE WorklistPatientTemp SET HL7_Sent='true' WHERE drvID=@drvID and UniqueID=@UniqueID", j);
+                        hl7SentCommand.Parameters.AddWithValue("@drvID", drvID);
+                        hl7SentCommand.Parameters.AddWithValue("@UniqueID", strUniqueID[i3]);
+                        hl7SentCommand.ExecuteNonQuery();
                     }
                     catch (Exception)
                     {
@@ -1467,14 +1463,13 @@ namespace ObdeLor
                     //Perform email sending
                     try
                     {
-                        String emailaddress = EMailAddress[i3];
                         MailMessage mail1 = new MailMessage();
                         SmtpClient SmtpServer = new SmtpClient(HIS_EMailSMTPClient);
 
                         mail1.From = new MailAddress(HIS_EMail);
                         // The address field is a ';'-separated list. An empty entry makes To.Add
                         // throw, and the catch below then sets HIS_EMailSentFailure.
-                        String[] strEmailAddress = emailaddress.Split(';');
+                        String[] strEmailAddress = EMailAddress[i3].Split(';');
                         string strTo = "";
                         foreach (String email in strEmailAddress)
                         {
@@ -1498,7 +1493,7 @@ namespace ObdeLor
                         else if (HIS_EMailFormat == 1)
                         {
                             System.Net.Mail.Attachment attachment;
-                            strAttached = AppPath + "DCM\\" + StringReplacer(drvID, HIS_XMLFileName, SqlUseName, strUniqueID[i3], false).Replace("^", "_").Replace(" ", "").Replace("__", "_").Replace(":", "") + ".DCM";
+                            strAttached = AppPath + "DCM\\" + StringReplacer(drvID, HIS_PDFFileNameFormat, SqlUseName, strUniqueID[i3], false).Replace("^", "_").Replace(" ", "").Replace("__", "_").Replace(":", "") + ".DCM";
                             attachment = new System.Net.Mail.Attachment(strAttached);
                             mail1.Attachments.Add(attachment);
                         }
@@ -1525,10 +1520,10 @@ namespace ObdeLor
 
                         // EMail_Sent is written only after Send and the message box have both
                         // returned.
-                        SqlCommand CreationComm300 = new SqlCommand("UPDATE WorklistPatientTemp SET EMail_Sent='true' WHERE drvID=@drvID and UniqueID=@UniqueID", j);
-                        CreationComm300.Parameters.AddWithValue("@drvID", drvID);
-                        CreationComm300.Parameters.AddWithValue("@UniqueID", strUniqueID[i3]);
-                        CreationComm300.ExecuteNonQuery();
+                        SqlCommand emailSentCommand = new SqlCommand("UPDATE WorklistPatientTemp SET EMail_Sent='true' WHERE drvID=@drvID and UniqueID=@UniqueID", j);
+                        emailSentCommand.Parameters.AddWithValue("@drvID", drvID);
+                        emailSentCommand.Parameters.AddWithValue("@UniqueID", strUniqueID[i3]);
+                        emailSentCommand.ExecuteNonQuery();
                     }
                     catch (Exception)
                     {
@@ -1553,10 +1548,10 @@ namespace ObdeLor
                             "(drvID=@drvID AND MPPS_InProgressSent='true' AND MPPS_CancelCompletedSent='true' AND PerformedProcedureStepStatus='DISCONTINUED' AND WorklistValidity<@Validity)";
 
             Logger(AppPath, "Delete older than 45 days query=" + strQuery);
-            SqlCommand CreationComm = new SqlCommand(strQuery, j);
-            CreationComm.Parameters.AddWithValue("@drvID", drvID);
-            CreationComm.Parameters.AddWithValue("@Validity", currTimeString);
-            CreationComm.ExecuteNonQuery();
+            SqlCommand deleteCommand = new SqlCommand(strQuery, j);
+            deleteCommand.Parameters.AddWithValue("@drvID", drvID);
+            deleteCommand.Parameters.AddWithValue("@Validity", currTimeString);
+            deleteCommand.ExecuteNonQuery();
             myReader.Close();
 
 
@@ -1611,70 +1606,70 @@ namespace ObdeLor
             // WorklistPatientTemp table is empty.
             if (SqlMainName != "")
             {
-                SqlCommand comm300 = new SqlCommand("SELECT COUNT(*) from Worklist", k);
-                int count300 = (int)(comm300.ExecuteScalar());
-                if (count300 == 0)
+                SqlCommand worklistCountCommand = new SqlCommand("SELECT COUNT(*) from Worklist", k);
+                int rowCount = (int)(worklistCountCommand.ExecuteScalar());
+                if (rowCount == 0)
                 {
-                    SqlCommand CreationComm301 = new SqlCommand("", k);
+                    SqlCommand reseedCommand = new SqlCommand("", k);
                     // Reseeding an empty table to 0 makes the next inserted row get ID 1 again.
-                    CreationComm301.CommandText = "dbcc checkident([dbo.Worklist], RESEED,0)";
-                    CreationComm301.ExecuteNonQuery();
+                    reseedCommand.CommandText = "dbcc checkident([dbo.Worklist], RESEED,0)";
+                    reseedCommand.ExecuteNonQuery();
 
                 }
 
-                SqlCommand comm301 = new SqlCommand("SELECT COUNT(*) from WorklistPatientTemp", k);
-                count300 = (int)(comm301.ExecuteScalar());
-                if (count300 == 0)
+                SqlCommand patientTempCountCommand = new SqlCommand("SELECT COUNT(*) from WorklistPatientTemp", k);
+                rowCount = (int)(patientTempCountCommand.ExecuteScalar());
+                if (rowCount == 0)
                 {
-                    SqlCommand CreationComm401 = new SqlCommand("", k);
-                    CreationComm401.CommandText = "dbcc checkident([dbo.WorklistPatientTemp], RESEED,0)";
-                    CreationComm401.ExecuteNonQuery();
+                    SqlCommand reseedCommand = new SqlCommand("", k);
+                    reseedCommand.CommandText = "dbcc checkident([dbo.WorklistPatientTemp], RESEED,0)";
+                    reseedCommand.ExecuteNonQuery();
 
                 }
             }
 
             if (SqlBackupName != "")
             {
-                SqlCommand comm400 = new SqlCommand("SELECT COUNT(*) from Worklist", l);
-                int count400 = (int)(comm400.ExecuteScalar());
-                if (count400 == 0)
+                SqlCommand worklistCountCommand = new SqlCommand("SELECT COUNT(*) from Worklist", l);
+                int rowCount = (int)(worklistCountCommand.ExecuteScalar());
+                if (rowCount == 0)
                 {
-                    SqlCommand CreationComm500 = new SqlCommand("", l);
-                    CreationComm500.CommandText = "dbcc checkident([dbo.Worklist], RESEED,0)";
-                    CreationComm500.ExecuteNonQuery();
+                    SqlCommand reseedCommand = new SqlCommand("", l);
+                    reseedCommand.CommandText = "dbcc checkident([dbo.Worklist], RESEED,0)";
+                    reseedCommand.ExecuteNonQuery();
 
                 }
 
-                SqlCommand comm401 = new SqlCommand("SELECT COUNT(*) from WorklistPatientTemp", l);
-                count400 = (int)(comm401.ExecuteScalar());
-                if (count400 == 0)
+                SqlCommand patientTempCountCommand = new SqlCommand("SELECT COUNT(*) from WorklistPatientTemp", l);
+                rowCount = (int)(patientTempCountCommand.ExecuteScalar());
+                if (rowCount == 0)
                 {
-                    SqlCommand CreationComm501 = new SqlCommand("", l);
-                    CreationComm501.CommandText = "dbcc checkident([dbo.WorklistPatientTemp], RESEED,0)";
-                    CreationComm501.ExecuteNonQuery();
+                    SqlCommand reseedCommand = new SqlCommand("", l);
+                    reseedCommand.CommandText = "dbcc checkident([dbo.WorklistPatientTemp], RESEED,0)";
+                    reseedCommand.ExecuteNonQuery();
 
                 }
             }
 
             if (SqlLocalName != "")
             {
-                SqlCommand comm600 = new SqlCommand("SELECT COUNT(*) from Worklist", m);
-                int count600 = (int)(comm600.ExecuteScalar());
-                if (count600 == 0)
+                SqlCommand worklistCountCommand = new SqlCommand("SELECT COUNT(*) from Worklist", m);
+                int rowCount = (int)(worklistCountCommand.ExecuteScalar());
+                if (rowCount == 0)
                 {
-                    SqlCommand CreationComm600 = new SqlCommand("", m);
-                    CreationComm600.CommandText = "dbcc checkident([dbo.Worklist], RESEED,0)";
-                    CreationComm600.ExecuteNonQuery();
+                    SqlCommand reseedCommand = new SqlCommand("", m);
+                    reseedCommand.CommandText = "dbcc checkident([dbo.Worklist], RESEED,0)";
+                    reseedCommand.ExecuteNonQuery();
 
                 }
 
-                SqlCommand comm601 = new SqlCommand("SELECT COUNT(*) from WorklistPatientTemp", m);
-                count600 = (int)(comm601.ExecuteScalar());
-                if (count600 == 0)
+                SqlCommand patientTempCountCommand = new SqlCommand("SELECT COUNT(*) from WorklistPatientTemp", m);
+                rowCount = (int)(patientTempCountCommand.ExecuteScalar());
+                if (rowCount == 0)
                 {
-                    SqlCommand CreationComm601 = new SqlCommand("", m);
-                    CreationComm601.CommandText = "dbcc checkident([dbo.WorklistPatientTemp], RESEED,0)";
-                    CreationComm601.ExecuteNonQuery();
+                    SqlCommand reseedCommand = new SqlCommand("", m);
+                    reseedCommand.CommandText = "dbcc checkident([dbo.WorklistPatientTemp], RESEED,0)";
+                    reseedCommand.ExecuteNonQuery();
 
                 }
             }
