@@ -144,8 +144,8 @@ namespace ObdeLor
                     myReader1.Close();
 
                     string UpdateString = "";
-                    string UpdateString2 = "";
-                    string UpdateString3 = "";
+                    string UpdateValue = "";
+                    string HL7Column = "";
                     List<string> UpdateValues = new List<string>();
                     // A "]" in drvID is doubled so the bracketed table name stays one identifier.
                     // A null drvID gives "[WorklistVisualSettings_]".
@@ -155,9 +155,9 @@ namespace ObdeLor
                     SqlCommand myCommand2 = new SqlCommand(SelectString, myConnection);
                     int i;
                     int Counter1 = 0;
-                    string[] SelArr1 = new string[1000]; //WorklistTag
-                    string[] SelArr2 = new string[1000]; //WorklistHL7
-                    string[] SelArr3 = new string[1000]; //WorklistLength
+                    string[] SelTags = new string[1000]; //WorklistTag
+                    string[] SelHL7Columns = new string[1000]; //WorklistHL7
+                    string[] SelLengths = new string[1000]; //WorklistLength
                     SqlDataReader myReader2 = myCommand2.ExecuteReader();
                     // Only the first settings row counts. A column is kept only if its value is
                     // non-empty and not "None", so Counter1 can be smaller than WorklistCounter2.
@@ -165,12 +165,12 @@ namespace ObdeLor
                     {
                         for (i = 0; i < WorklistCounter2; i++)
                         {
-                            UpdateString3 = string.Format("{0}", myReader2[WorklistTag2[i]]);
-                            if (UpdateString3 != "None" && UpdateString3.Length > 0) //not 0 length or None
+                            HL7Column = string.Format("{0}", myReader2[WorklistTag2[i]]);
+                            if (HL7Column != "None" && HL7Column.Length > 0) //not 0 length or None
                             {
-                                SelArr1[Counter1] = WorklistTag2[i]; //WorklistTag
-                                SelArr2[Counter1] = UpdateString3;   //WorklistHL7
-                                SelArr3[Counter1] = WorklistLength[i];
+                                SelTags[Counter1] = WorklistTag2[i]; //WorklistTag
+                                SelHL7Columns[Counter1] = HL7Column;   //WorklistHL7
+                                SelLengths[Counter1] = WorklistLength[i];
                                 Counter1++;
                             }
                         }
@@ -183,8 +183,8 @@ namespace ObdeLor
 
                     for (int j = 0; j < Counter1; j++)
                     {
-                        Logger(AppPath, "STR=" + "SELECT " + SelArr2[j] + " FROM Worklist WHERE StudyInstanceUID='" + ChosenStudyInstanceUID + "' and drvID='" + drvID + "'");
-                        SqlCommand myCommand3 = new SqlCommand("SELECT " + SelArr2[j] + " FROM Worklist WHERE StudyInstanceUID=@StudyInstanceUID and drvID=@drvID", myConnection);
+                        Logger(AppPath, "STR=" + "SELECT " + SelHL7Columns[j] + " FROM Worklist WHERE StudyInstanceUID='" + ChosenStudyInstanceUID + "' and drvID='" + drvID + "'");
+                        SqlCommand myCommand3 = new SqlCommand("SELECT " + SelHL7Columns[j] + " FROM Worklist WHERE StudyInstanceUID=@StudyInstanceUID and drvID=@drvID", myConnection);
                         AddWorklistKeyParameters(myCommand3, ChosenStudyInstanceUID, drvID);
                         using (SqlDataReader myReader3 = myCommand3.ExecuteReader())
                         {
@@ -192,16 +192,16 @@ namespace ObdeLor
                             {
                                 // Trailing spaces are removed before the length limit is applied.
                                 // With a limit of 10, "ABCDEFGHIJKL  " becomes "ABCDEFGHIJ".
-                                UpdateString2 = string.Format("{0}", myReader3[SelArr2[j]]).TrimEnd(' ');
-                                if (UpdateString2.Length > Int32.Parse(SelArr3[j])) UpdateString2 = UpdateString2.Substring(0, Int32.Parse(SelArr3[j]));
+                                UpdateValue = string.Format("{0}", myReader3[SelHL7Columns[j]]).TrimEnd(' ');
+                                if (UpdateValue.Length > Int32.Parse(SelLengths[j])) UpdateValue = UpdateValue.Substring(0, Int32.Parse(SelLengths[j]));
                             }
                             myReader3.Close();
                         }
-                        // If no Worklist row matched, UpdateString2 keeps the value from the
+                        // If no Worklist row matched, UpdateValue keeps the value from the
                         // previous column, or "" for the first one, and that value is still
                         // written.
-                        UpdateString += SelArr1[j] + "=@Value" + j + ", ";
-                        UpdateValues.Add(UpdateString2);
+                        UpdateString += SelTags[j] + "=@Value" + j + ", ";
+                        UpdateValues.Add(UpdateValue);
                     }
 
                     // Substring removes the final ", ". With Counter1 equal to 0 there is no

@@ -54,9 +54,9 @@ namespace ObdeLor
 
             // Sets the date format to ymd for this session, so the yyyyMMdd literals built below
             // are read the same way on every server.
-            SqlCommand qcm2 = new SqlCommand("set dateformat ymd", con);
-            qcm2.CommandText = "set dateformat ymd";
-            qcm2.ExecuteNonQuery();
+            SqlCommand dateFormatCmd = new SqlCommand("set dateformat ymd", con);
+            dateFormatCmd.CommandText = "set dateformat ymd";
+            dateFormatCmd.ExecuteNonQuery();
 
             // Secondary databases are opened only when they are configured and distinct from the
             // working one. The same test guards every later use and close of them.
@@ -64,27 +64,27 @@ namespace ObdeLor
             {
                 conMain.Open();
 
-                SqlCommand qcm2M = new SqlCommand("set dateformat ymd", conMain);
-                qcm2M.CommandText = "set dateformat ymd";
-                qcm2M.ExecuteNonQuery();
+                SqlCommand dateFormatCmdMain = new SqlCommand("set dateformat ymd", conMain);
+                dateFormatCmdMain.CommandText = "set dateformat ymd";
+                dateFormatCmdMain.ExecuteNonQuery();
             }
 
             if (SQLStringBackup != "" && SQLStringBackup != SQLString)
             {
                 conBackup.Open();
 
-                SqlCommand qcm2B = new SqlCommand("set dateformat ymd", conBackup);
-                qcm2B.CommandText = "set dateformat ymd";
-                qcm2B.ExecuteNonQuery();
+                SqlCommand dateFormatCmdBackup = new SqlCommand("set dateformat ymd", conBackup);
+                dateFormatCmdBackup.CommandText = "set dateformat ymd";
+                dateFormatCmdBackup.ExecuteNonQuery();
             }
 
             if (SQLStringLocal != "" && SQLStringLocal != SQLString)
             {
                 conLocal.Open();
 
-                SqlCommand qcm2L = new SqlCommand("set dateformat ymd", conLocal);
-                qcm2L.CommandText = "set dateformat ymd";
-                qcm2L.ExecuteNonQuery();
+                SqlCommand dateFormatCmdLocal = new SqlCommand("set dateformat ymd", conLocal);
+                dateFormatCmdLocal.CommandText = "set dateformat ymd";
+                dateFormatCmdLocal.ExecuteNonQuery();
             }
 
             int iRetVal = 0;
@@ -255,8 +255,8 @@ namespace ObdeLor
             {
                 if (AutoFillType == 5) //if HIS Sync is onboard.
                 {
-                    SqlCommand scbd = new SqlCommand("Select WorklistQuery from WorklistSort where WorklistTag='PatientSex'", con);
-                    using (SqlDataReader sdr = scbd.ExecuteReader())
+                    SqlCommand scSex = new SqlCommand("Select WorklistQuery from WorklistSort where WorklistTag='PatientSex'", con);
+                    using (SqlDataReader sdr = scSex.ExecuteReader())
                     {
 
                         while (sdr.Read())
@@ -349,8 +349,8 @@ namespace ObdeLor
             if (AutoFillType == 5)
             {
 
-                SqlCommand scsspssd = new SqlCommand("Select WorklistQuery from WorklistSort where WorklistTag='ScheduledProcedureStepStartDate'", con);
-                using (SqlDataReader sdr = scsspssd.ExecuteReader())
+                SqlCommand scStartDate = new SqlCommand("Select WorklistQuery from WorklistSort where WorklistTag='ScheduledProcedureStepStartDate'", con);
+                using (SqlDataReader sdr = scStartDate.ExecuteReader())
                 {
 
                     while (sdr.Read())
@@ -432,8 +432,8 @@ namespace ObdeLor
 
                 if (AutoFillType == 5)
                 {
-                    SqlCommand sscbd = new SqlCommand("Select WorklistQuery from WorklistSort where WorklistTag='ScheduledProcedureStepStartTime'", con);
-                    using (SqlDataReader sdr = sscbd.ExecuteReader())
+                    SqlCommand scStartTime = new SqlCommand("Select WorklistQuery from WorklistSort where WorklistTag='ScheduledProcedureStepStartTime'", con);
+                    using (SqlDataReader sdr = scStartTime.ExecuteReader())
                     {
 
                         while (sdr.Read())
@@ -491,8 +491,8 @@ namespace ObdeLor
             #region Modality
             if (AutoFillType == 5)
             {
-                SqlCommand scschemmod = new SqlCommand("Select WorklistQuery from WorklistSort where WorklistTag='Modality'", con);
-                using (SqlDataReader sdr = scschemmod.ExecuteReader())
+                SqlCommand scModalityTag = new SqlCommand("Select WorklistQuery from WorklistSort where WorklistTag='Modality'", con);
+                using (SqlDataReader sdr = scModalityTag.ExecuteReader())
                 {
 
                     while (sdr.Read())
@@ -523,8 +523,8 @@ namespace ObdeLor
 
             #region ScheduledStationAETitle
 
-            string strDirectory;
-            strDirectory = "";
+            string strStationAETitle;
+            strStationAETitle = "";
 
             // The column name is built from the scheduled-station index plus 1 and the HIS station
             // number. Example: ScheduledStationNumber 0 and HIS_StationNumber 2 give
@@ -535,14 +535,14 @@ namespace ObdeLor
 
                 while (sdr.Read())
                 {
-                    strDirectory = string.Format("{0}", sdr["ScheduledStation" + Convert.ToString(ScheduledStationNumber + 1) + "AETitle_" + Convert.ToString(HIS_StationNumber)]);
+                    strStationAETitle = string.Format("{0}", sdr["ScheduledStation" + Convert.ToString(ScheduledStationNumber + 1) + "AETitle_" + Convert.ToString(HIS_StationNumber)]);
                 }
             }
 
             // A station title containing "AET Station", or an empty one, counts as not configured.
             // In that case no AE title filter is added, and the SQL query keeps its trailing "
             // AND" for the final trim.
-            if (strDirectory.IndexOf("AET Station") < 0 && strDirectory.Length > 0)
+            if (strStationAETitle.IndexOf("AET Station") < 0 && strStationAETitle.Length > 0)
             {
                 if (AutoFillType == 5)
                 {
@@ -554,8 +554,8 @@ namespace ObdeLor
                         {
                             strAttributeValueTag = string.Format("{0}", sdr["WorklistQuery"]);
                         }
-                        strAttributeValueTag2 += strAttributeValueTag + "=\"" + strDirectory + "\" ";
-                        SQLQuery = SQLQuery + " ScheduledStationAETitle='" + SqlText(strDirectory) + "'    ";
+                        strAttributeValueTag2 += strAttributeValueTag + "=\"" + strStationAETitle + "\" ";
+                        SQLQuery = SQLQuery + " ScheduledStationAETitle='" + SqlText(strStationAETitle) + "'    ";
 
 
                         Logger(AppPath, "StationNumber=" + HIS_StationNumber);
@@ -686,23 +686,23 @@ namespace ObdeLor
                 // Builds the space-joined list of known WorklistTag names, used above to decide
                 // which response tags are stored. The other two columns are read but their values
                 // are discarded.
-                SqlCommand scAttriTagName2 = new SqlCommand("select [WorklistTag], [WorklistTagName], [WorklistTagLengthInMWL] from WorklistSort order by WorklistTagIndex ASC", con);
-                SqlDataReader AttriTagName12 = scAttriTagName2.ExecuteReader();
+                SqlCommand scTagNames = new SqlCommand("select [WorklistTag], [WorklistTagName], [WorklistTagLengthInMWL] from WorklistSort order by WorklistTagIndex ASC", con);
+                SqlDataReader tagNamesReader = scTagNames.ExecuteReader();
 
-                while (AttriTagName12.Read())
+                while (tagNamesReader.Read())
                 {
-                    AttributeValueTag = string.Format("{0}", AttriTagName12["WorklistTag"]);
-                    string.Format("{0}", AttriTagName12["WorklistTagName"]);
-                    string strStr = string.Format("{0}", AttriTagName12["WorklistTagLengthInMWL"]);
+                    AttributeValueTag = string.Format("{0}", tagNamesReader["WorklistTag"]);
+                    string.Format("{0}", tagNamesReader["WorklistTagName"]);
+                    string strTagLength = string.Format("{0}", tagNamesReader["WorklistTagLengthInMWL"]);
 
                     AttributeValueTags = AttributeValueTags + " " + AttributeValueTag;
-                    int.Parse(strStr);
+                    int.Parse(strTagLength);
                 }
 
-                AttriTagName12.Close();
+                tagNamesReader.Close();
 
                 string st = "";
-                string last = "";
+                string values = "";
 
                 // split[1] is the second output line. Association failures show up there; any other
                 // failure leaves out the closing "Releasing Association" line. In both cases no
@@ -761,9 +761,9 @@ namespace ObdeLor
 
                     if (intCnt == 0)
                     {
-                        SqlCommand scspcn = new SqlCommand("", con);
-                        scspcn.CommandText = "dbcc checkident([dbo.Worklist], RESEED,0)";
-                        scspcn.ExecuteNonQuery();
+                        SqlCommand reseedCmd = new SqlCommand("", con);
+                        reseedCmd.CommandText = "dbcc checkident([dbo.Worklist], RESEED,0)";
+                        reseedCmd.ExecuteNonQuery();
                     }
 
                     if (SQLStringMain != "" && SQLStringMain != SQLString)
@@ -774,9 +774,9 @@ namespace ObdeLor
 
                         if (intCntm == 0)
                         {
-                            SqlCommand scspcn = new SqlCommand("", conMain);
-                            scspcn.CommandText = "dbcc checkident([dbo.Worklist], RESEED,0)";
-                            scspcn.ExecuteNonQuery();
+                            SqlCommand reseedCmd = new SqlCommand("", conMain);
+                            reseedCmd.CommandText = "dbcc checkident([dbo.Worklist], RESEED,0)";
+                            reseedCmd.ExecuteNonQuery();
                         }
                     }
 
@@ -787,9 +787,9 @@ namespace ObdeLor
 
                         if (intCntb == 0)
                         {
-                            SqlCommand scspcn = new SqlCommand("", conBackup);
-                            scspcn.CommandText = "dbcc checkident([dbo.Worklist], RESEED,0)";
-                            scspcn.ExecuteNonQuery();
+                            SqlCommand reseedCmd = new SqlCommand("", conBackup);
+                            reseedCmd.CommandText = "dbcc checkident([dbo.Worklist], RESEED,0)";
+                            reseedCmd.ExecuteNonQuery();
                         }
                     }
 
@@ -799,9 +799,9 @@ namespace ObdeLor
                         int intCntl = (int)scchkl.ExecuteScalar();
                         if (intCntl == 0)
                         {
-                            SqlCommand scspcn = new SqlCommand("", conLocal);
-                            scspcn.CommandText = "dbcc checkident([dbo.Worklist], RESEED,0)";
-                            scspcn.ExecuteNonQuery();
+                            SqlCommand reseedCmd = new SqlCommand("", conLocal);
+                            reseedCmd.CommandText = "dbcc checkident([dbo.Worklist], RESEED,0)";
+                            reseedCmd.ExecuteNonQuery();
                         }
                     }
 
@@ -810,10 +810,10 @@ namespace ObdeLor
                     int k = 0;
 
                     st = "";
-                    last = "";
+                    values = "";
 
-                    System.DateTime dtUtc = System.DateTime.Now;
-                    string validity = dtUtc.ToString("yyyy-MM-dd HH:mm:ss");
+                    System.DateTime dtNow = System.DateTime.Now;
+                    string validity = dtNow.ToString("yyyy-MM-dd HH:mm:ss");
 
                     // Walks the Findscu output from the third line until the line containing
                     // "Releasing Association", which the check above made sure is there.
@@ -840,14 +840,14 @@ namespace ObdeLor
                         if ((k > 0) && (split[j].IndexOf("[") > 0) && (AttributeValueTags.IndexOf(extractTag) != -1))
                         {
                             st = (st + SqlName(split[j].Substring(split[j].LastIndexOf(" ") + 1, (split[j].Length - split[j].LastIndexOf(" ")) - 2)) + ", ");
-                            if (last == null)
+                            if (values == null)
                             {
-                                last = "";
+                                values = "";
                             }
                             // The value is the text between the first '[' and the first ']',
                             // written as an N'' literal so that non-ASCII names survive the
                             // insert.
-                            last = last + "N'" + SqlText(split[j].Substring(split[j].IndexOf("[") + 1, ((split[j].IndexOf("]") - split[j].IndexOf("[")) - 1))) + "', ";
+                            values = values + "N'" + SqlText(split[j].Substring(split[j].IndexOf("[") + 1, ((split[j].IndexOf("]") - split[j].IndexOf("[")) - 1))) + "', ";
                         }
 
 
@@ -858,14 +858,14 @@ namespace ObdeLor
                             // collected columns and values are written out as one INSERT, and both
                             // buffers are reset for the next record. A response that yielded no
                             // matching tags has nothing to write and is skipped.
-                            if (((split[j].IndexOf("----------------------") > 0) || (split[j].IndexOf("INCOMING DIMSE MESSAGE") > 0) || (split[j].IndexOf("Received Final Find Response") > 0)) && last != "")
+                            if (((split[j].IndexOf("----------------------") > 0) || (split[j].IndexOf("INCOMING DIMSE MESSAGE") > 0) || (split[j].IndexOf("Received Final Find Response") > 0)) && values != "")
                             {
                                 // drvID and a shared WorklistValidity timestamp are prepended to
                                 // every row. This means all rows from one search carry the same
                                 // validity time.
                                 st = ("INSERT [dbo].[Worklist] ([drvID], [WorklistValidity], " + st);
                                 // Remove(Length - 2) drops the trailing ", " from both lists.
-                                st = st.Remove(st.Length - 2) + ") VALUES ('" + SqlText(drvID) + "', '" + validity + "', " + last.Remove(last.Length - 2) + ") ";
+                                st = st.Remove(st.Length - 2) + ") VALUES ('" + SqlText(drvID) + "', '" + validity + "', " + values.Remove(values.Length - 2) + ") ";
 
                                 Logger(AppPath, st);
 
@@ -902,7 +902,7 @@ namespace ObdeLor
                                 }
 
                                 st = "";
-                                last = "";
+                                values = "";
                             } // if 
 
                         } // if
