@@ -43,10 +43,6 @@ namespace ObdeLor
 
             int HIS_MPPSOut = Globals.HIS_MPPSOut;
             int HIS_MPPSSentFailure = Globals.HIS_MPPSSentFailure;
-            int HIS_StationNumber = Globals.HIS_StationNumber;
-            string m_UserNameGlobe = Globals.m_UserNameGlobe;
-            string m_UserDepGlobe = Globals.m_UserDepGlobe;
-            string m_UserHospitalGlobe = Globals.m_UserHospitalGlobe;
 
             Logger(AppPath, "drvID=" + drvID);
             Logger(AppPath, "AutoFillType=" + AutoFillType);
@@ -69,7 +65,7 @@ namespace ObdeLor
             string Title = "";
             string RecordStatus = "";
             string CollectDoctor = "";
-            string Special = "";
+            string selectStatus = "";
             string workTable = "";
             // Any other drvID leaves workTable empty, so the SELECT built below would have no
             // table name and fail when the entry is in worklist mode.
@@ -84,9 +80,9 @@ namespace ObdeLor
             // record below.
             if (AutoFillType == 5 || AutoFillType == 6)
             {
-                SqlConnection myConnection_Local = new SqlConnection(SqlMainName);
+                SqlConnection myConnection_Main = new SqlConnection(SqlMainName);
                 SqlConnection myConnection_Backup = new SqlConnection(SqlBackupName);
-                SqlConnection myConnection_Send = new SqlConnection(SqlLocalName);
+                SqlConnection myConnection_Local = new SqlConnection(SqlLocalName);
 
                 // The ymd date format is session scoped, so it has to be set on each connection
                 // before any date text is written through it.
@@ -100,10 +96,10 @@ namespace ObdeLor
                 // repeat the same test and must stay in step with it.
                 if (SqlMainName != "" && SqlMainName != SqlUseName)
                 {
-                    myConnection_Local.Open();
-                    SqlCommand myCommanddateformat_Local = new SqlCommand(sqlsetdateformat, myConnection_Local);
-                    myCommanddateformat_Local.CommandText = sqlsetdateformat;
-                    myCommanddateformat_Local.ExecuteNonQuery();
+                    myConnection_Main.Open();
+                    SqlCommand myCommanddateformat_Main = new SqlCommand(sqlsetdateformat, myConnection_Main);
+                    myCommanddateformat_Main.CommandText = sqlsetdateformat;
+                    myCommanddateformat_Main.ExecuteNonQuery();
                 }
                 if (SqlBackupName != "" && SqlBackupName != SqlUseName)
                 {
@@ -114,24 +110,24 @@ namespace ObdeLor
                 }
                 if (SqlLocalName != "" && SqlLocalName != SqlUseName)
                 {
-                    myConnection_Send.Open();
-                    SqlCommand myCommanddateformat_Send = new SqlCommand(sqlsetdateformat, myConnection_Send);
-                    myCommanddateformat_Send.CommandText = sqlsetdateformat;
-                    myCommanddateformat_Send.ExecuteNonQuery();
+                    myConnection_Local.Open();
+                    SqlCommand myCommanddateformat_Local = new SqlCommand(sqlsetdateformat, myConnection_Local);
+                    myCommanddateformat_Local.CommandText = sqlsetdateformat;
+                    myCommanddateformat_Local.ExecuteNonQuery();
                 }
 
 
-                Special = "SELECT [RecordStatus], [CollectDoctor] FROM " + workTable + " WHERE UniqueID=@UniqueID";
-                Logger(AppPath, "Special=" + Special);
-                SqlCommand mySpecial = new SqlCommand(Special, myConnection);
-                mySpecial.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
-                SqlDataReader myReaderSpecial = mySpecial.ExecuteReader();
-                if (myReaderSpecial.Read())
+                selectStatus = "SELECT [RecordStatus], [CollectDoctor] FROM " + workTable + " WHERE UniqueID=@UniqueID";
+                Logger(AppPath, "Special=" + selectStatus);
+                SqlCommand myCommandStatus = new SqlCommand(selectStatus, myConnection);
+                myCommandStatus.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
+                SqlDataReader myReaderStatus = myCommandStatus.ExecuteReader();
+                if (myReaderStatus.Read())
                 {
-                    RecordStatus = String.Format("{0}", myReaderSpecial["RecordStatus"]);
-                    CollectDoctor = String.Format("{0}", myReaderSpecial["CollectDoctor"]);
+                    RecordStatus = String.Format("{0}", myReaderStatus["RecordStatus"]);
+                    CollectDoctor = String.Format("{0}", myReaderStatus["CollectDoctor"]);
                 }
-                myReaderSpecial.Close();
+                myReaderStatus.Close();
                 Logger(AppPath, "RecordStatus=" + RecordStatus);
                 Logger(AppPath, "CollectDoctor=" + CollectDoctor);
                 bool proceedCancel = false;
@@ -183,12 +179,10 @@ namespace ObdeLor
                     // The compact stamp, e.g. "20240305140709123", is not used after this point.
                     currentTime_mpps = FormattedDateTime + SchedulProcedureStepEndTime.Substring(0, 6) + SchedulProcedureStepEndTime.Substring(7, 3);
                     string MPPS_Status = "DISCONTINUED";
-                    string SchedulProcedureStepEndDate = FormattedDateTime;
-                    string SchedulProcedureStepEndTime_Final = SchedulProcedureStepEndTime;
 
                     // The entry is marked deleted and DISCONTINUED before any send, so the row
                     // changes even when the message later fails.
-                    string UpdateString1_mpps = "UPDATE WorklistPatientTemp SET Deleted='True', PerformedProcedureStepEndDate='" + SchedulProcedureStepEndDate + "', PerformedProcedureStepEndTime='" + SchedulProcedureStepEndTime_Final + "', PerformedProcedureStepStatus='" + MPPS_Status + "' WHERE drvID=@drvID and UniqueID=@UniqueID";
+                    string UpdateString1_mpps = "UPDATE WorklistPatientTemp SET Deleted='True', PerformedProcedureStepEndDate='" + FormattedDateTime + "', PerformedProcedureStepEndTime='" + SchedulProcedureStepEndTime + "', PerformedProcedureStepStatus='" + MPPS_Status + "' WHERE drvID=@drvID and UniqueID=@UniqueID";
                     SqlCommand Update1_mpps = new SqlCommand(UpdateString1_mpps, myConnection);
                     Update1_mpps.Parameters.AddWithValue("@drvID", drvID ?? "");
                     Update1_mpps.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
@@ -199,7 +193,7 @@ namespace ObdeLor
                     {
                         // Skips the send when any destination field still contains its placeholder
                         // label, i.e. MPPS was never set up.
-                        if (!((HIS_MPPSCallingAET.IndexOf("MPPS Calling AET" as string) != -1) || (HIS_MPPSCalledAET.IndexOf("MPPS Called AET" as string) != -1) || (HIS_MPPSIPAddress.IndexOf("MPPS IP Address" as string) != -1) || (HIS_MPPSPort.IndexOf("MPPS Port" as string) != -1)))
+                        if (!((HIS_MPPSCallingAET.IndexOf("MPPS Calling AET") != -1) || (HIS_MPPSCalledAET.IndexOf("MPPS Called AET") != -1) || (HIS_MPPSIPAddress.IndexOf("MPPS IP Address") != -1) || (HIS_MPPSPort.IndexOf("MPPS Port") != -1)))
                         {
                             // The helper gets the device, connection string and quoted id;
                             // embedded quotes in the id are escaped so it stays one argument.
@@ -259,11 +253,11 @@ namespace ObdeLor
                     Logger(AppPath, "MPPS DISCONTINUED message not sent");
                 }
                 if (SqlMainName != "" && SqlMainName != SqlUseName)
-                    myConnection_Local.Close();
+                    myConnection_Main.Close();
                 if (SqlBackupName != "" && SqlBackupName != SqlUseName)
                     myConnection_Backup.Close();
                 if (SqlLocalName != "" && SqlLocalName != SqlUseName)
-                    myConnection_Send.Close();
+                    myConnection_Local.Close();
             }
 
             // The audit record is written for every type, with an empty title outside types 5 and
@@ -433,9 +427,9 @@ namespace ObdeLor
             Logger(AppPath, " ");
 
             // Here the extra connections are opened for every device type, unlike the cancel path.
-            SqlConnection myConnection_Local = new SqlConnection(SqlMainName);
+            SqlConnection myConnection_Main = new SqlConnection(SqlMainName);
             SqlConnection myConnection_Backup = new SqlConnection(SqlBackupName);
-            SqlConnection myConnection_Send = new SqlConnection(SqlLocalName);
+            SqlConnection myConnection_Local = new SqlConnection(SqlLocalName);
              
 
             string sqlsetdateformat = "set dateformat ymd";
@@ -445,10 +439,10 @@ namespace ObdeLor
 
             if (SqlMainName != "" && SqlMainName != SqlUseName)
             {
-                myConnection_Local.Open();
-                SqlCommand myCommanddateformat_Local = new SqlCommand(sqlsetdateformat, myConnection_Local);
-                myCommanddateformat_Local.CommandText = sqlsetdateformat;
-                myCommanddateformat_Local.ExecuteNonQuery();
+                myConnection_Main.Open();
+                SqlCommand myCommanddateformat_Main = new SqlCommand(sqlsetdateformat, myConnection_Main);
+                myCommanddateformat_Main.CommandText = sqlsetdateformat;
+                myCommanddateformat_Main.ExecuteNonQuery();
             }
             if (SqlBackupName != "" && SqlBackupName != SqlUseName)
             {
@@ -459,10 +453,10 @@ namespace ObdeLor
             }
             if (SqlLocalName != "" && SqlLocalName != SqlUseName)
             {
-                myConnection_Send.Open();
-                SqlCommand myCommanddateformat_Send = new SqlCommand(sqlsetdateformat, myConnection_Send);
-                myCommanddateformat_Send.CommandText = sqlsetdateformat;
-                myCommanddateformat_Send.ExecuteNonQuery();
+                myConnection_Local.Open();
+                SqlCommand myCommanddateformat_Local = new SqlCommand(sqlsetdateformat, myConnection_Local);
+                myCommanddateformat_Local.CommandText = sqlsetdateformat;
+                myCommanddateformat_Local.ExecuteNonQuery();
             }
 
 
@@ -521,7 +515,7 @@ namespace ObdeLor
 
                 // Placeholder text in any destination field means MPPS is not configured; the user
                 // is told and 1 is returned.
-                if (!((HIS_MPPSCallingAET.IndexOf("MPPS Calling AET" as string) != -1) || (HIS_MPPSCalledAET.IndexOf("MPPS Called AET" as string) != -1) || (HIS_MPPSIPAddress.IndexOf("MPPS IP Address" as string) != -1) || (HIS_MPPSPort.IndexOf("MPPS Port" as string) != -1)))
+                if (!((HIS_MPPSCallingAET.IndexOf("MPPS Calling AET") != -1) || (HIS_MPPSCalledAET.IndexOf("MPPS Called AET") != -1) || (HIS_MPPSIPAddress.IndexOf("MPPS IP Address") != -1) || (HIS_MPPSPort.IndexOf("MPPS Port") != -1)))
                 {
                     string strargs_mpps = " " + drvID + " \"" + SqlUseName + "\" " + "\"" + (ChosenUniqueID ?? "").Replace("\"", "\\\"") + "\"";
                     Process process_mpps = new Process();
@@ -581,7 +575,7 @@ namespace ObdeLor
             string currentTimeAudit = dateAudit.ToString("yyyy-MM-dd HH:mm:ss.fff");
             // The timestamp and station number are inserted as literal text, so the column formats
             // depend on the ymd date format set above.
-            string insertString = "INSERT INTO WorklistAuditTrail ([drvID], [DateTime], [User], [Department], [Hospital], [Status], [StationNumber], [UniqueID]) VALUES (@drvID, '" + currentTimeAudit + "', @User, @Department, @Hospital, 'Acquisition finished','" + HIS_StationNumber.ToString() + "', @UniqueID)";
+            string insertString = "INSERT INTO WorklistAuditTrail ([drvID], [DateTime], [User], [Department], [Hospital], [Status], [StationNumber], [UniqueID]) VALUES (@drvID, '" + currentTimeAudit + "', @User, @Department, @Hospital, 'Acquisition finished','" + HIS_StationNumber + "', @UniqueID)";
             Logger(AppPath, "AuditTrail INSERT INTO string=" + insertString);
             SqlCommand myCommand_insertString = new SqlCommand(insertString, myConnection);
             myCommand_insertString.CommandText = insertString;
@@ -596,7 +590,7 @@ namespace ObdeLor
             // finished entry too; each branch depends on its connection having been opened above.
             if (SqlMainName != SqlUseName && SqlMainName != "")
             {
-                SqlCommand myCommandFinishAcquisition1 = new SqlCommand(strCommand, myConnection_Local);
+                SqlCommand myCommandFinishAcquisition1 = new SqlCommand(strCommand, myConnection_Main);
                 myCommandFinishAcquisition1.CommandText = DeleteString;
                 myCommandFinishAcquisition1.Parameters.AddWithValue("@drvID", drvID ?? "");
                 myCommandFinishAcquisition1.Parameters.AddWithValue("@StudyInstanceUID", ChosenStudyInstanceUID);
@@ -612,7 +606,7 @@ namespace ObdeLor
             }
             if (SqlLocalName != SqlUseName && SqlLocalName != "")
             {
-                SqlCommand myCommandFinishAcquisition1 = new SqlCommand(strCommand, myConnection_Send);
+                SqlCommand myCommandFinishAcquisition1 = new SqlCommand(strCommand, myConnection_Local);
                 myCommandFinishAcquisition1.CommandText = DeleteString;
                 myCommandFinishAcquisition1.Parameters.AddWithValue("@drvID", drvID ?? "");
                 myCommandFinishAcquisition1.Parameters.AddWithValue("@StudyInstanceUID", ChosenStudyInstanceUID);
@@ -622,11 +616,11 @@ namespace ObdeLor
            
             myConnection.Close();
             if (SqlMainName != "" && SqlMainName != SqlUseName)
-                myConnection_Local.Close();
+                myConnection_Main.Close();
             if (SqlBackupName != "" && SqlBackupName != SqlUseName)
                 myConnection_Backup.Close();
             if (SqlLocalName != "" && SqlLocalName != SqlUseName)
-                myConnection_Send.Close();
+                myConnection_Local.Close();
 
             Logger(AppPath, "EEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEE FinishAcquisition function finished EEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEEE");
 

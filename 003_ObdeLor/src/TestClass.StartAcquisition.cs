@@ -32,9 +32,6 @@ namespace ObdeLor
             HIS_MPPSSentFailure = Globals.HIS_MPPSSentFailure;
             HIS_ScheduledStationNumber = Globals.HIS_ScheduledStationNumber;
             HIS_StationNumber = Globals.HIS_StationNumber;
-            string m_UserName = Globals.m_UserNameGlobe;
-            string m_UserSector = Globals.m_UserDepGlobe;
-            string m_UserHospital = Globals.m_UserHospitalGlobe;
             Logger(AppPath, "drvID=" + drvID);
             Logger(AppPath, "AutoFillType=" + AutoFillType);
             Logger(AppPath, "ChosenUniqueID=" + ChosenUniqueID);
@@ -234,11 +231,11 @@ namespace ObdeLor
                     ////----------Transfer the worklist record into WorklistPatientTemp table-----------
                     string0 = "INSERT INTO WorklistPatientTemp (drvID," + DemogStringAll + ", " + DemogStringHL7 + ") SELECT drvID," + DemogStringAll + ", " + DemogStringHL7 + " FROM Worklist WHERE StudyInstanceUID=@StudyInstanceUID AND drvID=@drvID";
                     Logger(AppPath, "Insert into WorklistPatientTemp string=" + string0);
-                    SqlCommand cmd7Insert = new SqlCommand("", conn);
-                    cmd7Insert.CommandText = string0;
-                    AddParameter(cmd7Insert, "@StudyInstanceUID", ChosenStudyInstanceUID);
-                    AddParameter(cmd7Insert, "@drvID", drvID);
-                    cmd7Insert.ExecuteNonQuery();
+                    SqlCommand cmdInsert = new SqlCommand("", conn);
+                    cmdInsert.CommandText = string0;
+                    AddParameter(cmdInsert, "@StudyInstanceUID", ChosenStudyInstanceUID);
+                    AddParameter(cmdInsert, "@drvID", drvID);
+                    cmdInsert.ExecuteNonQuery();
                     Logger(AppPath, "Patient successfuly transferred to WorklistPatientTemp table");
 
                     string1 = "";
@@ -285,7 +282,7 @@ namespace ObdeLor
                     {
                         ScheduledStationAETitle1 = ScheduledStationAETitle;
                     }
-                    DateTime StudyDate2 = DateTime.Now;
+                    DateTime scanDateTime = DateTime.Now;
                     string0 = "SELECT [ScanDateTime] FROM " + string3 + " WHERE UniqueID=@UniqueID";
                     Logger(AppPath, "SELECT query=" + string0);
                     SqlCommand cmdScanDateTime = new SqlCommand(string0, conn);
@@ -293,10 +290,10 @@ namespace ObdeLor
                     SqlDataReader rdrScanDateTime = cmdScanDateTime.ExecuteReader();
                     if (rdrScanDateTime.Read())
                     {
-                        StudyDate2 = DateTime.Parse(rdrScanDateTime["ScanDateTime"].ToString());
+                        scanDateTime = DateTime.Parse(rdrScanDateTime["ScanDateTime"].ToString());
                     }
                     rdrScanDateTime.Close();
-                    string time1 = StudyDate2.ToString("yyyy-MM-dd HH:mm:ss");
+                    string time1 = scanDateTime.ToString("yyyy-MM-dd HH:mm:ss");
                     Logger(AppPath, "ScanDateTime=" + time1);
                     string string2a = DICOM_OID + string2 + "." + Convert.ToString(HIS_StationNumber) + "." + strTime2 + ".1"; //HIS_StationNumber is the peripheral proxy
                     string string2b = DICOM_OID + string2 + "." + Convert.ToString(HIS_StationNumber) + "." + strTime2 + ".2";
@@ -325,23 +322,23 @@ namespace ObdeLor
                 {
                     if (MPPS_CallingAET.IndexOf("MPPS Calling AET") == -1 && MPPS_CalledAET.IndexOf("MPPS Called AET") == -1 && MPPS_IPAddress.IndexOf("MPPS IP Address") == -1 && MPPS_Port.IndexOf("MPPS Port") == -1)
                     {
-                        string string0b = " " + QuoteArgument(drvID) + " " + QuoteArgument(SqlUseName) + " " + QuoteArgument(ChosenUniqueID);
+                        string mppsArguments = " " + QuoteArgument(drvID) + " " + QuoteArgument(SqlUseName) + " " + QuoteArgument(ChosenUniqueID);
                         Logger(AppPath, "Filters= " + drvID + " " + ChosenUniqueID);
-                        Process OutPatient = new Process()
+                        Process mppsProcess = new Process()
                         {
                             StartInfo =
                             {
                                 FileName = AppPath + "MPPS_SCU.exe",
-                                Arguments = string0b,
+                                Arguments = mppsArguments,
                                 UseShellExecute = false,
                                 CreateNoWindow = true,
                                 RedirectStandardOutput = true,
                             }
                         };
-                        OutPatient.Start();
-                        OutPatient.StandardOutput.ReadToEnd();
-                        OutPatient.WaitForExit();
-                        if (OutPatient.ExitCode == 0)
+                        mppsProcess.Start();
+                        mppsProcess.StandardOutput.ReadToEnd();
+                        mppsProcess.WaitForExit();
+                        if (mppsProcess.ExitCode == 0)
                         {
                             string3 = "UPDATE WorklistPatientTemp SET MPPS_InProgressSent='true' WHERE drvID=@drvID and UniqueID=@UniqueID";
                             SqlCommand cmdUpdateMPPS = new SqlCommand(string3, conn);
@@ -430,10 +427,10 @@ namespace ObdeLor
                 }
 
                 bool UpdateWorklist0, DeletedField;
-                string string0, string1, string2, string3;
+                string string0, string1, firstName, lastName;
                 UpdateWorklist0 = false;
                 DeletedField = false;
-                string1 = ""; string2 = ""; string3 = "";
+                string1 = ""; firstName = ""; lastName = "";
 
                 DateTime time0 = DateTime.Now;
                 string strTime1 = time0.ToString("yyyy-MM-dd HH:mm:ss");
@@ -503,36 +500,36 @@ namespace ObdeLor
 
                 if (UpdateWorklist0)
                 {
-                    string string2a, string2b, string3a;
-                    string3a = "";
+                    string string2a, string2b, sex;
+                    sex = "";
                     string2a = "";
                     string2b = "";
-                    string string2aa = "";
-                    string string2bb = "";
-                    string string2cc = "";
+                    string indicationColumn = "";
+                    string pacemakerColumn = "";
+                    string deviceCode = "";
                     if (drvID == "HOLTER")
                     {
                         string2a = "HolterPatientList";
                         string2b = "[RoomID], ";
-                        string2aa = "[Indication], ";
-                        string2bb = "[Pacemaker], ";
-                        string2cc = "2";
+                        indicationColumn = "[Indication], ";
+                        pacemakerColumn = "[Pacemaker], ";
+                        deviceCode = "2";
                     }
                     else if (drvID == "ABP")
                     {
                         string2a = "SatelliteABPPatient";
-                        string2cc = "4";
+                        deviceCode = "4";
                     }
                     else if (drvID == "RESTING")
                     {
                         string2a = "Resting12LeadECG";
-                        string2cc = "1";
+                        deviceCode = "1";
                     }
                     else
                     {
-                        string2cc = "3";
+                        deviceCode = "3";
                     }
-                    string0 = "INSERT INTO WorklistPatientTemp ([UniqueID], [HISID], [CardID], [FullName], [LastName], [FirstName], [MidName], [Tel], [Sex], [OutPatientID], [AreaID], [HospitalizedID], " + string2b + " [BedID], [MainId], [DOBEnable], [DOB], [Address], [Height], [Weight], [PatientFrom], [Medication], " + string2aa + " [ApplyDep], [ApplyDoctor], [ScanDateTime], [SecurityID], [MedID], [Patient_Custom_Item1], [Patient_Custom_Item2], [Patient_Custom_Item3], [Patient_Custom_Item4], [ClinicalDiagnosis], [UniqueHISID], " + string2bb + "  [PatientSize], [PatientWeight], [PatientAddress]) SELECT [UniqueID], [HISID], [CardID], [FullName], [LastName], [FirstName], [MidName], [Tel], [Sex], [OutPatientID], [AreaID], [HospitalizedID], " + string2b + " [BedID], [MainId], [DOBEnable], [DOB], [Address], [Height], [Weight], [PatientFrom], [Medication], " + string2aa + " [ApplyDep], [ApplyDoctor], [ScanDateTime], [SecurityID], [MedID], [Patient_Custom_Item1], [Patient_Custom_Item2], [Patient_Custom_Item3], [Patient_Custom_Item4], [ClinicalDiagnosis], [UniqueHISID], " + string2bb + " [Height], [Weight], [Address] FROM " + string2a + " WHERE UniqueID=@UniqueID";
+                    string0 = "INSERT INTO WorklistPatientTemp ([UniqueID], [HISID], [CardID], [FullName], [LastName], [FirstName], [MidName], [Tel], [Sex], [OutPatientID], [AreaID], [HospitalizedID], " + string2b + " [BedID], [MainId], [DOBEnable], [DOB], [Address], [Height], [Weight], [PatientFrom], [Medication], " + indicationColumn + " [ApplyDep], [ApplyDoctor], [ScanDateTime], [SecurityID], [MedID], [Patient_Custom_Item1], [Patient_Custom_Item2], [Patient_Custom_Item3], [Patient_Custom_Item4], [ClinicalDiagnosis], [UniqueHISID], " + pacemakerColumn + "  [PatientSize], [PatientWeight], [PatientAddress]) SELECT [UniqueID], [HISID], [CardID], [FullName], [LastName], [FirstName], [MidName], [Tel], [Sex], [OutPatientID], [AreaID], [HospitalizedID], " + string2b + " [BedID], [MainId], [DOBEnable], [DOB], [Address], [Height], [Weight], [PatientFrom], [Medication], " + indicationColumn + " [ApplyDep], [ApplyDoctor], [ScanDateTime], [SecurityID], [MedID], [Patient_Custom_Item1], [Patient_Custom_Item2], [Patient_Custom_Item3], [Patient_Custom_Item4], [ClinicalDiagnosis], [UniqueHISID], " + pacemakerColumn + " [Height], [Weight], [Address] FROM " + string2a + " WHERE UniqueID=@UniqueID";
                     Logger(AppPath, "Insert into WorklistPatientTemp string=" + string0);
                     cmd7 = new SqlCommand("", conn0);
                     cmd7.CommandText = string0;
@@ -540,10 +537,10 @@ namespace ObdeLor
                     cmd7.ExecuteNonQuery();
                     Logger(AppPath, "Patient successfuly transferred to WorklistPatientTemp table");
 
-                    string string3c = "";
-                    DateTime? string3b = null;
-                    string3 = "";
-                    string2 = "";
+                    string midName = "";
+                    DateTime? birthDate = null;
+                    lastName = "";
+                    firstName = "";
 
                     string1 = "SELECT [LastName], [FirstName], [MidName], [Sex], [DOB] FROM WorklistPatientTemp WHERE UniqueID=@UniqueID";
                     Logger(AppPath, "SELECT query=" + string1);
@@ -552,13 +549,13 @@ namespace ObdeLor
                     SqlDataReader rdrWorklistPatient = cmdWorklistPatient.ExecuteReader();
                     if (rdrWorklistPatient.Read())
                     {
-                        string3 = string.Format("{0}", rdrWorklistPatient["LastName"]);
-                        string2 = string.Format("{0}", rdrWorklistPatient["FirstName"]);
-                        string3c = string.Format("{0}", rdrWorklistPatient["MidName"]);
-                        string3a = string.Format("{0}", rdrWorklistPatient["Sex"]);
+                        lastName = string.Format("{0}", rdrWorklistPatient["LastName"]);
+                        firstName = string.Format("{0}", rdrWorklistPatient["FirstName"]);
+                        midName = string.Format("{0}", rdrWorklistPatient["MidName"]);
+                        sex = string.Format("{0}", rdrWorklistPatient["Sex"]);
                         if (rdrWorklistPatient["DOB"] != DBNull.Value)
                         {
-                            string3b = DateTime.Parse(rdrWorklistPatient["DOB"].ToString());
+                            birthDate = DateTime.Parse(rdrWorklistPatient["DOB"].ToString());
                         }
                     }
                     rdrWorklistPatient.Close();
@@ -576,42 +573,42 @@ namespace ObdeLor
                     string time1 = ScanDateTime1.ToString("yyyy-MM-dd HH:mm:ss.fff");
                     Logger(AppPath, "ScanDateTime=" + time1);
                     rdrScanDateTime.Close();
-                    if (string3a == "0")
+                    if (sex == "0")
                     {
-                        string3a = "M";
+                        sex = "M";
                     }
-                    else if (string3a == "1")
+                    else if (sex == "1")
                     {
-                        string3a = "F";
+                        sex = "F";
                     }
                     else
                     {
-                        string3a = "O";
+                        sex = "O";
                     }
 
-                    string string2d = DICOM_OID + string2cc + "." + Convert.ToString(HIS_StationNumber) + "." + strTime2 + ".3";//HIS_StationNumber is the peripheral proxy
-                    string2a = DICOM_OID + string2cc + "." + Convert.ToString(HIS_StationNumber) + "." + strTime2 + ".1";//HIS_StationNumber is the peripheral proxy
-                    string2b = DICOM_OID + string2cc + "." + Convert.ToString(HIS_StationNumber) + "." + strTime2 + ".2";
-                    string string2e = "Station" + Convert.ToString(HIS_StationNumber);
+                    string studyInstanceUID = DICOM_OID + deviceCode + "." + Convert.ToString(HIS_StationNumber) + "." + strTime2 + ".3";//HIS_StationNumber is the peripheral proxy
+                    string2a = DICOM_OID + deviceCode + "." + Convert.ToString(HIS_StationNumber) + "." + strTime2 + ".1";//HIS_StationNumber is the peripheral proxy
+                    string2b = DICOM_OID + deviceCode + "." + Convert.ToString(HIS_StationNumber) + "." + strTime2 + ".2";
+                    string stationAET = "Station" + Convert.ToString(HIS_StationNumber);
 
                     string1 = "UPDATE WorklistPatientTemp SET DrvID=@drvID, FullName=@FullName, PatientName=@FullName, Sex=@Sex, PatientSex=@Sex, WorklistValidity=@WorklistValidity, PatientBirthDate=@PatientBirthDate, Modality='ECG', Deleted='false', MPPS_InProgressSent='true', MPPS_CancelCompletedSent='false', STR_Sent='false', HL7_Sent='false', EMail_Sent='false', PerformedProcedureStepStartDate=@StartDate, PerformedProcedureStepStartTime=@StartTime, PerformedProcedureStepStatus='IN PROGRESS' , PerformedStationAET=@StationAET, SOPInstanceUID=@SOPInstanceUID, SeriesInstanceUID=@SeriesInstanceUID, StudyInstanceUID=@StudyInstanceUID, ScanDateTime=@ScanDateTime WHERE UniqueID=@UniqueID";
                     Logger(AppPath, "UPDATE String=" + string1);
                     cmd7 = new SqlCommand(string1, conn0);
                     AddParameter(cmd7, "@drvID", drvID);
-                    AddParameter(cmd7, "@FullName", string3 + "^" + string2 + "^" + string3c);
-                    AddParameter(cmd7, "@Sex", string3a);
+                    AddParameter(cmd7, "@FullName", lastName + "^" + firstName + "^" + midName);
+                    AddParameter(cmd7, "@Sex", sex);
                     AddParameter(cmd7, "@WorklistValidity", strTime1);
-                    AddParameter(cmd7, "@PatientBirthDate", string3b?.ToString("yyyyMMdd"));
+                    AddParameter(cmd7, "@PatientBirthDate", birthDate?.ToString("yyyyMMdd"));
                     AddParameter(cmd7, "@StartDate", strTime4);
                     AddParameter(cmd7, "@StartTime", strTime3);
-                    AddParameter(cmd7, "@StationAET", string2e);
+                    AddParameter(cmd7, "@StationAET", stationAET);
                     AddParameter(cmd7, "@SOPInstanceUID", string2a);
                     AddParameter(cmd7, "@SeriesInstanceUID", string2b);
-                    AddParameter(cmd7, "@StudyInstanceUID", string2d);
+                    AddParameter(cmd7, "@StudyInstanceUID", studyInstanceUID);
                     AddParameter(cmd7, "@ScanDateTime", time1);
                     AddParameter(cmd7, "@UniqueID", ChosenUniqueID);
                     cmd7.ExecuteNonQuery();
-                    ChosenStudyInstanceUID = string2d;
+                    ChosenStudyInstanceUID = studyInstanceUID;
                 }
                 AuditTrail(drvID, "Acquisition started", ChosenUniqueID);
                 conn0.Close();
