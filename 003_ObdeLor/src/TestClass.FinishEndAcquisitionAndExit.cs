@@ -36,7 +36,6 @@ namespace ObdeLor
             string HIS_JPGFileNameFormat = Globals.HIS_JPGFileNameFormat;
             string HIS_JPGPath = Globals.HIS_JPGPath;
             string HIS_PDFFileNameFormat = Globals.HIS_PDFFileNameFormat;
-            string HIS_PDFFileNameFormat2 = Globals.HIS_PDFFileNameFormat;
             string HIS_PDFPath = Globals.HIS_PDFPath;
             string HIS_XMLFileNameFormat = Globals.HIS_XMLFileNameFormat;
             string HIS_XMLPath = Globals.HIS_XMLPath;
@@ -73,7 +72,7 @@ namespace ObdeLor
             Logger(AppPath, "AutoFillType=" + AutoFillType);
             Logger(AppPath, "ChosenUniqueID=" + ChosenUniqueID);
             
-            int geen = 0;
+            int returnCode = 0;
 
             using SqlConnection conn1 = new SqlConnection(SqlUseName);
             conn1.Open();
@@ -99,31 +98,31 @@ namespace ObdeLor
             
             // DATEFORMAT is a per-session setting, so each connection that is opened gets its own
             // "set dateformat ymd". Date strings sent on it are then read as year-month-day.
-            SqlCommand sqlConnCmd340 = new SqlCommand("set dateformat ymd", conn1) { CommandText = "set dateformat ymd" };
-            sqlConnCmd340.ExecuteNonQuery();
+            SqlCommand dateFormatCmd = new SqlCommand("set dateformat ymd", conn1) { CommandText = "set dateformat ymd" };
+            dateFormatCmd.ExecuteNonQuery();
             // A secondary database is opened only when it is configured and differs from
             // SqlUseName. The close block further down tests the same condition, and the two must
             // stay in step.
             if ((SqlMainName != "") && (SqlMainName != SqlUseName))
             {
                 conn2.Open();
-                SqlCommand sqlConnCmd341 = new SqlCommand("set dateformat ymd", conn2) { CommandText = "set dateformat ymd" };
-                sqlConnCmd341.ExecuteNonQuery();
+                SqlCommand dateFormatCmdMain = new SqlCommand("set dateformat ymd", conn2) { CommandText = "set dateformat ymd" };
+                dateFormatCmdMain.ExecuteNonQuery();
             }
 
 
             if ((SqlBackupName != "") && (SqlBackupName != SqlUseName))
             {
                 conn3.Open();
-                SqlCommand sqlConnCmd342 = new SqlCommand("set dateformat ymd", conn3) { CommandText = "set dateformat ymd" };
-                sqlConnCmd342.ExecuteNonQuery();
+                SqlCommand dateFormatCmdBackup = new SqlCommand("set dateformat ymd", conn3) { CommandText = "set dateformat ymd" };
+                dateFormatCmdBackup.ExecuteNonQuery();
             }
 
             if ((SqlLocalName != "") && (SqlLocalName != SqlUseName))
             {
                 conn4.Open();
-                SqlCommand sqlConnCmd343 = new SqlCommand("set dateformat ymd", conn4) { CommandText = "set dateformat ymd" };
-                sqlConnCmd343.ExecuteNonQuery();
+                SqlCommand dateFormatCmdLocal = new SqlCommand("set dateformat ymd", conn4) { CommandText = "set dateformat ymd" };
+                dateFormatCmdLocal.ExecuteNonQuery();
             }
 
 
@@ -139,7 +138,7 @@ namespace ObdeLor
             PDFFilename = PDFFilename.Replace(":", "");
             // The cleaned stem, before the path and extension are added, is kept so the DICOM file
             // name below reuses it.
-            string PDFFilenameStr = PDFFilename;
+            string DCMFilename = PDFFilename;
             PDFFilename = HIS_PDFPath + "\\" + PDFFilename + ".PDF";
             Logger(AppPath, "PDF path and filename " + PDFFilename);
 
@@ -160,29 +159,28 @@ namespace ObdeLor
             Logger(AppPath, "JPG path and filename " + JPGFilename);
 
             // The DCM file sits under AppPath\DCM with the same stem as the PDF.
-            PDFFilenameStr = AppPath + "DCM\\" + PDFFilenameStr + ".DCM";
-            Logger(AppPath, "DCM path and filename " + PDFFilenameStr);
+            DCMFilename = AppPath + "DCM\\" + DCMFilename + ".DCM";
+            Logger(AppPath, "DCM path and filename " + DCMFilename);
             Logger(AppPath, " ");
 
-            Logger(AppPath, "HL7Out=" + Convert.ToInt32(HIS_HL7Out));
-            Logger(AppPath, "HL7OutSentFailure=" + Convert.ToInt32(HIS_HL7OutSentFailure));
+            Logger(AppPath, "HL7Out=" + HIS_HL7Out);
+            Logger(AppPath, "HL7OutSentFailure=" + HIS_HL7OutSentFailure);
 
             //---------------------------------------------------------------------------------
             //---------------------------------------------------------------------------------
             // send HL7
             //---------------------------------------------------------------------------------
 
-            if ((Convert.ToInt32(HIS_HL7Out) == 1) && (Convert.ToInt32(HIS_HL7OutSentFailure) == 0))
+            if ((HIS_HL7Out == 1) && (HIS_HL7OutSentFailure == 0))
             {
                  Logger(AppPath, "HL7 Output");
-                String server = HIS_HL7OutIPAddress;
                 Int32 port = Int32.Parse(HIS_HL7OutPort);
 
                 // These are the MLLP framing bytes: 0x0B starts a block, and 0x1C followed by 0x0D
                 // ends it. A receiver expects exactly this wrapping around the message.
-                Char chr0 = Convert.ToChar(11);
-                Char chr1 = Convert.ToChar(28);
-                Char chr2 = Convert.ToChar(13);
+                Char startBlock = Convert.ToChar(11);
+                Char endBlock = Convert.ToChar(28);
+                Char carriageReturn = Convert.ToChar(13);
 
                 String[] lines = File.ReadAllLines(AppPath + "HL7OutputFormat.txt").ToArray<String>();
                 // This is a 17-digit local timestamp. It fills the message date/time field and,
@@ -220,11 +218,11 @@ namespace ObdeLor
                     if (hl7Message.IndexOf("[PDF_FILENAME]") != -1) { hl7Message = hl7Message.Replace("[PDF_FILENAME]", PDFFilename); }
                     if (hl7Message.IndexOf("[XML_FILENAME]") != -1) { hl7Message = hl7Message.Replace("[XML_FILENAME]", FDAXMLFilename); }
                     if (hl7Message.IndexOf("[JPG_FILENAME]") != -1) { hl7Message = hl7Message.Replace("[JPG_FILENAME]", JPGFilename); }
-                    if (hl7Message.IndexOf("[DCM_FILENAME]") != -1) { hl7Message = hl7Message.Replace("[DCM_FILENAME]", PDFFilenameStr); }
+                    if (hl7Message.IndexOf("[DCM_FILENAME]") != -1) { hl7Message = hl7Message.Replace("[DCM_FILENAME]", DCMFilename); }
 
-                    String s = chr0.ToString() + hl7Message + chr1.ToString() + chr2.ToString();
+                    String s = startBlock.ToString() + hl7Message + endBlock.ToString() + carriageReturn.ToString();
                     using TcpClient client = new TcpClient();
-                    client.Connect(server, port);
+                    client.Connect(HIS_HL7OutIPAddress, port);
                     NetworkStream nwStream = client.GetStream();
 
                     // ISO-8859-1 maps each character to one byte. Characters outside Latin-1 are
@@ -251,12 +249,12 @@ namespace ObdeLor
                     MessageBox.Show(Globals.Text8, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                     client.Close();
-                    SqlCommand dr2cmd2 = new SqlCommand("UPDATE WorklistPatientTemp SET HL7_Sent='true' WHERE drvID=@drvID and UniqueID=@UniqueID", conn1);
-                    dr2cmd2.Parameters.AddWithValue("@drvID", drvID ?? "");
-                    dr2cmd2.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
-                    dr2cmd2.ExecuteNonQuery();
+                    SqlCommand hl7SentCmd = new SqlCommand("UPDATE WorklistPatientTemp SET HL7_Sent='true' WHERE drvID=@drvID and UniqueID=@UniqueID", conn1);
+                    hl7SentCmd.Parameters.AddWithValue("@drvID", drvID ?? "");
+                    hl7SentCmd.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
+                    hl7SentCmd.ExecuteNonQuery();
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     Logger(AppPath, "HL7 Message not sent - HL7 Server not reachable");
                     // let know to the user that the HL7 message was not sent
@@ -266,19 +264,19 @@ namespace ObdeLor
                     HIS_HL7OutSentFailure = 1;
                 }                
             }
-            else if (Convert.ToInt32(HIS_HL7Out) == 0)
+            else if (HIS_HL7Out == 0)
             {
-                SqlCommand dr2cmd2 = new SqlCommand("UPDATE WorklistPatientTemp SET HL7_Sent='true' WHERE drvID=@drvID and UniqueID=@UniqueID", conn1);
-                dr2cmd2.Parameters.AddWithValue("@drvID", drvID ?? "");
-                dr2cmd2.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
-                dr2cmd2.ExecuteNonQuery();
+                SqlCommand hl7SentCmd = new SqlCommand("UPDATE WorklistPatientTemp SET HL7_Sent='true' WHERE drvID=@drvID and UniqueID=@UniqueID", conn1);
+                hl7SentCmd.Parameters.AddWithValue("@drvID", drvID ?? "");
+                hl7SentCmd.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
+                hl7SentCmd.ExecuteNonQuery();
             }                    
             //---------------------------------------------------------------------------------
             //---------------------------------------------------------------------------------
             // send e-mail
             //---------------------------------------------------------------------------------
 
-            if ((Convert.ToInt32(HIS_EMailOut) == 1) && (Convert.ToInt32(HIS_InitialEMailSentSuccessful) == 1))
+            if ((HIS_EMailOut == 1) && (HIS_InitialEMailSentSuccessful == 1))
             {
                 Logger(AppPath, "E-Mail out");
                 String EFile = "";
@@ -298,10 +296,10 @@ namespace ObdeLor
 
                     // This is a modal dialog in which the user can edit the subject and body. The
                     // edited texts are read back only after it closes.
-                    MailList mla = new MailList(SqlUseName, Body, Subject);
-                    mla.ShowDialog();
-                    String Subject2 = mla.SubjectTemp;
-                    String Body2 = mla.BodyTemp;
+                    MailList mailList = new MailList(SqlUseName, Body, Subject);
+                    mailList.ShowDialog();
+                    String Subject2 = mailList.SubjectTemp;
+                    String Body2 = mailList.BodyTemp;
 
                     Logger(AppPath, "MailTo=" + HIS_EMailLast);
 
@@ -313,10 +311,10 @@ namespace ObdeLor
                         HIS_EMailLast = HIS_EMailLast.Substring(1);
                         String query1 = "UPDATE WorklistPatientTemp SET EMail_Sent='true' WHERE drvID=@drvID and UniqueID=@UniqueID";
                         Logger(AppPath, "query1=" + query1);
-                        SqlCommand dr2cmd3 = new SqlCommand(query1, conn1);
-                        dr2cmd3.Parameters.AddWithValue("@drvID", drvID ?? "");
-                        dr2cmd3.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
-                        dr2cmd3.ExecuteNonQuery();
+                        SqlCommand emailSentCmd = new SqlCommand(query1, conn1);
+                        emailSentCmd.Parameters.AddWithValue("@drvID", drvID ?? "");
+                        emailSentCmd.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
+                        emailSentCmd.ExecuteNonQuery();
                     }
                     else
                     {
@@ -326,15 +324,15 @@ namespace ObdeLor
 
                         Logger(AppPath, "query2=" + query2);
                         Logger(AppPath, "PDF=" + HIS_PDFFileNameFormat);
-                        Logger(AppPath, "DCM=" + HIS_PDFFileNameFormat2);
+                        Logger(AppPath, "DCM=" + HIS_PDFFileNameFormat);
                         Logger(AppPath, "JPG=" + HIS_JPGFileNameFormat);
-                        SqlCommand dr2cmd2 = new SqlCommand(query2, conn1);
-                        dr2cmd2.Parameters.AddWithValue("@EMailAddress", HIS_EMailLast);
-                        dr2cmd2.Parameters.AddWithValue("@EMailSubject", Subject2);
-                        dr2cmd2.Parameters.AddWithValue("@EMailBody", Body2);
-                        dr2cmd2.Parameters.AddWithValue("@drvID", drvID ?? "");
-                        dr2cmd2.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
-                        dr2cmd2.ExecuteNonQuery();
+                        SqlCommand emailDetailsCmd = new SqlCommand(query2, conn1);
+                        emailDetailsCmd.Parameters.AddWithValue("@EMailAddress", HIS_EMailLast);
+                        emailDetailsCmd.Parameters.AddWithValue("@EMailSubject", Subject2);
+                        emailDetailsCmd.Parameters.AddWithValue("@EMailBody", Body2);
+                        emailDetailsCmd.Parameters.AddWithValue("@drvID", drvID ?? "");
+                        emailDetailsCmd.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
+                        emailDetailsCmd.ExecuteNonQuery();
 
                         using MailMessage msg = new MailMessage();
                         using SmtpClient sc = new SmtpClient(HIS_EMailSMTPClient);
@@ -362,9 +360,9 @@ namespace ObdeLor
                         }
                         else if (HIS_EMailFormat == 1)
                         {
-                            Attachment att = new Attachment(PDFFilenameStr);
+                            Attachment att = new Attachment(DCMFilename);
                             msg.Attachments.Add(att);
-                            EFile = PDFFilenameStr;
+                            EFile = DCMFilename;
                         }
                         else
                         {
@@ -392,25 +390,25 @@ namespace ObdeLor
 
                         // EMail_Sent is set only after Send has returned without an exception.
                         query2 = "UPDATE WorklistPatientTemp SET EMail_Sent='true' WHERE drvID=@drvID and UniqueID=@UniqueID";
-                        SqlCommand dr2cmd4 = new SqlCommand(query2, conn1);
-                        dr2cmd4.Parameters.AddWithValue("@drvID", drvID ?? "");
-                        dr2cmd4.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
-                        dr2cmd4.ExecuteNonQuery();
+                        SqlCommand emailSentCmd = new SqlCommand(query2, conn1);
+                        emailSentCmd.Parameters.AddWithValue("@drvID", drvID ?? "");
+                        emailSentCmd.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
+                        emailSentCmd.ExecuteNonQuery();
                     }
                 }
-                catch(Exception ex)
+                catch(Exception)
                 {
                     MessageBox.Show(Text11);
                     Logger(AppPath, "Attachment=" + EFile);
                     Logger(AppPath, "E-Mail not sent");
                 }
             }
-            else if(Convert.ToInt32(HIS_EMailOut) == 0)
+            else if(HIS_EMailOut == 0)
             {
-                SqlCommand dr2cmd5 = new SqlCommand("UPDATE WorklistPatientTemp SET EMail_Sent='true' WHERE drvID=@drvID and UniqueID=@UniqueID", conn1);
-                dr2cmd5.Parameters.AddWithValue("@drvID", drvID ?? "");
-                dr2cmd5.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
-                dr2cmd5.ExecuteNonQuery();
+                SqlCommand emailSentCmd = new SqlCommand("UPDATE WorklistPatientTemp SET EMail_Sent='true' WHERE drvID=@drvID and UniqueID=@UniqueID", conn1);
+                emailSentCmd.Parameters.AddWithValue("@drvID", drvID ?? "");
+                emailSentCmd.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
+                emailSentCmd.ExecuteNonQuery();
             }                   
             //---------------------------------------------------------------------------------
             //---------------------------------------------------------------------------------
@@ -447,7 +445,7 @@ namespace ObdeLor
             }
             objResult3.Close();
 
-            if ((Convert.ToInt32(HIS_STROut) == 1) && (Convert.ToInt32(HIS_STRSentFailure) == 0))
+            if ((HIS_STROut == 1) && (HIS_STRSentFailure == 0))
             {
                 Logger(AppPath, "STR Output");
                 // The configuration holds these literal texts until the user replaces them. All
@@ -506,7 +504,7 @@ namespace ObdeLor
                             dbcmd4.ExecuteNonQuery();
 
                             //send STR Commit        
-                            if (Convert.ToInt32(HIS_STRCommitOut) == 1)
+                            if (HIS_STRCommitOut == 1)
                             {
                                 DCXREQ dcxReq = null;
 
@@ -543,10 +541,10 @@ namespace ObdeLor
                     MessageBox.Show(Text13, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     // The return value 1 tells the caller that C-STORE settings are still
                     // unconfigured.
-                    geen = 1;
+                    returnCode = 1;
                 }
             }
-            else if (Convert.ToInt32(HIS_STROut) == 0)
+            else if (HIS_STROut == 0)
             {
                 SqlCommand dbcmd6 = new SqlCommand("UPDATE WorklistPatientTemp SET STR_Sent='true' WHERE drvID=@drvID and UniqueID=@UniqueID", conn1);
                 dbcmd6.Parameters.AddWithValue("@drvID", drvID ?? "");
@@ -585,7 +583,7 @@ namespace ObdeLor
             // The last-recipient list is reset to the configured sender address for the next
             // session.
             Globals.HIS_EMailLast = HIS_EMail;
-            return geen;
+            return returnCode;
         }
 
         /// <summary>
@@ -629,25 +627,25 @@ namespace ObdeLor
             SqlConnection conn4 = new SqlConnection(SqlLocalName);
 
             conn1.Open();
-            SqlCommand sqlConnCmdd1 = new SqlCommand("set dateformat ymd", conn1) { CommandText = "set dateformat ymd" };
-            sqlConnCmdd1.ExecuteNonQuery();
+            SqlCommand dateFormatCmd = new SqlCommand("set dateformat ymd", conn1) { CommandText = "set dateformat ymd" };
+            dateFormatCmd.ExecuteNonQuery();
             if ((SqlMainName != "") && (SqlMainName != SqlUseName))
             {
                 conn2.Open();
-                SqlCommand sqlConnCmdd2 = new SqlCommand("set dateformat ymd", conn2) { CommandText = "set dateformat ymd" };
-                sqlConnCmdd2.ExecuteNonQuery();
+                SqlCommand dateFormatCmdMain = new SqlCommand("set dateformat ymd", conn2) { CommandText = "set dateformat ymd" };
+                dateFormatCmdMain.ExecuteNonQuery();
             }
             if ((SqlBackupName != "") && (SqlBackupName != SqlUseName))
             {
                 conn3.Open();
-                SqlCommand sqlConnCmdd3 = new SqlCommand("set dateformat ymd", conn3) { CommandText = "set dateformat ymd" };
-                sqlConnCmdd3.ExecuteNonQuery();
+                SqlCommand dateFormatCmdBackup = new SqlCommand("set dateformat ymd", conn3) { CommandText = "set dateformat ymd" };
+                dateFormatCmdBackup.ExecuteNonQuery();
             }
             if ((SqlLocalName != "") && (SqlLocalName != SqlUseName))
             {
                 conn4.Open();
-                SqlCommand sqlConnCmdd4 = new SqlCommand("set dateformat ymd", conn4) { CommandText = "set dateformat ymd" };
-                sqlConnCmdd4.ExecuteNonQuery();
+                SqlCommand dateFormatCmdLocal = new SqlCommand("set dateformat ymd", conn4) { CommandText = "set dateformat ymd" };
+                dateFormatCmdLocal.ExecuteNonQuery();
             }
 
             int HIS_UsedLicenses = 0;

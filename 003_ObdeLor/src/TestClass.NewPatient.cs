@@ -36,13 +36,11 @@ namespace ObdeLor
             // the automatic search runs below.
             HIS_AutoWorklist = Globals.HIS_AutoWorklist;
 
-            var access = Globals.HIS_CancelToPatientInfo;
-
             // HIS_LicenseTimedOut
             int HIS_LicenseTimedOut = Convert.ToInt32(Globals.HIS_LicenseTimedOut);
 
             // HIS_StationNumber
-            int HIS_StationNumber = Convert.ToInt32(Globals.HIS_StationNumber);
+            int HIS_StationNumber = Globals.HIS_StationNumber;
 
             // Log
             Logger(Ruta, "drvID=" + drvID);
@@ -62,9 +60,9 @@ namespace ObdeLor
             // Each connection gets "set dateformat ymd" right after opening. This makes the
             // yyyy-MM-dd HH:mm:ss strings used as @validity be read as year-month-day whatever the
             // server's language. It must run before any deletion on that connection.
-            SqlCommand cSQCommand = new SqlCommand("set dateformat ymd", cSQLConnection);
-            cSQCommand.CommandText = "set dateformat ymd";
-            cSQCommand.ExecuteNonQuery();
+            SqlCommand cSQLCommand = new SqlCommand("set dateformat ymd", cSQLConnection);
+            cSQLCommand.CommandText = "set dateformat ymd";
+            cSQLCommand.ExecuteNonQuery();
 
             if (strSqlMainName != "" && strSqlMainName != strSqlUserName)
             {
@@ -169,20 +167,20 @@ namespace ObdeLor
 
                 if (ErrorCode == 0)
                 {
-                    string webserializeda = "";
-                    string webserializedb = "";
-                    string webserializedc = "";
-                    string webserializedd = "";
+                    string mwlCallingAET = "";
+                    string mwlCalledAET = "";
+                    string mwlIPAddress = "";
+                    string mwlPort = "";
                     int UsedLicenses = 0;
 
                     SqlCommand cSQLComm4a = new SqlCommand("SELECT [MWL_CallingAET], [MWL_CalledAET], [MWL_IPAddress], [MWL_Port], [UsedLicenses] FROM " + QuoteIdentifier("WorklistDICOMSettings_" + drvID) + " WHERE ID='1'", cSQLConnection);
                     SqlDataReader cSQLBReader4a = cSQLComm4a.ExecuteReader();
                     if (cSQLBReader4a.Read())
                     {
-                        webserializeda = String.Format("{0}", cSQLBReader4a["MWL_CallingAET"]);
-                        webserializedb = String.Format("{0}", cSQLBReader4a["MWL_CalledAET"]);
-                        webserializedc = String.Format("{0}", cSQLBReader4a["MWL_IPAddress"]);
-                        webserializedd = String.Format("{0}", cSQLBReader4a["MWL_Port"]);
+                        mwlCallingAET = String.Format("{0}", cSQLBReader4a["MWL_CallingAET"]);
+                        mwlCalledAET = String.Format("{0}", cSQLBReader4a["MWL_CalledAET"]);
+                        mwlIPAddress = String.Format("{0}", cSQLBReader4a["MWL_IPAddress"]);
+                        mwlPort = String.Format("{0}", cSQLBReader4a["MWL_Port"]);
                         // GetInt32 throws if UsedLicenses is NULL. If no row is read, UsedLicenses
                         // stays 0.
                         UsedLicenses = cSQLBReader4a.GetInt32(cSQLBReader4a.GetOrdinal("UsedLicenses"));
@@ -204,7 +202,7 @@ namespace ObdeLor
                         // Fields that are empty or still hold their placeholder caption count as
                         // incomplete. Only AutoFillType 5 is blocked. A manual worklist (6) goes
                         // on to deletion without the server settings.
-                        if (webserializeda == "MWL Calling AET" || webserializeda.Length < 1 || webserializedb == "MWL Called AET" || webserializedb.Length < 1 || webserializedc == "MWL IP Address" || webserializedc.Length < 1 || webserializedd == "MWL Port" || webserializedd.Length < 1)
+                        if (mwlCallingAET == "MWL Calling AET" || mwlCallingAET.Length < 1 || mwlCalledAET == "MWL Called AET" || mwlCalledAET.Length < 1 || mwlIPAddress == "MWL IP Address" || mwlIPAddress.Length < 1 || mwlPort == "MWL Port" || mwlPort.Length < 1)
                         {
                             if (AutoFillType == 5)
                             {
@@ -233,38 +231,38 @@ namespace ObdeLor
                         int WorklistTime = Int32.Parse(hours);
                         if (WorklistTime > 0)
                         {
-                            // We create the variable "youraet" to select the ScheduledStationAET
+                            // We create the variable "aeTitleColumn" to select the ScheduledStationAET
                             // It starts with ScheduledStation and the Scheduled Station number (HIS_ScheduledStationNumber)
                             // Finishes with _ and the number of the Station (HIS_StationNumber)
                             // Sample: ScheduledStation3AETitle_1 = Scheduled Station 3 of Station 1
-                            string youraet = "ScheduledStation" + Convert.ToString(HIS_ScheduledStationNumber) + "AETitle_" + Convert.ToString(HIS_StationNumber);
+                            string aeTitleColumn = "ScheduledStation" + Convert.ToString(HIS_ScheduledStationNumber) + "AETitle_" + Convert.ToString(HIS_StationNumber);
                             string result = "";
 
                             // The column name is built as shown above, for example
                             // ScheduledStation3AETitle_1. A station/number pair with no matching
                             // column makes the query throw.
-                            SqlCommand cSQLComm3 = new SqlCommand("SELECT " + QuoteIdentifier(youraet) + " FROM " + QuoteIdentifier("WorklistDICOMSettings_" + drvID) + " WHERE ID='1'", cSQLConnection);
-                            Logger(Ruta, "SELECT " + QuoteIdentifier(youraet) + " FROM " + QuoteIdentifier("WorklistDICOMSettings_" + drvID) + " WHERE ID='1'");
+                            SqlCommand cSQLComm3 = new SqlCommand("SELECT " + QuoteIdentifier(aeTitleColumn) + " FROM " + QuoteIdentifier("WorklistDICOMSettings_" + drvID) + " WHERE ID='1'", cSQLConnection);
+                            Logger(Ruta, "SELECT " + QuoteIdentifier(aeTitleColumn) + " FROM " + QuoteIdentifier("WorklistDICOMSettings_" + drvID) + " WHERE ID='1'");
                             SqlDataReader cSQLBReader3 = cSQLComm3.ExecuteReader();
                             if (cSQLBReader3.Read())
                             {
-                                result = String.Format("{0}", cSQLBReader3[youraet]);
+                                result = String.Format("{0}", cSQLBReader3[aeTitleColumn]);
                             }
                             cSQLBReader3.Close();
                             Logger(Ruta, result);
 
-                            string strpidID;
+                            string aeTitleFilter;
 
                             // We only delete patients for a specific assigned Scheduled Station
                             if (result.IndexOf("AET Station ") == 0 || result.Length == 0)
                             {
-                                strpidID = "";
+                                aeTitleFilter = "";
                             }
                             else
                             {
-                                strpidID = " AND ScheduledStationAETitle = @aeTitle";
+                                aeTitleFilter = " AND ScheduledStationAETitle = @aeTitle";
                             }
-                            Logger(Ruta, "QueryString=" + strpidID);
+                            Logger(Ruta, "QueryString=" + aeTitleFilter);
 
                             // Limit date for the deletion
                             DateTime ahora;
@@ -284,7 +282,7 @@ namespace ObdeLor
                                 Timelive = ahora.ToString("yyyy-MM-dd HH:mm:ss");
                                 // Type 5 filters on PatientName and type 6 on FullName, so each
                                 // only removes rows of its own kind.
-                                DeletionQueryString = "DELETE FROM dbo.worklist WHERE drvID = @drvID AND PatientName is not null AND WorklistValidity <@validity " + strpidID;
+                                DeletionQueryString = "DELETE FROM dbo.worklist WHERE drvID = @drvID AND PatientName is not null AND WorklistValidity <@validity " + aeTitleFilter;
                             }
                             // Manual Worklist delete patients older than 24 hours
                             else // AutoFillType==6
@@ -294,7 +292,7 @@ namespace ObdeLor
                                 // keeps 24 hours.
                                 ahora = ahora.AddHours(-24);
                                 Timelive = ahora.ToString("yyyy-MM-dd HH:mm:ss");
-                                DeletionQueryString = "DELETE FROM dbo.worklist WHERE drvID = @drvID AND FullName is not null AND WorklistValidity <@validity " + strpidID;
+                                DeletionQueryString = "DELETE FROM dbo.worklist WHERE drvID = @drvID AND FullName is not null AND WorklistValidity <@validity " + aeTitleFilter;
                             }
 
                             Logger(Ruta, "deletionWorklist=" + DeletionQueryString);

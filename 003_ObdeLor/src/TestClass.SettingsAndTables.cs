@@ -63,7 +63,7 @@ namespace ObdeLor
             using SqlConnection oConnection = new SqlConnection(SqlUseName);
             oConnection.Open();
 
-            string strInsert =
+            string strUpdate =
             "UPDATE " +
             QuoteTableName("WorklistDICOMSettings_" + drvID) + " " +
             "SET " +
@@ -93,9 +93,9 @@ namespace ObdeLor
             QuoteTableName("WorklistDICOMSettings_" + drvID) + " " +
             "WHERE ID='1' ";
 
-            Logger(AppPath, strInsert);
+            Logger(AppPath, strUpdate);
 
-            SqlCommand dCommand = new SqlCommand(strInsert, oConnection);
+            SqlCommand dCommand = new SqlCommand(strUpdate, oConnection);
             // Null strings are stored as empty text, so the columns never receive NULL from this
             // method.
             dCommand.Parameters.AddWithValue("@HIS_EMail", HIS_EMail ?? "");
@@ -212,7 +212,7 @@ namespace ObdeLor
                 // string.Format turns a DBNull text column into an empty string. The GetInt32 and
                 // GetBoolean calls, however, throw if their columns hold NULL.
                 HIS_EMail = string.Format("{0}", reader["HIS_EMail"]);
-                HIS_EMailFormat = (Int32)reader.GetInt32(reader.GetOrdinal("HIS_EMailFormat"));
+                HIS_EMailFormat = reader.GetInt32(reader.GetOrdinal("HIS_EMailFormat"));
                 HIS_EMailMessage = string.Format("{0}", reader["HIS_EMailMessage"]);
                 HIS_EMailPassword = string.Format("{0}", reader["HIS_EMailPassword"]);
                 HIS_EMailSentFailureB = reader.GetBoolean(reader.GetOrdinal("HIS_EMailSentFailure"));

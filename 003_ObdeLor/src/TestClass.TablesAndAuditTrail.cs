@@ -19,8 +19,8 @@ namespace ObdeLor {
             var command = new SqlCommand("SELECT COLUMN_NAME, DATA_TYPE, CHARACTER_MAXIMUM_LENGTH FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @TableName AND TABLE_SCHEMA = 'dbo'", sourceConnection);
             command.Parameters.AddWithValue("@TableName", DatabaseTable ?? "");
             SqlDataReader myReader = command.ExecuteReader();
-            bool bFlag;
-            bFlag = false;
+            bool firstColumnSkipped;
+            firstColumnSkipped = false;
 
 
             while (myReader.Read()) {
@@ -28,14 +28,14 @@ namespace ObdeLor {
                 typeName = String.Format("{0}", myReader["DATA_TYPE"]);
                 maxLength = String.Format("{0}", myReader["CHARACTER_MAXIMUM_LENGTH"]);
 
-                if (bFlag) {
+                if (firstColumnSkipped) {
                     if (maxLength != "")
                         stringCreation = stringCreation + columnName + " " + typeName + " (" + maxLength + "), ";
                     else
                         stringCreation = stringCreation + columnName + " " + typeName + ", ";
                 }
                 else
-                    bFlag = true;
+                    firstColumnSkipped = true;
 
             }
             myReader.Close();
@@ -91,9 +91,9 @@ namespace ObdeLor {
 
         private static string StringReplacer(string drvID, string HL7Message, string SqlUseName, string ChosenUniqueID, bool remove)
         {
-            using SqlConnection Patient_List = new SqlConnection(SqlUseName);
-            Patient_List.Open();
-            var command = new SqlCommand("set dateformat ymd", Patient_List);
+            using SqlConnection connection = new SqlConnection(SqlUseName);
+            connection.Open();
+            var command = new SqlCommand("set dateformat ymd", connection);
             command.CommandText = "set dateformat ymd";
             command.ExecuteNonQuery();
 
@@ -101,8 +101,8 @@ namespace ObdeLor {
             int closeBracketPosition = 0;
             string fieldName = "";
             string fieldValue = "";
-            bool bFlag;
-            bFlag = false;
+            bool isDateTime;
+            isDateTime = false;
             while (HL7Message.IndexOf("[") != -1)
             {
                 openBracketPosition = HL7Message.IndexOf("[");
@@ -113,10 +113,10 @@ namespace ObdeLor {
                 if (openBracketPosition != -1)
                 {
                     fieldName = HL7Message.Substring(openBracketPosition + 1, closeBracketPosition - (openBracketPosition + 1));
-                    bFlag = false;
+                    isDateTime = false;
 
                     string Patient_List_Query = "SELECT [" + fieldName + "] FROM WorklistPatientTemp WHERE drvID=@drvID AND UniqueID=@UniqueID ";
-                    var command3 = new SqlCommand(Patient_List_Query, Patient_List);
+                    var command3 = new SqlCommand(Patient_List_Query, connection);
                     command3.Parameters.AddWithValue("@drvID", drvID ?? "");
                     command3.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
 
@@ -133,23 +133,23 @@ namespace ObdeLor {
                             {
                                 if (((fieldValue.Substring(len - 3, 1) == ":") && (fieldValue.Substring(len - 6, 1) == ":"))
                                     || ((fieldValue.Substring(len - 6, 1) == ":") && (fieldValue.Substring(len - 9, 1) == ":") && (fieldValue.Substring(len - 1, 1) == "M")))
-                                    bFlag = true;
+                                    isDateTime = true;
                             }
                         }
                         reader.Close();
-                        if (bFlag)
+                        if (isDateTime)
                         {
-                            DateTime d2 = DateTime.Now;
+                            DateTime dateValue = DateTime.Now;
                             string Patient_List_Query2 = "SELECT [" + fieldName + "] FROM WorklistPatientTemp WHERE drvID=@drvID AND UniqueID=@UniqueID ";
-                            var command4 = new SqlCommand(Patient_List_Query2, Patient_List);
+                            var command4 = new SqlCommand(Patient_List_Query2, connection);
                             command4.Parameters.AddWithValue("@drvID", drvID ?? "");
                             command4.Parameters.AddWithValue("@UniqueID", ChosenUniqueID ?? "");
                             using SqlDataReader reader1 = command4.ExecuteReader();
                             if (reader1.Read())
-                                d2 = DateTime.Parse(reader1[fieldName].ToString());
+                                dateValue = DateTime.Parse(reader1[fieldName].ToString());
 
                             reader1.Close();
-                            fieldValue = d2.ToString("yyyy-MM-dd_HH:mm:ss.fff");
+                            fieldValue = dateValue.ToString("yyyy-MM-dd_HH:mm:ss.fff");
                         }
 
                         if (remove)
@@ -174,7 +174,7 @@ namespace ObdeLor {
             HL7Message = HL7Message.Replace("{", "[");
             HL7Message = HL7Message.Replace("}", "]");
 
-            Patient_List.Close();
+            connection.Close();
 
             return HL7Message;
         }
